@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AutoAdvance.Desktop;
+
+public partial class MainWindow : Window
+{
+}
