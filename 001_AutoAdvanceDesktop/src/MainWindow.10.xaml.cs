@@ -6,7 +6,7 @@ public partial class MainWindow
     {
         public string reportPath, root, input, oldest, legacyRoot;
         public List<string> report;
-        public ImageMetadata metadata;
+        public AutoAdvance.Core.ImageMetadata metadata;
         public MainWindow startup, capture, w;
         public TwainSource exactSource;
         public int captureCalls;
