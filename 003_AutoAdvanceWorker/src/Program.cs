@@ -85,7 +85,7 @@ static class Program
             if (dsm is not ("legacy" or "modern")) throw new ArgumentException("DSM must be legacy or modern.");
             if (Environment.Is64BitProcess && dsm == "legacy") throw new ArgumentException("x64 requires modern TWAINDSM.");
             PlatformInfo.Current.PreferNewDSM = dsm == "modern";
-            Emit("started", new { platform = Environment.Is64BitProcess ? "x64" : "x86", dsm, pid = Environment.ProcessId });
+            Emit("started", new { platform = Environment.Is64BitProcess ? "x64" : "x86", dsm, pid = Process.GetCurrentProcess().Id });
             _session = new TwainSession(TWIdentity.CreateFromAssembly(DataGroups.Image, Assembly.GetExecutingAssembly()));
             _session.StopOnTransferError = false;
             _session.StateChanged += (_, _) => Emit("state", new { state = (int)_session.State });
@@ -157,7 +157,7 @@ static class Program
                         while ((n = s.Read(b, 0, b.Length)) > 0) { total += n; if (total > 200L * 1024 * 1024) throw new IOException("Native image exceeds 200 MiB."); fs.Write(b, 0, n); }
                         fs.Flush(true);
                     }
-                    var head = new byte[4]; using (var r = File.OpenRead(tmp)) r.ReadExactly(head);
+                    var head = new byte[4]; using (var r = File.OpenRead(tmp)) if (r.Read(head, 0, head.Length) != head.Length) throw new EndOfStreamException();
                     // The extension is chosen from the first bytes: "BM" gives .bmp, and "II" or
                     // "MM" gives .tif. Any other leading byte fails the page instead of saving it
                     // under a guessed type.
@@ -221,7 +221,7 @@ static class Program
         // returned no pages.
         var ok = _failed == 0 && (_enumerated || (_count > 0 && _stopping == 0));
         _exitCode = ok ? 0 : _failed != 0 ? 1 : 2;
-        Emit("complete", new { result = ok ? _enumerated ? "enumerated" : "success" : _failed != 0 ? "error" : "cancelled", count = _count });
+        Emit("complete", new { outcome = ok ? _enumerated ? "enumerated" : "success" : _failed != 0 ? "error" : "cancelled", count = _count });
         Application.ExitThread();
     }
 
