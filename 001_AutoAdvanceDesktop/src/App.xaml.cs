@@ -41,32 +41,32 @@ public partial class App : System.Windows.Application
             if (e.Args.Contains("--interop-ui-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.RunInteropUiTests(); Shutdown(0); return;
+                await Desktop.MainWindow.RunInteropUiTests(); Shutdown(0); return;
             }
             if (e.Args.Contains("--usability-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.RunUsabilityTests(); Shutdown(0); return;
+                await Desktop.MainWindow.RunUsabilityTests(); Shutdown(0); return;
             }
             if (e.Args.Contains("--polish-recovery-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.RunPolishRecoveryTests(); Shutdown(0); return;
+                await Desktop.MainWindow.RunPolishRecoveryTests(); Shutdown(0); return;
             }
             if (e.Args.Contains("--enhancement-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.RunEnhancementTests(); Shutdown(0); return;
+                await Desktop.MainWindow.RunEnhancementTests(); Shutdown(0); return;
             }
             if (e.Args.Contains("--clean-workspace-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.RunCleanWorkspaceTests(); Shutdown(0); return;
+                await Desktop.MainWindow.RunCleanWorkspaceTests(); Shutdown(0); return;
             }
             if (e.Args.Contains("--preview-reliability-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.RunPreviewReliabilityTests(); Shutdown(0); return;
+                await Desktop.MainWindow.RunPreviewReliabilityTests(); Shutdown(0); return;
             }
             if (e.Args.Contains("--image-edits-test"))
             {
@@ -92,14 +92,14 @@ public partial class App : System.Windows.Application
             if (e.Args.Contains("--presentation-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
-                await MainWindow.ProbePresentation(); Shutdown(0); return;
+                await Desktop.MainWindow.ProbePresentation(); Shutdown(0); return;
             }
             if (e.Args.Contains("--source-window-test"))
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
                 // Reads positional arguments, so this flag is expected first, followed by exactly
                 // two values. Fewer arguments throw IndexOutOfRangeException.
-                await MainWindow.RunProcessSelectionTest(e.Args[1], e.Args[2]); Shutdown(0); return;
+                await Desktop.MainWindow.RunProcessSelectionTest(e.Args[1], e.Args[2]); Shutdown(0); return;
             }
             if (e.Args.Contains("--smoke-test")) { SmokeTest.Run(); Shutdown(0); return; }
             if (e.Args.Contains("--stress-test")) { SmokeTest.Stress(); Shutdown(0); return; }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -125,7 +126,7 @@ internal static class HostResults
             // In "memory-skip" the first image is skipped, so the 3 ACKs are slots 2 to 4 in
             // canonical slot order.
             var expected = receipt.CaseName == "memory-skip" ? canonical.Skip(1).Take(ack) : canonical.Take(ack);
-            if (root1.GetProperty("schema").GetInt32() != 2 || root1.GetProperty("count").GetInt32() != expectedPool || root1.GetProperty("undispatched").GetInt32() != expectedPool - ack
+            if (root1.GetProperty("schema").GetInt32() != 2 || root1.GetProperty("expected").GetInt32() != expectedPool || root1.GetProperty("pending").GetInt32() != expectedPool - ack
                 || !acknowledged.SequenceEqual(expected) || !skipped1.SequenceEqual(canonical.Take(skip)))
             {
                 throw new Exception($"Delivery journal mismatch: {receipt.Architecture} {receipt.CaseName}/{receipt.Round}.");
@@ -134,7 +135,7 @@ internal static class HostResults
             {
                 throw new Exception("Journal mechanism disagrees with host.");
             }
-            if (root1.GetProperty("editSchema").GetInt32() != 1 || root1.GetProperty("images").GetArrayLength() != expectedPool)
+            if (root1.GetProperty("exportProtocol").GetInt32() != 1 || root1.GetProperty("images").GetArrayLength() != expectedPool)
             {
                 throw new Exception("Missing frozen raster audit.");
             }
@@ -149,7 +150,7 @@ internal static class HostResults
                 var image = manifest.Images.Single(i => i.Id == audit.GetProperty("Id").GetGuid());
                 var hist = JsonSerializer.Deserialize<ImageHistory>(audit.GetProperty("history").GetRawText())!;
                 hist.Validate(image.Id, image.Sha256);
-                if (audit.GetProperty("originalHash").GetString() != image.Sha256 || audit.GetProperty("wireSha256").GetString()!.Length != 64 || audit.GetProperty("outputPixelSha256").GetString()!.Length != 64)
+                if (audit.GetProperty("Sha256").GetString() != image.Sha256 || audit.GetProperty("pixel").GetString()!.Length != 64 || audit.GetProperty("raster").GetString()!.Length != 64)
                 {
                     throw new Exception("Invalid frozen hash audit.");
                 }
@@ -159,7 +160,7 @@ internal static class HostResults
                 var variant = System.Environment.GetEnvironmentVariable("AUTOADVANCE_EDITS_VARIANT");
                 if (variant is "Original" or "Current")
                 {
-                    if (audit.GetProperty("chosenVariant").GetString() != variant || hist.Steps.Length != 2 || hist.Cursor != 2 || audit.GetProperty("selectedCursor").GetInt32() != (variant == "Current" ? 2 : 0))
+                    if (audit.GetProperty("variant").GetString() != variant || hist.Steps.Length != 2 || hist.Cursor != 2 || audit.GetProperty("beforeCursor").GetInt32() != (variant == "Current" ? 2 : 0))
                     {
                         throw new Exception("Output choice/history audit changed.");
                     }

@@ -28,6 +28,62 @@ internal sealed class ImageViewport : UserControl
     private Point? _pan;
     private double _panX, _panY;
 
+    internal ImageViewport()
+    {
+        // Focusable so a click on the image gives it the keyboard shortcuts (UserControl is not
+        // focusable by default).
+        Focusable = true;
+        Minus = new Button { Content = "−" };
+        Plus = new Button { Content = "+" };
+        FitButton = new Button();
+        EditorIcons.Compact(Minus); EditorIcons.Tip(Minus, L.T("ZoomOut"));
+        EditorIcons.Compact(Plus); EditorIcons.Tip(Plus, L.T("ZoomIn"));
+        EditorIcons.Icon(FitButton, "M 2,7 L 2,2 7,2 M 13,2 L 18,2 18,7 M 18,13 L 18,18 13,18 M 7,18 L 2,18 2,13", L.T("EnhancementFit"));
+        _percent = new TextBlock { VerticalAlignment = VerticalAlignment.Center, MinWidth = 56, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 4, 4) };
+        Toolbar = new WrapPanel();
+        Toolbar.Children.Add(Minus);
+        Toolbar.Children.Add(_percent);
+        Toolbar.Children.Add(Plus);
+        Toolbar.Children.Add(FitButton);
+        // Stretch.Fill because LayoutImage sets the display size itself; the image is positioned on
+        // the canvas so a small image can be centred.
+        Image = new Image { Stretch = Stretch.Fill };
+        Surface = new Canvas();
+        Surface.SetResourceReference(Panel.BackgroundProperty, "Preview");
+        Surface.Children.Add(Image);
+        Scroll = new ScrollViewer
+        {
+            Content = Surface,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+        var root = new DockPanel();
+        DockPanel.SetDock(Toolbar, Dock.Top);
+        root.Children.Add(Toolbar);
+        root.Children.Add(Scroll);
+        Content = root;
+        SetEnabled(false);
+
+        Minus.Click += ZoomOut;
+        Plus.Click += ZoomIn;
+        FitButton.Click += FitClick;
+        // A double-click on the image area returns to Fit; it is taken on the scroll viewer, not
+        // the control, so fast clicks on the zoom buttons do not count.
+        Scroll.MouseDoubleClick += ResetClick;
+        // The scroll viewer's own size is what Fit measures against.
+        Scroll.SizeChanged += Sized;
+        // Preview, because the scroll viewer handles the wheel itself for scrolling.
+        Scroll.PreviewMouseWheel += Wheel;
+        // Left button pans; the right button is left free for the editor's adjustment gesture.
+        Surface.MouseLeftButtonDown += Down;
+        Surface.MouseMove += Move;
+        Surface.MouseLeftButtonUp += Up;
+        Surface.LostMouseCapture += LostCapture;
+        // The method named KeyDown hides the inherited event of that name, so it is attached
+        // through the routed event.
+        AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(KeyDown));
+    }
+
     internal void HandleKey(KeyEventArgs e)
     {
         if (Bitmap is null || Image.Source is null || e.Handled || InputOwnsKeys(e.OriginalSource) || InputOwnsKeys(Keyboard.FocusedElement)) return;

@@ -18,11 +18,11 @@ public partial class MainWindow
         public AdjustmentWindow Editor;
     }
 
-    static async Task RunPolishRecoveryTests()
+    internal static async Task RunPolishRecoveryTests()
     {
-        // PolishTest keeps the state that the wait predicates and helper methods read between
+        // SessionScenario keeps the state that the wait predicates and helper methods read between
         // steps.
-        var test=new PolishTest();
+        var test=new SessionScenario();
         var version=RuntimeInformation.ProcessArchitecture.ToString();
         // Including the process architecture in the file name keeps runs on different
         // architectures from overwriting each other's reports.
@@ -43,17 +43,17 @@ public partial class MainWindow
         for(int q=0;q<counts.Length;q++){
         int count=counts[q];
         string folder=Path.Combine(test.root,"count-"+count);Directory.CreateDirectory(folder);List<string>batches=[];
-        for(int i=0;i<count;i++){batches.Add(await test.CreateExpiredBatch(folder));}
+        for(int i=0;i<count;i++){batches.Add(await test.CreateExportedSession(folder));}
         // Batches are created oldest first, so the newest 50 are the last 50 in the list. With 55
         // batches, Skip(5) snapshots the 50 that must survive; with 49 or fewer, Skip(0) keeps
         // every batch.
-        var survivors=batches.Skip(Math.Max(0,count-50)).Select(SnapshotTree).ToArray();
+        var survivors=batches.Skip(Math.Max(0,count-50)).Select(HashTree).ToArray();
         var store=new RecoveryRetention(folder);
         // The dry run must leave every batch on disk and report exactly count-50 expired, or zero
         // when count is 50 or less.
         var dry=store.Run(true);test.Check(dry.Errors==0&&dry.Plan.Expired.Length==Math.Max(0,count-50)&&batches.All(Directory.Exists),$"dry-run {count}: no deletion, precise expiry count");
         var applied=store.Run(false);test.Check(applied.Errors==0&&applied.Deleted==Math.Max(0,count-50)&&Directory.GetDirectories(folder).Length==Math.Min(50,count),$"retain newest50 from {count}");
-        test.Check(survivors.All(SnapshotUnchanged),$"all survivor files byte/hash-identical for {count}");
+        test.Check(survivors.All(Unchanged),$"all survivor files byte/hash-identical for {count}");
         // A second applied run must find nothing left to delete.
         test.Check(store.Run(false).Deleted==0,$"idempotent {count}");
         }
@@ -63,7 +63,7 @@ public partial class MainWindow
         string[]cases=["untransferred","legacy","malformed","pinned","foreign","partial","skipped","invalid-id","traversal","prepared"];
         for(int q=0;q<cases.Length;q++){
         string kind=cases[q];
-        string batch=await test.CreateExpiredBatch(protectedRoot);protectedIds.Add(batch);
+        string batch=await test.CreateExportedSession(protectedRoot);protectedIds.Add(batch);
         string markerPath=Path.Combine(batch,"recovery.json");
         var marker=JsonSerializer.Deserialize<RecoveryMarker>(File.ReadAllText(markerPath));
         if(kind=="legacy")File.Delete(markerPath);
@@ -79,23 +79,23 @@ public partial class MainWindow
         }
         // The snapshots are taken before the 55 filler batches are added, so the byte comparison
         // covers only the protected batches.
-        var snapshots=protectedIds.Select(SnapshotTree).ToArray();
-        for(int i=0;i<55;i++){await test.CreateExpiredBatch(protectedRoot);}
+        var snapshots=protectedIds.Select(HashTree).ToArray();
+        for(int i=0;i<55;i++){await test.CreateExportedSession(protectedRoot);}
         // 55 plain expired batches against a limit of 50 should delete exactly 5. The 11 protected
         // batches are the active session plus the ten cases above, and none of them may count
         // toward deletion.
         var result=new RecoveryRetention(protectedRoot).Run(false);test.Check(result.Deleted==5&&result.Plan.Protected==11,"active, incomplete, legacy, malformed, pinned, foreign, partial/skipped, invalid IDs and traversal protected");
-        test.Check(snapshots.All(SnapshotUnchanged),"protected batch full bytes and hashes unchanged");
+        test.Check(snapshots.All(Unchanged),"protected batch full bytes and hashes unchanged");
         protectedSession.Dispose();
         // Holding the cleanup lock file with FileShare.None makes this run find the store busy.
         // The active session is disposed first so that the lock is the only reason the run is
         // refused.
         using(new FileStream(Path.Combine(protectedRoot,"recovery-cleanup.lock"),FileMode.Open,FileAccess.ReadWrite,FileShare.None)){test.Check(new RecoveryRetention(protectedRoot).Run(false).Locked,"exclusive store lock refuses concurrent cleanup");}
         string raceRoot=Path.Combine(test.root,"race");
-        test.oldest=await test.CreateExpiredBatch(raceRoot);
+        test.oldest=await test.CreateExportedSession(raceRoot);
         // The oldest batch plus 50 more is one over the limit, so the oldest batch is the only
         // deletion candidate.
-        for(int i=0;i<50;i++){await test.CreateExpiredBatch(raceRoot);}
+        for(int i=0;i<50;i++){await test.CreateExportedSession(raceRoot);}
         // While this recovery session holds the oldest batch, cleanup is expected to delete
         // nothing even though that batch is over the limit.
         using(var raceSource=CaptureSession.Recover(test.oldest)){
@@ -114,7 +114,7 @@ public partial class MainWindow
         // report one error, delete nothing and leave the expiring marker on disk.
         using(new FileStream(protectedFile,FileMode.Open,FileAccess.Read,FileShare.Read)){
             var failedRun=new RecoveryRetention(raceRoot).Run(false);test.Check(failedRun.Errors==1&&failedRun.Deleted==0 && File.Exists(Path.Combine(test.oldest,"recovery.expiring.json")),"failed deletion leaves durable owned expiry marker");
-            test.ExpectRejected(test.RecoverOldest,"half-pruned batch cannot recover");
+            test.CheckThrows(test.RecoverOldest,"half-pruned batch cannot recover");
         }
         // Once the handle is released, a retry finishes the batch that was already marked as
         // expiring.
@@ -124,7 +124,7 @@ public partial class MainWindow
         test.report.Add("SKIP link creation: no privilege/system changes or potentially denied link operation attempted; lexical traversal rejection exercised.");
         string startupRoot=Path.Combine(test.root,"startup");
         // 51 batches are one over the limit, so startup should prune exactly one.
-        for(int i=0;i<51;i++){await test.CreateExpiredBatch(startupRoot);}
+        for(int i=0;i<51;i++){await test.CreateExportedSession(startupRoot);}
         test.startup=new MainWindow(null,() =>Task.FromResult<IReadOnlyList<TwainSource>>([]),settings,startupRoot);
         test.startup.Show();
         await test.WaitUntil(test.StartupRecoveryFinished);
@@ -137,7 +137,7 @@ public partial class MainWindow
         string manifest=Path.Combine(test.legacyRoot,"session.json");byte[]before=File.ReadAllBytes(manifest);
         // Holding session.json with read-only sharing makes the atomic save fail. Recovery must
         // then be refused rather than fall back to the Original output.
-        using(new FileStream(manifest,FileMode.Open,FileAccess.Read,FileShare.Read)){test.ExpectRejected(test.RecoverLegacy,"failed atomic legacy policy save rejects recovery instead of sending Original");}
+        using(new FileStream(manifest,FileMode.Open,FileAccess.Read,FileShare.Read)){test.CheckThrows(test.RecoverLegacy,"failed atomic legacy policy save rejects recovery instead of sending Original");}
         test.Check(File.ReadAllBytes(manifest).SequenceEqual(before),"failed migration retains old manifest bytes");
         // The manifest lock is released here, so the same legacy batch should now migrate to
         // Current.
@@ -147,9 +147,9 @@ public partial class MainWindow
         using(var frozen=new CaptureSession(Path.Combine(test.root,"frozen"),"SYNTHETIC")){
             frozen.AddFile(test.input,test.metadata,"SYNTHETIC");CaptureSession.AtomicJson(Path.Combine(frozen.Root,"delivery.json"),new{OutputVariant="Original",Delivered=Array.Empty<Guid>(),Version=1});
             var frozenRoot=frozen.Root;frozen.Dispose();
-            var frozenBefore=SnapshotTree(frozenRoot);
+            var frozenBefore=HashTree(frozenRoot);
             using(var recovered=CaptureSession.RecoverCurrent(frozenRoot))
-                test.Check(recovered.OutputVariant=="Original"&&recovered.Frozen&&SnapshotUnchanged(frozenBefore),"legacy frozen journal Original remains byte-identical and frozen");
+                test.Check(recovered.OutputVariant=="Original"&&recovered.Frozen&&Unchanged(frozenBefore),"legacy frozen journal Original remains byte-identical and frozen");
         }
         using(var rejected=new CaptureSession(Path.Combine(test.root,"rejected"),"SYNTHETIC")){
             rejected.AddFile(test.input,test.metadata,"SYNTHETIC");string notDirectory=Path.Combine(test.root,"not-a-directory");File.WriteAllText(notDirectory,"SYNTHETIC");bool failed=false;
@@ -173,15 +173,15 @@ public partial class MainWindow
         // without trimming.
         test.exactSource=new TwainSource("  Synthetic Schick Dentsply identity  ","x86","legacy");string presetSettings=Path.Combine(test.root,"preset-settings.json");
         CaptureSession.AtomicJson(presetSettings,new BrokerSettings{CapturePresets=[new CapturePreset(test.exactSource,Guid.NewGuid(),[ImageOperation.Create("brightness",20,"manual")])]});
-        test.capture=new MainWindow(null,test.CaptureSources,presetSettings,Path.Combine(test.root,"preset-sessions"));
-        test.capture.Show();await test.WaitUntil(test.CaptureReady);
+        test.capture=new MainWindow(null,test.ExactSourceEnumeration,presetSettings,Path.Combine(test.root,"preset-sessions"));
+        test.capture.Show();await test.WaitUntil(test.CaptureSeesExactSource);
         test.capture.SourceBox.SelectedItem=test.exactSource;test.capture.AutoBox.IsChecked=false;test.captureCalls=0;
-        test.capture._acquireOverride=test.AcquireSynthetic;
+        test.capture._acquireOverride=test.SyntheticCapture;
         test.Check(test.captureCalls==0&&test.capture.SourceBox.Items.Contains(test.exactSource)&&test.capture._settings.PresetFor(test.exactSource)!=null,"exact source identity preserved verbatim; no capture without explicit start");
         await test.capture.CaptureLoop();test.Check(test.captureCalls==1&&test.capture._session.Images.Count==1&&test.capture._session.History(test.capture._session.Images.Single().Id).Cursor==1,"explicit injected capture saves manufacturer-source preset once");
         test.capture._testExport=Path.Combine(test.root,"preset-done");
         Directory.CreateDirectory(test.capture._testExport);test.capture.ExportButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await test.WaitUntil(test.ExportFinished);string deliveredPath=Directory.GetFiles(test.capture._testExport,"*.tiff",SearchOption.AllDirectories).Single();
+        await test.WaitUntil(test.CaptureIdle);string deliveredPath=Directory.GetFiles(test.capture._testExport,"*.tiff",SearchOption.AllDirectories).Single();
         // The three pixels are copied with a stride of 3, matching the 3x1 source image.
         byte[]delivered=new byte[3];BrokerConnection.DeliveryFrame(deliveredPath).CopyPixels(delivered,3,0);
         // A brightness of 20 adds 51 to each pixel, so 0,100,255 becomes 51,151,255. The 255 stays
@@ -190,37 +190,37 @@ public partial class MainWindow
         test.capture.Close(); if(test.capture.RecoveryWork!=null)await test.capture.RecoveryWork;
         test.w=new MainWindow(null,() =>Task.FromResult<IReadOnlyList<TwainSource>>([]),settings,Path.Combine(test.root,"output"));
         test.w.Show();test.w.AddImage(test.input,"SYNTHETIC",null);PoolImage image0=test.w._session.Images.Single();
-        await test.AssertDelivered(new byte[]{0,100,255},"untouched");
+        await test.CheckProductionDone(new byte[]{0,100,255},"untouched");
         test.w._session.CommitEdits(image0.Id,[ImageOperation.Create("brightness",20,"manual")],false);
-        await test.AssertDelivered(new byte[]{51,151,255},"saved edit");
+        await test.CheckProductionDone(new byte[]{51,151,255},"saved edit");
         test.w._selected=image0.Id;test.w.OpenEditor();test.failedEditor=test.w._editors.Values.Single();
-        await test.WaitUntil(test.FailedEditorReady);
+        await test.WaitUntil(test.FailedEditorIdle);
         test.failedEditor.Sliders[0].Value=-10;
-        await test.WaitUntil(test.FailedEditorDirty);
+        await test.WaitUntil(test.FailedEditorIdleAgain);
         // The locked manifest makes the editor's Save fail, and Done must stay disabled while the
         // draft is still unsaved.
         using(new FileStream(Path.Combine(test.w._session.Root,"session.json"),FileMode.Open,FileAccess.Read,FileShare.Read)){
             bool saved=await test.failedEditor.Commit();test.Check(!saved&&!test.w.ExportButton.IsEnabled,"failed Save leaves editing guard active");
         }
-        test.failedEditor.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await test.AssertDelivered(new byte[]{51,151,255},"failed Save then Cancel");
+        test.failedEditor.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await test.CheckProductionDone(new byte[]{51,151,255},"failed Save then Cancel");
         test.w._selected=image0.Id;test.w.Render();test.w.OpenEditor();test.editor=test.w._editors.Values.Single();
-        await test.WaitUntil(test.EditorReady);
+        await test.WaitUntil(test.EditorIdle);
         test.editor.OriginalPreview.IsChecked=true;
         // A side-by-side Original view in an open writable editor also counts as unsaved editing,
         // so Done stays disabled.
-        await test.WaitUntil(test.ComparisonShown);test.Check(!test.w.ExportButton.IsEnabled,"transient comparison in writable editor blocks Done");
+        await test.WaitUntil(test.EditorIdleAfterEdit);test.Check(!test.w.ExportButton.IsEnabled,"transient comparison in writable editor blocks Done");
         test.editor.Sliders[0].Value=-20;
-        test.editor.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await test.AssertDelivered(new byte[]{51,151,255},"discarded draft and transient Original");
+        test.editor.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));await test.CheckProductionDone(new byte[]{51,151,255},"discarded draft and transient Original");
         test.w.OpenEditor();test.editor=test.w._editors.Values.Single();
-        await test.WaitUntil(test.EditorReopened);
+        await test.WaitUntil(test.EditorIdleAfterReopen);
         test.editor.ResetButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await test.WaitUntil(test.EditorReset);
+        await test.WaitUntil(test.EditorIdleAfterReset);
         test.editor.SaveButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await test.WaitUntil(test.EditorSaved);
-        await test.AssertDelivered(new byte[]{0,100,255},"Revert and Save");
+        await test.WaitUntil(test.EditorHidden);
+        await test.CheckProductionDone(new byte[]{0,100,255},"Revert and Save");
         // A legacy mutable Original flag must not make Done output Original.
         test.w._session.SetOutputVariant("Original");test.w._session.CommitEdits(image0.Id,[ImageOperation.Create("brightness",20,"manual")],false);
-        await test.AssertDelivered(new byte[]{51,151,255},"legacy mutable Original flag at Done");
+        await test.CheckProductionDone(new byte[]{51,151,255},"legacy mutable Original flag at Done");
         test.w.GenerateClick(test.w,new RoutedEventArgs());
         // Demo generation only queues five images and selects the simulation source. It must not
         // start capture or add any image to the session, so the count stays at 1.
@@ -233,7 +233,7 @@ public partial class MainWindow
         for(int s=0;s<sizes.Length;s++){
         var size=sizes[s];
         // A fresh scope in each iteration means the wait predicate reads this iteration's editor.
-        var scope=new EditorScope();
+        var scope=new EditorProbe();
         L.Apply(language);Theme.Apply(theme);
         var visual=new MainWindow(null,() =>Task.FromResult<IReadOnlyList<TwainSource>>([]),settings,Path.Combine(test.root,"visuals"))
             {Width=size.Item1,Height=size.Item2};visual.Show();visual.AddImage(test.input,"SYNTHETIC",null);
@@ -243,9 +243,9 @@ public partial class MainWindow
         visual.UndoButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));test.Check(visual._session.Images.Single().Slot==0&&visual.RedoButton.IsEnabled,"main vector Undo routes organization");
         visual.RedoButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));test.Check(visual._session.Images.Single().Slot==1&&visual.UndoButton.IsEnabled,"main vector Redo routes organization");
         visual.OpenEditor();
-        scope.Editor=visual._editors.Values.Single();scope.Editor.Width=size.Item1;scope.Editor.Height=size.Item2;
-        await test.WaitUntil(scope.EditorLaidOut);
-        var iconButtons=new Button[]{visual.UndoButton,visual.RedoButton,scope.Editor.UndoButton,scope.Editor.RedoButton,scope.Editor.ResetButton,scope.Editor.Viewport.FitButton,scope.Editor.Viewport.Plus,scope.Editor.Viewport.Minus};
+        scope.ed=visual._editors.Values.Single();scope.ed.Width=size.Item1;scope.ed.Height=size.Item2;
+        await test.WaitUntil(scope.Idle);
+        var iconButtons=new Button[]{visual.UndoButton,visual.RedoButton,scope.ed.UndoButton,scope.ed.RedoButton,scope.ed.ResetButton,scope.ed.Viewport.FitButton,scope.ed.Viewport.Plus,scope.ed.Viewport.Minus};
         for(int a=0;a<iconButtons.Length;a++){var button=iconButtons[a];
             bool[]states=[true,false];for(int b=0;b<states.Length;b++){var enabled=states[b];
             button.IsEnabled=enabled;var popup=button.ToolTip as ToolTip;
@@ -266,10 +266,10 @@ public partial class MainWindow
             }}
         // Only buttons may carry tooltips, and each one must be a ToolTip object rather than a
         // bare string.
-        test.Check(PolishVisuals(visual).Concat(PolishVisuals(scope.Editor)).OfType<FrameworkElement>().Where(e=>e.ToolTip!=null).All(e=>e is Button b && b.ToolTip is ToolTip),"no image/card/text/menu/combo/numeric/status tooltips");
-        test.Check(visual.MouthCanvas.Children.OfType<Button>().All(b=>b.ToolTip==null)&&scope.Editor.PresetButton.ToolTip==null&&scope.Editor.OriginalPreview.ToolTip==null&&visual.ExportButton.ToolTip==null,"ordinary textual and image controls have null tooltip");
-        Screenshot(visual,$"polish-main-{language}-{theme}-{size.Item1}.png");Screenshot(scope.Editor,$"polish-editor-{language}-{theme}-{size.Item1}.png");
-        scope.Editor.CancelButton.IsEnabled=true;scope.Editor.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        test.Check(PolishVisuals(visual).Concat(PolishVisuals(scope.ed)).OfType<FrameworkElement>().Where(e=>e.ToolTip!=null).All(e=>e is Button b && b.ToolTip is ToolTip),"no image/card/text/menu/combo/numeric/status tooltips");
+        test.Check(visual.MouthCanvas.Children.OfType<Button>().All(b=>b.ToolTip==null)&&scope.ed.PresetButton.ToolTip==null&&scope.ed.OriginalPreview.ToolTip==null&&visual.ExportButton.ToolTip==null,"ordinary textual and image controls have null tooltip");
+        Screenshot(visual,$"polish-main-{language}-{theme}-{size.Item1}.png");Screenshot(scope.ed,$"polish-editor-{language}-{theme}-{size.Item1}.png");
+        scope.ed.CancelButton.IsEnabled=true;scope.ed.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var about=new AboutWindow{Owner=visual};about.Show();
         test.Check(PolishVisuals(about).OfType<TextBlock>().Any(t=>t.Text==L.T("AboutSummary"))&&!PolishVisuals(about).OfType<TextBlock>().Any(t=>t.Text.Contains("http")),"actual minimal local About text without website");
         about.Close();visual.Close();}}}

@@ -186,7 +186,7 @@ public partial class MainWindow:Window{
  /// <summary>
  /// Walks the visual tree under <paramref name="root"/>.
  /// </summary>
- static IEnumerable<DependencyObject> PolishVisuals(DependencyObject root)
+ internal static IEnumerable<DependencyObject> PolishVisuals(DependencyObject root)
  {
      // Depth-first, pre-order walk: each child is yielded before its descendants.
      for (int i = 0, n = VisualTreeHelper.GetChildrenCount(root); i < n; i++)
@@ -197,7 +197,7 @@ public partial class MainWindow:Window{
              yield return v;
      }
  }
- static double PolishLuminance(Color c)
+ internal static double PolishLuminance(Color c)
  {
      static double F(byte v)
      {

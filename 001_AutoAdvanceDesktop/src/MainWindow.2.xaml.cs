@@ -35,18 +35,15 @@ public partial class MainWindow : Window
         await window.RefreshEditedThumbnails();
         var item = window._session.Images.Single();
         void Expect(bool ok, string name) => report.Add((ok ? "PASS " : "FAIL ") + name);
-        // Polls at most 200 times at 25 ms, about 5 seconds, and returns quietly on timeout; the
-        // Expect that follows is what reports a failure.
-        async Task Wait(Func<bool> condition) { for (int attempt = 0; attempt < 200 && !condition(); attempt++) await Task.Delay(25); }
-        BitmapSource? Thumb() => PreferencesTests.Visuals<Image>(window.SlotsPanel.Children.OfType<Button>().Single(b => (b.Tag as PoolImage)?.Id == item.Id)).FirstOrDefault()?.Source as BitmapSource;
-        void Open() { if (window.OwnedWindows.OfType<AdjustmentWindow>().Count()==0) Send(window.ImageList, Key.E, Keyboard.PreviewKeyDownEvent); }
+        BitmapSource? Thumb() => Preview(window, item);
+        void Open() { if (window.OwnedWindows.OfType<AdjustmentWindow>().Count()==0) SendKey(window.MouthCanvas, Key.E, Keyboard.PreviewKeyDownEvent); }
         void Answer(string answer) => window.Prompt.Answer = answer;
         string originalPath = CaptureSession.SafeFile(window._session.Root, item.FileName), originalHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(originalPath)));
         // E typed into the source selector is text input and must not open the editor.
-        Send(window.SourceBox, Key.E, Keyboard.PreviewKeyDownEvent); Expect(window.OwnedWindows.Count == 0, "E remains local to source selector input");
+        SendKey(window.SourceBox, Key.E, Keyboard.PreviewKeyDownEvent); Expect(window.OwnedWindows.Count == 0, "E remains local to source selector input");
         // Double-click and E both route to the same Open method and therefore
         // the same unified window/state; no second or cancel-replacement viewer.
-        Open(); Open(); Send(window, Key.E, Keyboard.PreviewKeyDownEvent); Expect(window.OwnedWindows.OfType<AdjustmentWindow>().Count() == 1, "double-click and E route to exactly one unified window");
+        Open(); Open(); SendKey(window, Key.E, Keyboard.PreviewKeyDownEvent); Expect(window.OwnedWindows.OfType<AdjustmentWindow>().Count() == 1, "double-click and E route to exactly one unified window");
         var editor = window.OwnedWindows.OfType<AdjustmentWindow>().Single(); await Wait(() => editor.Preview.Source is not null);
         Expect(!window.AcquireButton.IsEnabled && !window.ImportButton.IsEnabled && window.StopButton.IsEnabled, "modeless writable draft guards main mutations, Stop stays available");
         // A non-default zoom and pan are set and saved so later steps can show that re-rendering
@@ -61,14 +58,14 @@ public partial class MainWindow : Window
         foreach(var expander in PreferencesTests.Visuals<Expander>(editor)) expander.IsExpanded=true; editor.UpdateLayout();
         // F is the viewport fit shortcut, but in a field or slider it must stay unhandled and
         // leave zoom unchanged.
-        foreach(UIElement owner in new UIElement[]{editor.Values[0],editor.Sliders[0]}) { var eventArgs=Send(owner,Key.F,Keyboard.KeyDownEvent); Expect(!eventArgs.Handled && viewport.Zoom==z,"viewport F shortcut does not steal field/slider/history input"); }
+        foreach(UIElement owner in new UIElement[]{editor.Values[0],editor.Sliders[0]}) { var eventArgs=SendKey(owner,Key.F,Keyboard.KeyDownEvent); Expect(!eventArgs.Handled && viewport.Zoom==z,"viewport F shortcut does not steal field/slider/history input"); }
         // Fit is applied through the routed key event; the short delay lets the scroll viewer
         // re-measure, and the 1-pixel slack absorbs layout rounding.
-        viewport.Focus(); Expect(Send(viewport,Key.F,Keyboard.KeyDownEvent).Handled && viewport.IsFit,"viewport F route fits"); await Task.Delay(50); Expect(viewport.Scroll.ExtentWidth <= viewport.Scroll.ViewportWidth + 1 && viewport.Scroll.ExtentHeight <= viewport.Scroll.ViewportHeight + 1 && viewport.Scroll.ComputedHorizontalScrollBarVisibility!=Visibility.Visible && viewport.Scroll.ComputedVerticalScrollBarVisibility!=Visibility.Visible,"Fit has no real overflow or visible scrollbars");
+        viewport.Focus(); Expect(SendKey(viewport,Key.F,Keyboard.KeyDownEvent).Handled && viewport.IsFit,"viewport F route fits"); await Task.Delay(50); Expect(viewport.Scroll.ExtentWidth <= viewport.Scroll.ViewportWidth + 1 && viewport.Scroll.ExtentHeight <= viewport.Scroll.ViewportHeight + 1 && viewport.Scroll.ComputedHorizontalScrollBarVisibility!=Visibility.Visible && viewport.Scroll.ComputedVerticalScrollBarVisibility!=Visibility.Visible,"Fit has no real overflow or visible scrollbars");
         // The prompt answer is set before Escape so the discard confirmation is declined without
         // user input, keeping the editor open and dirty.
-        Answer("No"); Send(editor, Key.Escape, Keyboard.PreviewKeyDownEvent); Expect(editor.IsVisible && editor.Dirty, "Escape denial preserves dirty pending fields");
-        LeftClick(editor.SaveButton); await Wait(()=>!editor.IsVisible);
+        Answer("No"); SendKey(editor, Key.Escape, Keyboard.PreviewKeyDownEvent); Expect(editor.IsVisible && editor.Dirty, "Escape denial preserves dirty pending fields");
+        Click(editor.SaveButton); await Wait(()=>!editor.IsVisible);
         // Cursor 1 means Save committed the pending fields as one history step without a separate
         // Apply.
         Expect(window._session.History(item.Id).Cursor==1 && window._session.OutputVariant=="Current", "Save-and-close applies fields without Apply and uses saved Current output");
@@ -101,7 +98,7 @@ public partial class MainWindow : Window
         window.Busy(true); Open(); editor=window.OwnedWindows.OfType<AdjustmentWindow>().Single(); await Wait(()=>editor.ReadOnly && editor.Values.All(v=>!v.IsEnabled));
         Expect(editor.ReadOnly &&!editor.SaveButton.IsEnabled&&!editor.ResetButton.IsEnabled&&!editor.PresetButton.IsEnabled &&editor.Values.All(v=>!v.IsEnabled),"same unified window read-only during busy capture");
         Expect(window.IsEnabled && window.StopButton.IsEnabled,"nonmodal inspection leaves main Stop reachable");
-        LeftClick(window.StopButton); Expect(window._stop,"actual Stop route works while read-only viewer open");
+        Click(window.StopButton); Expect(window._stop,"actual Stop route works while read-only viewer open");
         // Commit is called directly, past the disabled Save button, to show the editor itself
         // refuses to write.
         bool readOnlyCommitted=await editor.Commit(); Expect(!readOnlyCommitted,"read-only commit rejected");
@@ -137,10 +134,10 @@ public partial class MainWindow : Window
                 // catches clipping in longer translations.
                 var label=new FormattedText((c is MenuItem menu? menu.Header:((Button)c).Content).ToString()!,CultureInfo.GetCultureInfo(culture),FlowDirection.LeftToRight,new Typeface(c.FontFamily,c.FontStyle,c.FontWeight,c.FontStretch),c.FontSize,Brushes.Black,VisualTreeHelper.GetDpi(c).PixelsPerDip);Expect(label.Width+c.Padding.Left+c.Padding.Right<=c.ActualWidth+1,$"localized label fits {c.Name}{culture}{size}");}
             Expect(layout.ExportButton.TranslatePoint(new Point(),layout).X>layout.RedoButton.TranslatePoint(new Point(),layout).X,"Done rightmost action");
-            Expect(layout.Title=="AutoAdvance"&&layout.BuildText.Text.Contains("Jordan Reyes")&&layout.BuildText.Text.Contains(BuildLabel),"single footer identity and signature");
+            Expect(layout.Title=="AutoAdvance"&&layout.BuildText.Text.Contains("Jordan Vale")&&layout.BuildText.Text.Contains(BuildLabel),"single footer identity and signature");
             Expect(layout.ToolsMenu.Role==MenuItemRole.TopLevelHeader&&layout.PreferencesButton.Role==MenuItemRole.SubmenuItem&&layout.FindName("OutputOptionsButton")==null,"actual Tools preferences and removed output selector");
             Expect(!PreferencesTests.Visuals<Button>(layout).Any(b=>Equals(b.Content,L.T("AppearanceDirect"))||Equals(b.Content,L.T("PreviewRefresh"))||Equals(b.Content,L.T("MoveSwap"))||Equals(b.Content,L.T("AdjustImage"))),"no legacy primary command buttons");
-            LeftClick(layout.AdjustButton); editor=layout.OwnedWindows.OfType<AdjustmentWindow>().Single(); editor.Width=size.Item1;editor.Height=size.Item2;await Wait(()=>editor.SideScroll.ActualWidth>0);editor.UpdateLayout();
+            Click(layout.AdjustButton); editor=layout.OwnedWindows.OfType<AdjustmentWindow>().Single(); editor.Width=size.Item1;editor.Height=size.Item2;await Wait(()=>editor.SideScroll.ActualWidth>0);editor.UpdateLayout();
             Expect(editor.SideScroll.ExtentHeight<=editor.SideScroll.ViewportHeight+1 && editor.SideScroll.ComputedVerticalScrollBarVisibility!=Visibility.Visible && editor.SideScroll.ComputedHorizontalScrollBarVisibility!=Visibility.Visible,$"default sidebar fits {culture}{theme}{size}");
             Expect(editor.SaveButton.TranslatePoint(new Point(),editor).X>editor.CancelButton.TranslatePoint(new Point(),editor).X&&editor.SaveButton.TranslatePoint(new Point(),editor).Y+editor.SaveButton.ActualHeight<editor.ActualHeight,$"fixed rightmost Save reachable {culture}{size}");
             // The smallest size is checked but not saved as a screenshot.
@@ -204,7 +201,7 @@ public partial class MainWindow : Window
         // Scrolling the overflow strip to just before the evicted slot makes it visible, so its
         // regeneration is driven by visibility plus selection and not by an explicit queue call.
         cache.OverflowScroll.ScrollToHorizontalOffset((evicted.Slot-4)*150);await cache.RefreshEditedThumbnails();cache.UpdateLayout();
-        var regenerated=(BitmapSource)PreferencesTests.Visuals<Image>(cache.SlotsPanel.Children.OfType<Button>().Single(b=>((b.Tag as PoolImage)?.Id==evicted.Id))).Single().Source;
+        var regenerated=Preview(cache,evicted)!;
         // Gray8 uses one byte per pixel, so a stride of 8 covers an 8-pixel row and 64 bytes hold
         // the whole 8x8 image; every byte must equal the fill value 73.
         byte[] edgePixels=new byte[64];regenerated.CopyPixels(edgePixels,8,0);

@@ -16,6 +16,8 @@ public partial class MainWindow
 #region hunk 2
     internal async Task RunWorkflowTests(List<string> report)
     {
+        // A passed check is recorded in the caller's report; a failed one throws and ends the run.
+        void Assert(bool ok, string name) => Check(ok, name, report);
         // Each run gets a unique scratch folder, so leftovers from earlier runs cannot affect the
         // session or settings.
         string root = Path.Combine(Paths.Data, "image-edits-regression-ui-" + Guid.NewGuid().ToString("N"));
@@ -33,9 +35,8 @@ public partial class MainWindow
         w.AddImage(Path.Combine(dir, "01_gray8.png"), "Synthetic");
         w.AddImage(Path.Combine(dir, "02_gray16.tif"), "Synthetic");
         var original = w._session.Images.ToArray();
-        // Reaches the slot button by walking the visual tree of the selected card. This depends on
-        // its nesting staying the same.
-        Button last(int slot) => (Button)((Panel)((Panel)w.SelectedCard.Children[1]).Children[0]).Children[slot];
+        // Reaches the slot button on the mouth canvas by its slot tag.
+        Button last(int slot) => w.MouthCanvas.Children.OfType<Button>().Single(b => (int)b.Tag == slot);
         Click(last(0));
         Assert(w._selected == original[0].Id, "routed direct selection does not move");
         w.MoveClick(w, new RoutedEventArgs());
@@ -53,25 +54,25 @@ public partial class MainWindow
         var before = JsonSerializer.Serialize(w._session.Manifest());
         // An external FileDrop must be refused. The manifest is serialized before and after to
         // prove nothing changed.
-        var bad = Drag(new DataObject(DataFormats.FileDrop, new[] { @"C:\external.png" }), last(3), DragDrop.DropEvent);
+        var bad = DragArgs(new DataObject(DataFormats.FileDrop, new[] { @"C:\external.png" }), last(3), DragDrop.DropEvent);
         last(3).RaiseEvent(bad);
         Assert(bad.Effects == DragDropEffects.None && JsonSerializer.Serialize(w._session.Manifest()) == before, "routed external FileDrop rejected without reading data");
         var img = w._session.Images[0];
         w._dragPayload = new(w._session.Id, img.Id, w._session.OrganizationSlot(img.Slot));
         w._dragData = new DataObject();
         w._dragData.SetData(PlacementFormat, w._dragPayload, false);
-        var hint = Drag(w._dragData, last(3), DragDrop.DragOverEvent); last(3).RaiseEvent(hint);
+        var hint = DragArgs(w._dragData, last(3), DragDrop.DragOverEvent); last(3).RaiseEvent(hint);
         Assert(hint.Effects == DragDropEffects.Move, "routed private drag target highlight/hint");
-        var dropEvent = Drag(w._dragData, last(3), DragDrop.DropEvent); last(3).RaiseEvent(dropEvent);
+        var dropEvent = DragArgs(w._dragData, last(3), DragDrop.DropEvent); last(3).RaiseEvent(dropEvent);
         Assert(w._session.Images.Single(i => i.Id == img.Id).Slot == 3, "routed private in-process drop commits");
         Assert(w.StatusText.Text == L.T("MoveCompleted"), "routed drag reports concise actual move outcome");
         var beforeBad = JsonSerializer.Serialize(w._session.Manifest());
         // The payload still names the slot from before the drop, so the stale drop must be
         // rejected.
-        var stale = Drag(w._dragData, last(0), DragDrop.DropEvent); last(0).RaiseEvent(stale);
+        var stale = DragArgs(w._dragData, last(0), DragDrop.DropEvent); last(0).RaiseEvent(stale);
         Assert(stale.Effects == DragDropEffects.None && beforeBad == JsonSerializer.Serialize(w._session.Manifest()), "routed stale drop rejected");
         w._dragPayload = w._dragPayload with { Session = Guid.NewGuid() };
-        var cross = Drag(w._dragData, last(0), DragDrop.DropEvent); last(0).RaiseEvent(cross);
+        var cross = DragArgs(w._dragData, last(0), DragDrop.DropEvent); last(0).RaiseEvent(cross);
         Assert(cross.Effects == DragDropEffects.None, "routed cross-session drop rejected");
         w._dragData = null!; w._dragPayload = null;
         // Disabled while busy; text-box Ctrl+Z remains native.
@@ -101,7 +102,7 @@ public partial class MainWindow
         }
         // Clears placement mode left by the failed move, then refreshes after pending dispatcher
         // work has run.
-        w._placement = null; w.Dispatcher.BeginInvoke(new Action(VisibleRefresh));
+        w._placement = null; w.Dispatcher.BeginInvoke(new Action(w.Render));
         // Selected-image removal is separate from clearing source and reversible.
         Click(w.DeleteButton);
         Assert(w._session.Images.All(i => i.Id != img.Id) && w._selected is null, "selected-image routed Delete removes only reference");

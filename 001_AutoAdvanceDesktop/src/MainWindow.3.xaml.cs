@@ -34,12 +34,12 @@ public partial class MainWindow
         // The canonical history is brightness, histogram, sharpness, each at most once and in that
         // order. It maps to EnhancementSettings(20, 0, -50, 75): the third setting takes the
         // histogram value and the absent contrast reads as zero.
-        var canonical = EnhancementSnapshot.FromHistory(H(("brightness", 20), ("histogram", -50), ("sharpness", 75)));
+        var canonical = EnhancementSnapshot.FromHistory(ImageEditsTests.History(("brightness", 20), ("histogram", -50), ("sharpness", 75)));
         Require(canonical.Settings == new EnhancementSettings(20, 0, -50, 75) && !canonical.HasLegacy, "canonical extraction exact, absent contrast zero");
         // Each history here breaks the canonical shape: a repeated operation, a reordering, or a
         // leading histogram step. Such a history must be kept as a legacy base with a neutral
         // parameter layer on top, not squeezed into slider values.
-        foreach (var noncanonical in new[] { H(("brightness", 20), ("brightness", -10)), H(("sharpness", 75), ("contrast", 20)), H(("histogram", 40), ("brightness", 5)) })
+        foreach (var noncanonical in new[] { ImageEditsTests.History(("brightness", 20), ("brightness", -10)), ImageEditsTests.History(("sharpness", 75), ("contrast", 20)), ImageEditsTests.History(("histogram", 40), ("brightness", 5)) })
         {
             var snapshot = EnhancementSnapshot.FromHistory(noncanonical);
             Require(snapshot.HasLegacy && snapshot.Settings == EnhancementSettings.Neutral, "noncanonical remains legacy with neutral layer");
@@ -103,7 +103,7 @@ public partial class MainWindow
             // Adding the same file again with the same preset must return the existing item rather
             // than applying the preset a second time.
             var same = session.AddFile(fixture, item.Metadata, "TWAIN", "once", null, preset, source);
-            Require(same.Id == item.Id && session.History(item.Id).Steps.All(step => step.SourceCapturePreset == preset.Id), "preset applies once and retains version provenance");
+            Require(same.Id == item.Id && session.History(item.Id).Steps.All(step => step.PresetVersion == preset.Version), "preset applies once and retains version provenance");
             // The source default is changed after capture. The editor must still open with the
             // snapshot stored on the image, not the new default of 99.
             settings.CapturePresets = [new CapturePreset(source, Guid.NewGuid(), [ImageOperation.Create("brightness", 99, "manual")], 0), settings.CapturePresets[1]];
@@ -360,7 +360,7 @@ public partial class MainWindow
             // Exporting the Current variant must match a direct full-depth render of the final
             // legacy history for that item.
             string exported = Directory.GetFiles(await EditedImages.ExportCurrent(session, Path.Combine(root, "export")), $"*-{legacyItem.Id:N}.tiff").Single();
-            Require(BrokerConnection.MemoryRaster(exported).SequenceEqual(BrokerConnection.MemoryRaster(await EditedImages.RenderAsync(session.Root, legacyItem, session.History(legacyItem.Id)))), "export Current uses true final legacy parameter layer at full depth");
+            Require(Enumerable.SequenceEqual(BrokerConnection.MemoryRaster(exported), BrokerConnection.MemoryRaster(await EditedImages.RenderAsync(session.Root, legacyItem, session.History(legacyItem.Id)))), "export Current uses true final legacy parameter layer at full depth");
             Require(session.Images.All(imported => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(session.Root, imported.FileName)))) == imported.Sha256), "all original file hashes retained after final output");
 
             foreach (var language in new[] { "fr", "en", "es" })

@@ -18,6 +18,8 @@ public partial class MainWindow : System.Windows.Window
     internal async Task RunImageEditsTests()
     {
         var report = new List<string>();
+        // A passed check is recorded in the report; a failed one throws and ends the run.
+        void Expect(bool ok, string name) => Check(ok, name, report);
         var root = Path.Combine(Paths.Data, "edits-ui-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         var cfg = Path.Combine(root, "settings.json");
@@ -38,27 +40,27 @@ public partial class MainWindow : System.Windows.Window
         // compared.
         Expect(File.GetLastWriteTimeUtc(outputManifest) == outputWriteTime && File.ReadAllBytes(outputManifest).SequenceEqual(outputBytes), "rendering never rewrites saved output policy");
         var editor = new AdjustmentWindow(w._session, image.Id, w._settings, cfg, source, false, null) { Owner = w };
-        editor.Show(); await WaitPreview(editor);
+        editor.Show(); await Idle(editor);
         Expect(w._session.History(image.Id).Cursor == 0, "opening editor performs no automatic operation");
-        editor.Sliders[0].Value = 20; editor.Sliders[1].Value = -50; await WaitPreview(editor);
+        editor.Sliders[0].Value = 20; editor.Sliders[1].Value = -50; await Idle(editor);
         Expect(w._session.History(image.Id).Cursor == 0 && editor.Dirty, "slider draft does not persist");
         var committed = await editor.Commit();
-        Expect(committed, "explicit in-place commit"); await WaitPreview(editor);
+        Expect(committed, "explicit in-place commit"); await Idle(editor);
         // The two slider changes commit as two history steps, moving the cursor from 0 to 2.
         Expect(w._session.History(image.Id).Cursor == 2 && !editor.Dirty, "explicit commit replaces absolute settings");
         var currentHash = EditedImages.PixelHash((System.Windows.Media.Imaging.BitmapSource)editor.Preview.Source);
-        editor.OriginalPreview.IsChecked = true; await WaitPreview(editor);
+        editor.OriginalPreview.IsChecked = true; await Idle(editor);
         Expect(EditedImages.PixelHash((System.Windows.Media.Imaging.BitmapSource)editor.Preview.Source) != currentHash && w._session.History(image.Id).Cursor == 2 && w._session.OutputVariant == "Current", "comparison toggle independent of cursor and output");
-        editor.OriginalPreview.IsChecked = false; await WaitPreview(editor);
-        Click(editor.ResetButton); await WaitPreview(editor);
+        editor.OriginalPreview.IsChecked = false; await Idle(editor);
+        Click(editor.ResetButton); await Idle(editor);
         Expect(w._session.History(image.Id).Cursor == 2 && editor.Dirty, "Revert is draft-only");
-        Click(editor.UndoButton); await WaitPreview(editor);
+        Click(editor.UndoButton); await Idle(editor);
         Expect(EditedImages.PixelHash((System.Windows.Media.Imaging.BitmapSource)editor.Preview.Source) == currentHash, "draft Undo restores exact output");
         Click(editor.PresetButton);
         Expect(BrokerSettings.Load(cfg).PresetFor(source).Steps.Length == 2, "preset persists current absolute draft");
         // Rapid slider values must collapse to the last one; the final value 20 reproduces the
         // committed preview exactly.
-        editor.Sliders[0].Value = 90; editor.Sliders[0].Value = -90; editor.Sliders[0].Value = 20; await WaitPreview(editor);
+        editor.Sliders[0].Value = 90; editor.Sliders[0].Value = -90; editor.Sliders[0].Value = 20; await Idle(editor);
         Expect(EditedImages.PixelHash((System.Windows.Media.Imaging.BitmapSource)editor.Preview.Source) == currentHash, "latest absolute value replaces superseded drafts");
 
         await w.RefreshEditedThumbnails(); w.Render(); await Task.Delay(120);
@@ -84,7 +86,7 @@ public partial class MainWindow : System.Windows.Window
                 w.Status(L.T("EditReady"));
                 w.Render();
                 var localized = new AdjustmentWindow(w._session, image.Id, w._settings, cfg, source, false, null) { Owner = w, Width = size.w, Height = size.h };
-                localized.Show(); await WaitPreview(localized); await Task.Delay(50);
+                localized.Show(); await Idle(localized); await Task.Delay(50);
                 w.UpdateLayout(); localized.UpdateLayout();
                 Expect(w.CaptureFooter.ActualHeight <= 65 && w.AcquireButton.ActualHeight >= 28 && w.ExportButton.ActualWidth > 40, $"compact footer {language}/{theme}/{size.w}: {w.CaptureFooter.ActualHeight:F1} DIP");
                 var footer = localized.SaveButton.TranslatePoint(new System.Windows.Point(), localized);
@@ -108,19 +110,19 @@ public partial class MainWindow : System.Windows.Window
                 }
                 fresh.Close();
             }
-        editor.Values[0].Text = "10"; await WaitPreview(editor);
+        editor.Values[0].Text = "10"; await Idle(editor);
         Click(editor.SaveButton); await Task.Delay(80);
         Expect(!editor.IsVisible && w._session.History(image.Id).Steps.Length == 2, "Save commits pending numeric field and closes");
         var cancelEditor = new AdjustmentWindow(w._session, image.Id, w._settings, cfg, source, false, null) { Owner = w };
-        cancelEditor.Show(); await WaitPreview(cancelEditor);
-        cancelEditor.Values[0].Text = "15"; await WaitPreview(cancelEditor);
+        cancelEditor.Show(); await Idle(cancelEditor);
+        cancelEditor.Values[0].Text = "15"; await Idle(cancelEditor);
         Click(cancelEditor.CancelButton);
         Expect(w._session.History(image.Id).Steps.Length == 2, "Cancel discards draft without confirmation");
         Expect(System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(CaptureSession.SafeFile(w._session.Root, image.FileName)))) == image.Sha256, "all previews/export/UI preserve original bytes");
 
         var branchEditor = new AdjustmentWindow(w._session, image.Id, w._settings, cfg, source, false, null) { Owner = w };
-        branchEditor.Show(); await WaitPreview(branchEditor);
-        branchEditor.Sliders[3].Value = 10; await WaitPreview(branchEditor);
+        branchEditor.Show(); await Idle(branchEditor);
+        branchEditor.Sliders[3].Value = 10; await Idle(branchEditor);
         var savedHistory = System.Text.Json.JsonSerializer.Serialize(w._session.History(image.Id));
         // Holding session.json open without write sharing makes the final save fail, which checks
         // that a failed commit keeps both the draft and the history unchanged.
@@ -150,8 +152,8 @@ public partial class MainWindow : System.Windows.Window
         w.AddImage(large, "Synthetic size limit");
         var largeImage = w._session.Images.OrderBy(i => i.Sequence).Last();
         var limitEditor = new AdjustmentWindow(w._session, largeImage.Id, w._settings, cfg, null, false, null) { Owner = w };
-        limitEditor.Show(); await WaitPreview(limitEditor);
-        limitEditor.Sliders[0].Value = 1; await WaitPreview(limitEditor);
+        limitEditor.Show(); await Idle(limitEditor);
+        limitEditor.Sliders[0].Value = 1; await Idle(limitEditor);
         Expect(limitEditor.Preview.Source is not null && !limitEditor.SaveButton.IsEnabled && w._session.History(largeImage.Id).Cursor == 0, "oversize draft retains prior preview, blocks Save, keeps original usable");
         Click(limitEditor.CancelButton);
         foreach (var size in new[] { (w: 1000, h: 650), (w: 1280, h: 800) })
@@ -256,7 +258,7 @@ public partial class MainWindow : System.Windows.Window
             if (existing.Key == target && !retry && (existing.Pending || existing.Failed || _thumbnails.ContainsKey(image.Id))) return;
             existing.Cancel.Cancel();
         }
-        // The new work is registered before it starts, so CurrentPreview inside ProduceThumbnail
+        // The new work is registered before it starts, so the currency check inside ProduceThumbnail
         // can compare against it.
         var work = new PreviewWork(target); _thumbnailWork[image.Id] = work;
         work.Task = ProduceThumbnail(_session, image, history, work);
@@ -285,13 +287,13 @@ public partial class MainWindow : System.Windows.Window
                 {
                     // A failed attempt for a recipe that is no longer current is abandoned rather
                     // than retried, so stale work stops consuming the retry budget.
-                    if (!CurrentPreview(session, image, history, work)) return;
+                    if (!new PreviewWorkCheck { owner = this, session = session, work = work, image = image }.StillCurrent()) return;
                     await Task.Delay(200 * (attempt + 1), work.Cancel.Token);
                 }
             }
             // The result is stored only if this work is still the current one for the image; a
             // newer edit or a cancel makes the check fail and the bitmap is dropped.
-            Dispatcher.VerifyAccess(); if (!CurrentPreview(session, image, history, work)) return;
+            Dispatcher.VerifyAccess(); if (!new PreviewWorkCheck { owner = this, session = session, work = work, image = image }.StillCurrent()) return;
             _thumbnails[image.Id] = thumb!; _thumbnailRecipes[image.Id] = work.Key; work.Pending = false;
             var relevant = RelevantImages();
             // The cache is capped at 256 entries. Only images not in RelevantImages are evicted,
@@ -305,7 +307,7 @@ public partial class MainWindow : System.Windows.Window
         {
             // Failures are reported only for current work, so an error from a superseded recipe
             // never flags the card as failed.
-            if (CurrentPreview(session, image, history, work))
+            if (new PreviewWorkCheck { owner = this, session = session, work = work, image = image }.StillCurrent())
             { work.Pending = false; work.Failed = true; _stop = true; PreviewError("thumbnail", image.Id, ex); UpdatePreviewCard(image.Id); }
         }
     }

@@ -359,7 +359,7 @@ namespace AutoAdvance.Desktop
                 }
                 if (e.Key == Key.Delete && !_busy)
                 {
-                    Delete(); e.Handled = true;
+                    Delete(false); e.Handled = true;
                 }
             };
         }

@@ -52,11 +52,13 @@ public partial class MainWindow : Window
         // sessions.
         var root = Path.Combine(Paths.Data, "preview-reliability-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
         var reportPath = Path.Combine(Paths.Workspace, "diagnostics", "preview-reliability-after-ui-" + architecture + ".log");
-        var report = new List<string> { $"{DateTimeOffset.Now:o} {BuildLabel} {architecture} UI thread={Environment.CurrentManagedThreadId}; synthetic only" };
+        var report = new List<string> { $"{DateTimeOffset.Now:o} {BuildLabel} {architecture} UI thread={Environment.CurrentManagedThreadId}; synthetic only" }; void Check(bool ok, string name) => MainWindow.Check(ok, name, report);
         // Unhandled dispatcher exceptions are counted and marked handled so the test keeps going.
         // The total must still be zero at the end.
         var unhandled = 0; System.Windows.Application.Current.DispatcherUnhandledException += (_, args) => { unhandled++; args.Handled = true; };
-        var source = new TwainSource("SYNTHETIC HELD SOURCE", "x86", "legacy");
+        // Test windows come from the race scenario's factory, which writes each window's settings
+        // under this run's root and offers only the synthetic source.
+        var source = new TwainSource("SYNTHETIC HELD SOURCE", "x86", "legacy"); var windows = new PreviewRaceScenario { root = root, source = source };
         var fixtures = new string[3];
         for (var i = 0; i < fixtures.Length; i++)
         {
@@ -69,7 +71,7 @@ public partial class MainWindow : Window
         }
         foreach (var preset in new[] { false, true })
         {
-            var w = NewTestWindow("live-" + preset, preset); w.Show(); await RetryUntil(() => w.SourceBox.Items.Count == 2);
+            var w = windows.CreateWindow("live-" + preset, preset); w.Show(); await Wait(() => w.SourceBox.Items.Count == 2);
             w.SourceBox.SelectedItem = source; Check(w._sources.Verified, "synthetic source selected and verified");
             // RunContinuationsAsynchronously stops SetResult from running the waiting side inline
             // on the thread that completes the source.
@@ -108,8 +110,8 @@ public partial class MainWindow : Window
                 await arrived[n].Task.WaitAsync(TimeSpan.FromSeconds(15)); var item = w._session.Images.OrderBy(i => i.Sequence).Last();
                 Check(w._busy && starts == n + 1 && w._session.Images.Count == n + 1, "stored event counted while source held open; duplicate ignored");
                 Check(w.PreviewState(item) != L.T("Empty"), "occupied slot never Empty during rendering");
-                await RetryUntil(() => w._thumbnails.ContainsKey(item.Id));
-                w.UpdateLayout(); var actual = ThumbnailImage(w, item);
+                await Wait(() => w._thumbnails.ContainsKey(item.Id));
+                w.UpdateLayout(); var actual = Preview(w, item);
                 // Expected luma is 30 + n × 50, plus 51 when the preset is on. For example, cycle
                 // 1 with the preset gives 80 + 51 = 131.
                 Check(actual is not null && AverageLuma(actual) == 30 + n * 50 + (preset ? 51 : 0), "LIVE actual card Image.Source known BMP pixels preset=" + preset + " cycle=" + n + "; terminal barrier still closed");
@@ -119,7 +121,7 @@ public partial class MainWindow : Window
                 // a relayout while the source is still held. The cached thumbnail must survive
                 // this unchanged.
                 w.Width = n % 2 == 0 ? 1280 : 1000; w.Height = n % 2 == 0 ? 800 : 650; w._selected = w._session.Images[0].Id; w.Render();
-                await RetryUntil(() => w.PreviewState(item).Length == 0 && ReferenceEquals(w._thumbnails[item.Id], actual));
+                await Wait(() => w.PreviewState(item).Length == 0 && ReferenceEquals(w._thumbnails[item.Id], actual));
                 Check(w.StopButton.IsEnabled && w.AdjustButton.IsEnabled && !w.CanOrganize, "Stop/read-only selection available, mutations blocked in capture");
                 // Releasing the cycle lets the duplicate stored event fire, and then the cycle
                 // returns.
@@ -139,18 +141,18 @@ public partial class MainWindow : Window
             w.Close();
         }
         // Editor target branch/stale markers with synthetic files only.
-        var race = NewTestWindow("races", false); race.Show(); race.AddImage(fixtures[0], "Synthetic", null); race.AddImage(fixtures[1], "Synthetic", null); await race.RefreshEditedThumbnails();
+        var race = windows.CreateWindow("races", false); race.Show(); race.AddImage(fixtures[0], "Synthetic", null); race.AddImage(fixtures[1], "Synthetic", null); await race.RefreshEditedThumbnails();
         var first = race._session.Images[0]; var other = race._session.Images[1]; var good = race._thumbnails[first.Id];
         // Each render request is parked with its own flat 160-luma frame. The test then completes
         // them in any order it chooses.
         var pending = new List<(TaskCompletionSource<BitmapSource> Task, BitmapSource Frame)>(); race._thumbnailOverride = (_, _, _, _) => { TaskCompletionSource<BitmapSource> t = new(TaskCreationOptions.RunContinuationsAsynchronously); BitmapSource f = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)160, 640 * 480 * 3).ToArray(), 640 * 3); f.Freeze(); pending.Add((t, f)); return t.Task; };
         race._session.CommitEdits(first.Id, new[] { ImageOperation.Create("brightness", 20, "manual") }, false); race.Render();
         // Two requests are expected, one per card, after the recipe change.
-        await RetryUntil(() => pending.Count == 2); Check(ReferenceEquals(race._thumbnails[first.Id], good) && race.PreviewState(first) == L.T("PreviewStalePending"), "valid old thumbnail retained and explicitly stale during recipe change");
-        race._session.SelectHistory(first.Id, 0); race.Render(); await RetryUntil(() => pending.Count == 3);
+        await Wait(() => pending.Count == 2); Check(ReferenceEquals(race._thumbnails[first.Id], good) && race.PreviewState(first) == L.T("PreviewStalePending"), "valid old thumbnail retained and explicitly stale during recipe change");
+        race._session.SelectHistory(first.Id, 0); race.Render(); await Wait(() => pending.Count == 3);
         // The newer request is completed first and the older one afterwards, reversing the arrival
         // order.
-        pending[1].Task.SetResult(pending[1].Frame); await RetryUntil(() => pending[1].Task.Task.IsCompletedSuccessfully); pending[0].Task.SetResult(pending[0].Frame); await Task.Delay(100);
+        pending[1].Task.SetResult(pending[1].Frame); await Wait(() => pending[1].Task.Task.IsCompletedSuccessfully); pending[0].Task.SetResult(pending[0].Frame); await Task.Delay(100);
         // Cursor 0 shows the unedited fixture 0, so the luma must stay 30 whichever stale result
         // lands last.
         Check(AverageLuma((BitmapSource)race._thumbnails[first.Id]) == 30, "reversed async completions cannot replace cursor0 with stale edited result");
@@ -180,7 +182,7 @@ public partial class MainWindow : Window
             if (preset) File.Move(original + ".held", original); else race._thumbnailOverride = null;
             // The manual refresh is the only retry. It must succeed once the input is back.
             race.RefreshPreviewsClick(race, new RoutedEventArgs()); await race.RefreshEditedThumbnails();
-            await RetryUntil(() => race.PreviewState(first).Length == 0);
+            await Wait(() => race.PreviewState(first).Length == 0);
             Check(race.PreviewState(first) == "", "bounded manual retry succeeds after synthetic input restored");
         }
         // Dropping the cached image and recipe leaves nothing stale to fall back on, so the
@@ -191,7 +193,7 @@ public partial class MainWindow : Window
         var retainedSelected = race.SelectedPreview.Source;
         // The selected preview, rendered again with no key, must keep its previous image and
         // report a stale failure.
-        race._selectedPreviewKey = null; race.Render(); await RetryUntil(() => race.PreviewState(first) == L.T("PreviewStaleFailed"));
+        race._selectedPreviewKey = null; race.Render(); await Wait(() => race.PreviewState(first) == L.T("PreviewStaleFailed"));
         Check(retainedSelected is not null && ReferenceEquals(retainedSelected, race.SelectedPreview.Source) && race._thumbnails.ContainsKey(other.Id), "full selected-preview failure retains prior preview and other cards, explicitly failed");
         File.Move(original + ".held", original); race.RefreshPreviewsClick(race, new RoutedEventArgs()); await race.RefreshEditedThumbnails();
         // Diagnostics must carry image identity, thread and stack fields but no text containing
@@ -200,19 +202,19 @@ public partial class MainWindow : Window
         // Race identity: movement/additional rendering/deletion and a same-GUID
         // new or reloaded session must reject completions from their old work.
         TaskCompletionSource<BitmapSource>? held = null; BitmapSource? heldFrame = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)180, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
-        race.QueueThumbnail(first, true); await RetryUntil(() => held is not null); var stale = held!; var staleFrame = heldFrame!;
+        race.QueueThumbnail(first, true); await Wait(() => held is not null); var stale = held!; var staleFrame = heldFrame!;
         // Moving the card changes its slot identity while its render is still held.
         race._session.MoveOrSwap(race._session.Id, first.Id, race._session.OrganizationSlot(first.Slot), race._session.OrganizationSlot(1));
         race._thumbnailOverride = null; race.Render(); await race.RefreshEditedThumbnails(); stale.SetResult(staleFrame); await Task.Delay(50);
         Check(race._thumbnailRecipes[first.Id] == race.PreviewKey(race._session.Images.Single(i => i.Id == first.Id), race._session.History(first.Id)), "move pending render rejected by slot identity; current card committed");
         held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)170, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
-        race.QueueThumbnail(race._session.Images.Single(i => i.Id == other.Id), true); await RetryUntil(() => held is not null);
+        race.QueueThumbnail(race._session.Images.Single(i => i.Id == other.Id), true); await Wait(() => held is not null);
         stale = held!; staleFrame = heldFrame!; race._session.Delete(first.Id, false); race.Render(); race._thumbnailOverride = null; stale.SetResult(staleFrame); await Task.Delay(50);
         Check(!race._thumbnails.ContainsKey(first.Id), "late deleted-image completion cannot resurrect card");
         race._session.Undo(); race.Render(); await race.RefreshEditedThumbnails();
-        Check(race._session.Images.Any(i => i.Id == first.Id && i.Deleted) && race._thumbnails.ContainsKey(first.Id), "delete/undo restores occupied thumbnail by image identity");
+        Check(race._session.Images.Any(i => i.Id == first.Id) && race._thumbnails.ContainsKey(first.Id), "delete/undo restores occupied thumbnail by image identity");
         held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)190, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
-        race.QueueThumbnail(race._session.Images.Single(i => !i.Deleted), true); await RetryUntil(() => held is not null);
+        race.QueueThumbnail(race._session.Images.Single(i => i.Id == first.Id), true); await Wait(() => held is not null);
         // The prior root is kept so the same session GUID can be recovered later.
         stale = held!; staleFrame = heldFrame!; var priorRoot = race._session.Root; race.NewSession(); stale.SetResult(staleFrame); await Task.Delay(80);
         Check(race._session.Images.Count == 0 && race._thumbnails.Count == 0 && race.SelectedPreview.Source is null, "new lot clears selected preview and ignores late old-session completion");
@@ -221,14 +223,14 @@ public partial class MainWindow : Window
         race._thumbnailOverride = null; race.CancelPreviews(); race._session.Dispose(); race._session = CaptureSession.Recover(priorRoot); race._selected = null; race.Render(); await race.RefreshEditedThumbnails();
         Check(race._session.Images.Count == 2 && race._thumbnails.Count == 2, "recovered session regenerates previews without losing images");
         held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)210, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
-        race.QueueThumbnail(race._session.Images[0], true); await RetryUntil(() => held is not null); stale = held!; staleFrame = heldFrame!;
+        race.QueueThumbnail(race._session.Images[0], true); await Wait(() => held is not null); stale = held!; staleFrame = heldFrame!;
         // The caches are cleared so the recovered thumbnail is freshly produced. The late
         // completion is released only after that.
         race.CancelPreviews(); race._session.Dispose(); race._session = CaptureSession.Recover(priorRoot); race._thumbnails.Clear(); race._thumbnailRecipes.Clear(); race._thumbnailOverride = null;
         race.Render(); await race.RefreshEditedThumbnails(); var recoveredThumb = race._thumbnails[race._session.Images[0].Id]; stale.SetResult(staleFrame);
         await Task.Delay(50); Check(ReferenceEquals(recoveredThumb, race._thumbnails[race._session.Images[0].Id]), "recover same GUID rejects late prior session-object completion");
         held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)220, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
-        race.QueueThumbnail(race._session.Images[0], true); await RetryUntil(() => held is not null); stale = held!; staleFrame = heldFrame!;
+        race.QueueThumbnail(race._session.Images[0], true); await Wait(() => held is not null); stale = held!; staleFrame = heldFrame!;
         // The late completion is released after Close, when the session and controls must no
         // longer change.
         race.Close(); stale.SetResult(staleFrame); await Task.Delay(80);
@@ -241,16 +243,16 @@ public partial class MainWindow : Window
         {
             // The language and theme are applied before the window is built, so it starts in that
             // combination.
-            L.Apply(language); Theme.Apply(theme); var w = NewTestWindow("layout-" + language + theme + size.Item1, false); w.Width = size.Item1; w.Height = size.Item2; w.Show();
+            L.Apply(language); Theme.Apply(theme); var w = windows.CreateWindow("layout-" + language + theme + size.Item1, false); w.Width = size.Item1; w.Height = size.Item2; w.Show();
             w.AddImage(layoutPattern, "Synthetic layout", null);
             await w.RefreshEditedThumbnails(); w.UpdateLayout(); Check(w.ToolsMenu.Items.Contains(w.AdjustButton) && w.ToolsMenu.Items.Contains(w.PreferencesButton) && w.CaptureFooter.ActualHeight <= 30, "Tools menu routes and thin footer " + language + theme + size);
-            ClickButton(w.AdjustButton); var editor = w.OwnedWindows.OfType<AdjustmentWindow>().Single(); editor.Width = size.Item1; editor.Height = size.Item2; await RetryUntil(() => !editor.Rendering && editor.Preview.Source is not null); editor.UpdateLayout();
+            Click(w.AdjustButton); var editor = w.OwnedWindows.OfType<AdjustmentWindow>().Single(); editor.Width = size.Item1; editor.Height = size.Item2; await Wait(() => !editor.Rendering && editor.Preview.Source is not null); editor.UpdateLayout();
             var side = editor.SideScroll; Check(side.ActualWidth >= 260 && side.ActualWidth <= 300, "compact controls width 260–300 DIP"); Check(editor.SaveButton.TranslatePoint(new Point(), editor).X > editor.CancelButton.TranslatePoint(new Point(), editor).X, "Save-and-close rightmost");
             Check(side.ComputedVerticalScrollBarVisibility != Visibility.Visible && side.ExtentHeight <= side.ViewportHeight + 1, "default collapsed sections fit without unnecessary scrollbars"); Screenshot(editor, $"preview-reliability-editor-{language}-{theme}-{size.Item1}.png"); editor.Close();
             // The close action is queued before the click. It runs once the dispatcher pumps
             // during the click, closes the Preferences window and lets the click return.
             var preferences = false; w.Dispatcher.BeginInvoke(new Action(() => { var p = w.OwnedWindows.OfType<PreferencesWindow>().Single(); preferences = true; p.Close(); }));
-            ClickButton(w.PreferencesButton); Check(preferences, "Tools menu opens Preferences window"); Check(w.FindName("OutputOptionsButton") is null && w._session.OutputVariant == "Current", "Tools has no output selector; saved Current is production default"); Screenshot(w, $"preview-reliability-main-{language}-{theme}-{size.Item1}.png"); w.Close();
+            Click(w.PreferencesButton); Check(preferences, "Tools menu opens Preferences window"); Check(w.FindName("OutputOptionsButton") is null && w._session.OutputVariant == "Current", "Tools has no output selector; saved Current is production default"); Screenshot(w, $"preview-reliability-main-{language}-{theme}-{size.Item1}.png"); w.Close();
         }
         Check(unhandled == 0, "zero DispatcherUnhandledException throughout live capture, races, failures and UI routes");
         // The report records the scope that this synthetic run does not cover.

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             // unchanged dialog writes nothing at all.
             const string upgrade = "{ \"Language\":\"fr\", \"Theme\":\"light\", \"future\":17 }";
             File.WriteAllText(configPath, upgrade);
-            var browse = new ConfigWindow(configPath); browse.Show();
+            var browse = new ConfigWindow(configPath, null, () => null); browse.Show();
             browse.SaveButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // PendingSave is awaited so the file is read only after the click handler's save has
             // finished.
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             // source. calls counts invocations, so the test can show that cancel and no-op saves
             // start no new discovery.
             Func<Task<IReadOnlyList<TwainSource>>> discover = () => { calls++; return hold?.Task ?? (fail ? Task.FromException<IReadOnlyList<TwainSource>>(new IOException("synthetic")) : Task.FromResult<IReadOnlyList<TwainSource>>([source])); };
-            var w = new MainWindow(discover: discover, configuration: configPath, workspace: Path.Combine(root, "sessions"));
+            var w = new MainWindow(null, enumerate: discover, settingsPath: configPath, sessionsPath: Path.Combine(root, "sessions"));
             w.Show();
             await Wait(() => !w._sources.Discovering);
             Check(w.AcquireButton.IsEnabled && w.TemplateBox.IsEnabled && w.ConfigButton.IsEnabled, "verified source, empty batch, no selection controls");

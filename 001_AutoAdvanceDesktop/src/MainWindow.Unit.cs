@@ -1,4 +1,4 @@
-using System.Diagnostics; using System.Diagnostics.CodeAnalysis; using System.Reflection; using System.Runtime.InteropServices;
+using System.Diagnostics; using System.Diagnostics.CodeAnalysis; using System.IO; using System.Reflection; using System.Runtime.InteropServices;
 using System.Windows; using System.Windows.Automation.Peers; using System.Windows.Automation.Provider; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Shapes; using AutoAdvance.Core;
 namespace AutoAdvance.Desktop;public partial class MainWindow{
  internal static void Click(Control c)=>c.RaiseEvent(new(c is MenuItem?MenuItem.ClickEvent:ButtonBase.ClickEvent));

@@ -65,7 +65,7 @@ namespace AutoAdvance.Desktop
                 // open the modal dialog that blocks; the click then runs from inside the dialog's
                 // message loop.
                 w.Dispatcher.BeginInvoke(new Action(() =>
-                    PressButton(PreferencesTests.Visuals<Button>(editor.OwnedWindows.Cast<Window>().Single())
+                    ClickButton(PreferencesTests.Visuals<Button>(editor.OwnedWindows.Cast<Window>().Single())
                         .Single(b => Equals(b.Content, L.T(text))))));
             }
 
@@ -248,7 +248,7 @@ namespace AutoAdvance.Desktop
                 // Emits one image event and then a success completion, which is the order the
                 // window expects from a real capture.
                 emit(JsonSerializer.SerializeToElement(new { type = "image", data = new { path, bitDepth = 8 } }));
-                emit(JsonSerializer.SerializeToElement(new { type = "complete", data = new { status = "success", count = 1 } }));
+                emit(JsonSerializer.SerializeToElement(new { type = "complete", data = new { outcome = "success", count = 1 } }));
                 return Task.FromResult(0);
             }
 
@@ -447,7 +447,7 @@ namespace AutoAdvance.Desktop
                 var cycle = starts++;
                 if (cycle >= 3)
                 {
-                    await Task.Run(() => emit(JsonSerializer.SerializeToElement(new { type = "complete", data = new { status = "cancelled", count = 0 } })));
+                    await Task.Run(() => emit(JsonSerializer.SerializeToElement(new { type = "complete", data = new { outcome = "cancelled", count = 0 } })));
                     return 2;
                 }
                 Directory.CreateDirectory(w._cycle);
@@ -466,7 +466,7 @@ namespace AutoAdvance.Desktop
                 // reporting completion, so the test can act in between.
                 arrived[cycle].SetResult();
                 await release[cycle].Task;
-                await Task.Run(() => emit(JsonSerializer.SerializeToElement(new { type = "complete", data = new { status = "success", count = 1 } })));
+                await Task.Run(() => emit(JsonSerializer.SerializeToElement(new { type = "complete", data = new { outcome = "success", count = 1 } })));
                 return 0;
             }
 

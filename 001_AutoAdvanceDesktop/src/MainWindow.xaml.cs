@@ -14,8 +14,8 @@ public partial class MainWindow : Window
     private CapturePreset _capturePreset;
     private long _previewGeneration;
     private CancellationTokenSource _previewCancel;
-    private readonly Dictionary<Guid, string> _thumbnailRecipes;
-    private readonly Dictionary<Guid, PreviewWork> _thumbnailWork;
+    private readonly Dictionary<Guid, string> _thumbnailRecipes = new();
+    private readonly Dictionary<Guid, PreviewWork> _thumbnailWork = new();
     private string _selectedPreviewKey;
     private Guid? _selectedPreviewImage;
     private Func<string, PoolImage, ImageHistory, CancellationToken, Task<BitmapSource>> _thumbnailOverride;
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     private string[] _testImport;
     private string _testExport;
     private Func<Action<JsonElement>, Task<int>> _acquireOverride;
-    private readonly TemplateStore _templates = new();
+    private readonly TemplateStore _templates = new(System.IO.Path.Combine(Paths.Data, "templates"));
     /// <summary>
     /// The queue keeps first-in, first-out order, so entries come out in the order they were added.
     /// </summary>
@@ -70,13 +70,13 @@ public partial class MainWindow : Window
     private Placement _dragPayload;
     private Button _dragHighlight;
     private RecoveryRetention _recovery;
-    private readonly CancellationTokenSource _recoveryCancel;
-    internal readonly TextBlock ConnectionText;
-    internal readonly TextBlock SourceStatusText;
-    internal readonly TextBlock SelectionText;
-    internal readonly TextBlock DeliveryOrderText;
-    internal readonly TextBox LogBox;
-    internal readonly Image SelectedPreview;
-    private readonly Dictionary<Guid, AdjustmentWindow> _editors;
+    private readonly CancellationTokenSource _recoveryCancel = new();
+    internal readonly TextBlock ConnectionText = new();
+    internal readonly TextBlock SourceStatusText = new();
+    internal readonly TextBlock SelectionText = new();
+    internal readonly TextBlock DeliveryOrderText = new();
+    internal readonly TextBox LogBox = new() { IsReadOnly = true };
+    internal readonly Image SelectedPreview = new();
+    private readonly Dictionary<Guid, AdjustmentWindow> _editors = new();
     private string _lastReadiness;
 }

@@ -13,7 +13,7 @@ internal static class Paths
     /// </summary>
     public static string Data => Environment.GetCommandLineArgs().Any(a => a is "--negotiation-audit-test" or "--interop-ui-test" or "--config-test" or "--broker-test" or "--stress-test" or "--usability-test" or "--polish-recovery-test" or "--clean-workspace-test" or "--enhancement-test" or "--image-edits-test" or "--preview-reliability-test" or "--workflow-test" or "--presentation-test" or "--ui-test" or "--source-window-test" or "--smoke-test" or "--verify-host-results") ? Path.Combine(Workspace, "data") : Environment.GetEnvironmentVariable("AUTOADVANCE_TEST_ROOT") ?? Path.Combine(Workspace, "artifacts", "test-data");
     public static string Settings => Path.Combine(Data, "settings.json");
-    public static void Ensure() { Directory.CreateDirectory(Data); Directory.CreateDirectory(Path.Combine(Data, "sessions")); }
+    public static void Ensure() { Directory.CreateDirectory(Data); Directory.CreateDirectory(Path.Combine(Data, "sessions")); Directory.CreateDirectory(Path.Combine(Workspace, "diagnostics")); }
     private static string FindWorkspace() => ResolveWorkspace(AppContext.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
     internal static string ResolveWorkspace(string baseDirectory, string localData)
     {

@@ -69,7 +69,7 @@ sealed class TemplateEditor : Window {
         void Btn(Button button,string key,Action action){button.Content=L.T(key);button.Click+=(_,_)=>Try(action);bar.Children.Add(button);}
         // A new template gets a GUID-based id so it never collides with a stored or built-in file;
         // empty _saved makes it dirty until first save.
-        Btn(NewButton,"New",()=>{if(!ConfirmSwitch())return;_draft=new DentalTemplate("custom-"+Guid.NewGuid().ToString("N"),L.T("MyTemplate"),[new("slot-"+Guid.NewGuid().ToString("N"),0,420,200,134,170,L.T("Position"))],false,1);_saved="";_baseline=JsonSerializer.Serialize(_draft);_selected=null;Reload();});
+        Btn(NewButton,"New",()=>{if(!ConfirmSwitch())return;_draft=new DentalTemplate("custom-"+Guid.NewGuid().ToString("N"),L.T("MyTemplate"),[new("slot-"+Guid.NewGuid().ToString("N"),0,420,200,134,170,L.T("Position"),[])],false,1);_saved="";_baseline=JsonSerializer.Serialize(_draft);_selected=null;Reload();});
         // Duplicate gives an unsaved copy, which is how a built-in template becomes editable.
         Btn(DuplicateButton,"Duplicate",()=>{if(!ConfirmSwitch())return;_draft=_draft.Duplicate(_draft.Name+L.T("CopySuffix"));_saved="";_baseline=JsonSerializer.Serialize(_draft);Reload();});
         // A loaded file becomes the saved state, so it starts clean. Cancelling the dialog leaves
@@ -88,7 +88,7 @@ sealed class TemplateEditor : Window {
         Button ActionField(string key,Action action){var b=new Button{Content=L.T(key),Margin=new Thickness(0,8,0,0)};b.Click+=(_,_)=>Try(action);form.Children.Add(b);return b;}
         // New slots get the next order number after the existing ones and a fresh GUID id. The
         // template is also marked as no longer free.
-        ActionField("Apply",()=>{Commit();});ActionField("AddSlot",()=>{Commit();Editable();_draft=_draft with{Free=false,Slots=_draft.Slots.Append(new("slot-"+Guid.NewGuid().ToString("N"),_draft.Slots.Length,420,200,134,170,L.T("Position"))).ToArray()};Reload();});
+        ActionField("Apply",()=>{Commit();});ActionField("AddSlot",()=>{Commit();Editable();_draft=_draft with{Free=false,Slots=_draft.Slots.Append(new("slot-"+Guid.NewGuid().ToString("N"),_draft.Slots.Length,420,200,134,170,L.T("Position"),[])).ToArray()};Reload();});
         // Remaining slots are renumbered from 0 in their current order. Deleting the last slot
         // throws, so a template always keeps at least one position.
         ActionField("DeleteSlot",()=>{Commit();Editable();if(_selected is null)return;var slots=_draft.Slots.Where(s=>s.Id!=_selected).OrderBy(s=>s.Order).Select((s,i)=>s with{Order=i}).ToArray();if(slots.Length==0)throw new InvalidDataException();_draft=_draft with{Slots=slots};_selected=null;Reload();});
