@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         if (item != null)
         {
             var menu = new ContextMenu(); button.ContextMenu = menu;
-            foreach (var pair in new[] { ("AdjustImage", new RoutedEventHandler(AdjustClick)), ("Delete", new RoutedEventHandler(DeleteClick)), ("Retake", new RoutedEventHandler(RetakeClick)) })
+            foreach (var pair in new[] { ("AdjustImage", new RoutedEventHandler(AdjustClick)), ("Delete", new RoutedEventHandler(DeleteClick)), ("Retake", new RoutedEventHandler(RetakeClick)), ("MoveImage", new RoutedEventHandler(MoveClick)) })
             {
                 var menuItem = new MenuItem { Header = L.T(pair.Item1), Tag = pair.Item1 };
                 // The selection is set before the handler runs, because Delete and the other
@@ -41,8 +41,8 @@ public partial class MainWindow : Window
                 menuItem.Click += (_, e) => { _selected = item.Id; pair.Item2(button, e); };
                 menu.Items.Add(menuItem);
             }
-            // Adjust stays enabled at all times, while Delete and Retake follow CanOrganize at the
-            // moment the menu opens.
+            // Adjust stays enabled at all times, while Delete, Retake and Move follow CanOrganize at
+            // the moment the menu opens.
             menu.Opened += (_, _) => { _selected = item.Id; foreach (MenuItem menuItem in menu.Items) menuItem.IsEnabled = (string)menuItem.Tag == "AdjustImage" || CanOrganize; };
         }
         // In placement mode a click only moves the pending item. Otherwise it selects a filled

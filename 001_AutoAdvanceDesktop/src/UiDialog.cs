@@ -30,6 +30,10 @@ internal static class UiDialog
     /// </summary>
     static T Ask<T>(Window owner, string message, string title, (string Key, T Value)[] choices)
     {
+        // A self-test answers through the Prompt of the capture window that owns the dialog,
+        // directly or through an editor, instead of a click; the answer is used once.
+        for (var window = owner; window != null; window = window.Owner)
+            if (window is MainWindow { Prompt.Answer: { } answer } main) { main.Prompt.Answer = null; return choices.Single(c => c.Key == answer).Value; }
         var result = choices[^1].Value;
         var dialog = new Window
         {
