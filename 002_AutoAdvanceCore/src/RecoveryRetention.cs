@@ -10,8 +10,8 @@ public sealed record StateFile<T>(T State);
 /// others; a batch that cannot be proven so is protected and does not count toward the 50.
 /// </summary>
 public sealed class RecoveryRetention(string sessionsRoot){
- public const int Keep=50;
- public string Root{get;}=Path.GetFullPath(sessionsRoot);
+ const int Keep=50;
+ string Root{get;}=Path.GetFullPath(sessionsRoot);
  // Root-level files a session writes besides the owned files its marker lists; any other file in
  // a batch is foreign and protects it.
  static readonly string[] Metadata=["session.json","recovery.json","session.lock","events.log","delivery.json","delivery-error.json"];
