@@ -47,7 +47,7 @@ internal static class L
         ("NewReady", "Nouveau lot prêt : choisissez un gabarit et une source.", "New batch ready: choose a template and a source.", "Lote nuevo listo: elija una plantilla y una fuente."),
         ("NewReadyShort", "Nouveau lot prêt.", "New batch ready.", "Lote nuevo listo."),
         ("RecoverTitle", "Récupérer un lot", "Recover a batch", "Recuperar un lote"),
-        ("SessionFilter", "Lot AutoAdvance (manifest.json)|manifest.json", "AutoAdvance batch (manifest.json)|manifest.json", "Lote de AutoAdvance (manifest.json)|manifest.json"),
+        ("SessionFilter", "Lot AutoAdvance (session.json)|session.json", "AutoAdvance batch (session.json)|session.json", "Lote de AutoAdvance (session.json)|session.json"),
         ("Recovered", "Lot récupéré.", "Batch recovered.", "Lote recuperado."),
         ("RecoveredDelivery", "Lot récupéré ; il était en cours de transmission et reste en lecture seule.", "Batch recovered; it was being delivered and stays read-only.", "Lote recuperado; se estaba enviando y queda de solo lectura."),
         ("AdjustImage", "Ajuster l'image", "Adjust image", "Ajustar imagen"),
@@ -55,7 +55,6 @@ internal static class L
         ("Retake", "Reprendre", "Retake", "Repetir"),
         ("DeletePrompt", "Retirer l'image sélectionnée du lot ? L'original est conservé.", "Remove the selected image from the batch? The original is kept.", "¿Quitar la imagen seleccionada del lote? El original se conserva."),
         ("RetakePrompt", "Reprendre cette position ? L'image actuelle est retirée et la prochaine capture prend sa place.", "Retake this position? The current image is removed and the next capture takes its place.", "¿Repetir esta posición? La imagen actual se quita y la próxima captura ocupa su lugar."),
-        ("FitChart", "Ajuster le schéma", "Fit chart", "Ajustar el esquema"),
         ("LoadSequence", "Charger une séquence", "Load sequence", "Cargar secuencia"),
         ("GenerateImages", "Générer des images de test", "Generate test images", "Generar imágenes de prueba"),
         ("KillWorker", "Forcer l’arrêt du module de capture", "Force-stop capture worker", "Forzar la parada del módulo de captura"),
@@ -227,7 +226,6 @@ internal static class L
         ("AutoCapture", "Capture auto", "Auto capture", "Captura auto"),
         ("AutoStop", "Arrêt si complet", "Stop when full", "Parar al completar"),
         ("Done", "Terminer", "Done", "Terminar"),
-        ("MoveImage", "Déplacer", "Move", "Mover"),
 
         // Failures (Error, EditError)
         ("ErrorAccess", "Accès refusé au fichier ou au dossier.", "Access to the file or folder was denied.", "Acceso denegado al archivo o a la carpeta."),

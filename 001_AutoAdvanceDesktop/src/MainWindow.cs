@@ -27,13 +27,13 @@ public partial class MainWindow : Window
         Grid.SetRow(tooth, 2); grid.Children.Add(tooth);
         // An accent border marks the selected image; otherwise it marks the slot that will receive
         // the next capture.
-        var button = new Button { Tag = slot, Content = grid, Width = width, Height = height, Margin = new(0), Padding = new(8), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch, VerticalContentAlignment = System.Windows.VerticalAlignment.Stretch, BorderThickness = new(2), BorderBrush = _selected == item?.Id && item != null ? Theme.Brush("Accent") : slot == _session.NextSlot ? Theme.Brush("Accent") : Theme.Brush("Border"), Background = Theme.Brush("Card") };
+        var button = new Button { Tag = slot, Content = grid, Width = width, Height = height, Margin = new(0), Padding = new(8), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch, VerticalContentAlignment = System.Windows.VerticalAlignment.Stretch, BorderThickness = new(2), BorderBrush = _selected == item?.Id && item != null ? Theme.Brush("Accent") : slot == _session.NextSlot ? Theme.Brush("Accent") : Theme.Brush("Border"), Background = Theme.Brush("Card"), Foreground = Theme.Brush("Text") };
         AutomationProperties.SetName(button, $"{L.F("SlotTip", slot + 1, label, teeth)} · {L.T(item == null ? "Empty" : "Received")}");
         WireOrganization(button, item, _session.OrganizationSlot(slot));
         if (item != null)
         {
             var menu = new ContextMenu(); button.ContextMenu = menu;
-            foreach (var pair in new[] { ("AdjustImage", new RoutedEventHandler(AdjustClick)), ("Delete", new RoutedEventHandler(DeleteClick)), ("Retake", new RoutedEventHandler(RetakeClick)), ("MoveImage", new RoutedEventHandler(MoveClick)) })
+            foreach (var pair in new[] { ("AdjustImage", new RoutedEventHandler(AdjustClick)), ("Delete", new RoutedEventHandler(DeleteClick)), ("Retake", new RoutedEventHandler(RetakeClick)) })
             {
                 var menuItem = new MenuItem { Header = L.T(pair.Item1), Tag = pair.Item1 };
                 // The selection is set before the handler runs, because Delete and the other
@@ -41,8 +41,8 @@ public partial class MainWindow : Window
                 menuItem.Click += (_, e) => { _selected = item.Id; pair.Item2(button, e); };
                 menu.Items.Add(menuItem);
             }
-            // Adjust stays enabled at all times, while Delete, Retake and Move follow CanOrganize at
-            // the moment the menu opens.
+            // Adjust stays enabled at all times, while Delete and Retake follow CanOrganize at the
+            // moment the menu opens.
             menu.Opened += (_, _) => { _selected = item.Id; foreach (MenuItem menuItem in menu.Items) menuItem.IsEnabled = (string)menuItem.Tag == "AdjustImage" || CanOrganize; };
         }
         // In placement mode a click only moves the pending item. Otherwise it selects a filled
