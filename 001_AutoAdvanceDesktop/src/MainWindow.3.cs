@@ -103,8 +103,9 @@ public partial class MainWindow
         // Clears placement mode left by the failed move, then refreshes after pending dispatcher
         // work has run.
         w._placement = null; w.Dispatcher.BeginInvoke(new Action(w.Render));
-        // Selected-image removal is separate from clearing source and reversible.
-        Click(w.DeleteButton);
+        // Selected-image removal is separate from clearing source and reversible; the confirmation
+        // is answered through the window's Prompt.
+        w.Prompt.Answer = "Yes"; Click(w.DeleteButton);
         Assert(w._session.Images.All(i => i.Id != img.Id) && w._selected is null, "selected-image routed Delete removes only reference");
         Click(w.UndoButton); Assert(w._session.Images.Any(i => i.Id == img.Id) && w._selected == img.Id, "routed Undo deletion restores selection and original");
         // Unified editor: routed double-click opens a single editor.

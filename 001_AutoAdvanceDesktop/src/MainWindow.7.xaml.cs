@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         // Test windows come from the race scenario's factory, which writes each window's settings
         // under this run's root and offers only the synthetic source.
         var source = new TwainSource("SYNTHETIC HELD SOURCE", "x86", "legacy"); var windows = new PreviewRaceScenario { root = root, source = source };
-        var fixtures = new string[3];
+        var fixtures = windows.fixtures = new string[3];
         for (var i = 0; i < fixtures.Length; i++)
         {
             fixtures[i] = Path.Combine(root, "synthetic" + i + ".bmp");
@@ -77,45 +77,22 @@ public partial class MainWindow : Window
             // on the thread that completes the source.
             var arrived = Enumerable.Range(0, 3).Select(_ => new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously)).ToArray();
             var release = Enumerable.Range(0, 3).Select(_ => new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously)).ToArray();
-            var starts = 0; var callbackThread = 0; w._acquireOverride = async callback =>
-            {
-                Check(callback is null, "production capture uses source-owned preview policy"); var cycle = starts++; w._busy = true;
-                // Backslashes are doubled so the Windows path is a valid JSON string. Even cycles
-                // report fixture 0 and odd cycles fixture 2. Clone lets the element outlive its
-                // parsed document.
-                callback(JsonDocument.Parse($"{{\"event\":\"preview_stored\",\"path\":\"{(cycle % 2 == 0 ? fixtures[0] : fixtures[2]).Replace("\\", "\\\\", StringComparison.Ordinal)}\"}}").RootElement.Clone()); w._busy = false;
-                // The worker thread id is recorded so the test can prove the callback came from
-                // off the UI thread.
-                callbackThread = Environment.CurrentManagedThreadId; arrived[cycle].SetResult(); await release[cycle].Task;
-                // A second event for the same generation must never create a duplicate card.
-                callback(JsonDocument.Parse($"{{\"event\":\"preview_stored\",\"path\":\"{(cycle % 2 == 0 ? fixtures[0] : fixtures[2]).Replace("\\", "\\\\", StringComparison.Ordinal)}\"}}").RootElement.Clone());
-                if (cycle == 1)
-                {
-                    // Cycle 1 fails after its preview was stored, on both the UI thread and the
-                    // worker, while the source is still held.
-                    w.Dispatcher.Invoke(() => throw new InvalidOperationException("TWAIN 2.4.1"));
-                    throw new COMException("TWAIN 2.4.1", unchecked((int)0x80040100));
-                }
-                // Cycle 3 acquires nothing, which is the no-image result that ends the capture
-                // loop.
-                var acquired = cycle == 3 ? 0 : 1;
-                // Math.Min keeps the fixture index within the three files.
-                if (acquired == 1) File.Copy(fixtures[Math.Min(cycle, 2)], Path.Combine(w._session.Root, "staged_001.bmp"), true);
-                return acquired;
-            };
+            // The injected capture is the synthetic worker of CaptureCycleScenario: cycles 0 to 2 each
+            // emit one fixture twice from a worker thread, the fourth start reports cancelled.
+            var cycles = new CaptureCycleScenario { w = w, scenario = windows, arrived = arrived, release = release }; w._acquireOverride = cycles.SyntheticCapture;
             var capture = w.CaptureLoop();
             for (var n = 0; n < 3; n++)
             {
                 // The 15 second limit turns a hung cycle into a failure instead of a stalled run.
                 await arrived[n].Task.WaitAsync(TimeSpan.FromSeconds(15)); var item = w._session.Images.OrderBy(i => i.Sequence).Last();
-                Check(w._busy && starts == n + 1 && w._session.Images.Count == n + 1, "stored event counted while source held open; duplicate ignored");
+                Check(w._busy && cycles.starts == n + 1 && w._session.Images.Count == n + 1, "stored event counted while source held open; duplicate ignored");
                 Check(w.PreviewState(item) != L.T("Empty"), "occupied slot never Empty during rendering");
                 await Wait(() => w._thumbnails.ContainsKey(item.Id));
                 w.UpdateLayout(); var actual = Preview(w, item);
                 // Expected luma is 30 + n × 50, plus 51 when the preset is on. For example, cycle
                 // 1 with the preset gives 80 + 51 = 131.
                 Check(actual is not null && AverageLuma(actual) == 30 + n * 50 + (preset ? 51 : 0), "LIVE actual card Image.Source known BMP pixels preset=" + preset + " cycle=" + n + "; terminal barrier still closed");
-                Check(callbackThread != w.Dispatcher.Thread.ManagedThreadId, "true background-origin worker callback safely marshalled");
+                Check(cycles.callbackThread != w.Dispatcher.Thread.ManagedThreadId, "true background-origin worker callback safely marshalled");
                 Check(w._session.History(item.Id).Steps.Length == (preset ? 1 : 0), "snapshot preset applied exactly once");
                 // Alternating between the two window sizes and reselecting the first image forces
                 // a relayout while the source is still held. The cached thumbnail must survive
@@ -129,10 +106,10 @@ public partial class MainWindow : Window
             }
             // The capture loop must end by itself after the no-image cycle.
             await capture.WaitAsync(TimeSpan.FromSeconds(15));
-            Check(starts == 4 && w._session.Images.Count == 3 && !w._busy, "three successful cycles then no-image cancel stops relaunch, pool retained");
+            Check(cycles.starts == 4 && w._session.Images.Count == 3 && !w._busy, "three successful cycles then no-image cancel stops relaunch, pool retained");
             // A second loop run must stop again without changing the three cards.
             await w.CaptureLoop();
-            Check(starts == 5 && w._session.Images.Count == 3, "second cancelled cycle stops with all cards present");
+            Check(cycles.starts == 5 && w._session.Images.Count == 3, "second cancelled cycle stops with all cards present");
             Check(!w.LogBox.Text.Contains("PREVIEW_ERROR"), "three cycles no hidden renderer errors");
             Check(w._session.Images.Select(i => i.Slot).SequenceEqual(new[] { 0, 1, 2 }), "counts and slot order independent of preview cache");
             // Preview work must never rewrite a captured original, so each file's hash is compared
@@ -196,9 +173,9 @@ public partial class MainWindow : Window
         race._selectedPreviewKey = null; race.Render(); await Wait(() => race.PreviewState(first) == L.T("PreviewStaleFailed"));
         Check(retainedSelected is not null && ReferenceEquals(retainedSelected, race.SelectedPreview.Source) && race._thumbnails.ContainsKey(other.Id), "full selected-preview failure retains prior preview and other cards, explicitly failed");
         File.Move(original + ".held", original); race.RefreshPreviewsClick(race, new RoutedEventArgs()); await race.RefreshEditedThumbnails();
-        // Diagnostics must carry image identity, thread and stack fields but no text containing
-        // the word "file".
-        var errors = race.LogBox.Text.Split('\n').Where(line => line.Contains("PREVIEW_ERROR")).ToArray(); Check(errors.Length > 0 && errors.All(line => line.Contains(first.Id.ToString("D")) && line.Contains("Session=") && line.Contains("Source=") && line.Contains("Ui=") && line.Contains("Callback=") && line.Contains("Stack=") && !line.Contains("file")), "sanitized preview diagnostics include identity, threads and stack methods without file paths/content");
+        // Diagnostics must carry image identity, thread and stack fields but neither the root path
+        // nor a .bmp file name.
+        var errors = race.LogBox.Text.Split('\n').Where(line => line.Contains("PREVIEW_ERROR")).ToArray(); Check(errors.Length > 0 && errors.All(line => line.Contains(first.Id.ToString("N")) && windows.IsRedactedDiagnostic(line)), "sanitized preview diagnostics include identity, threads and stack methods without file paths/content");
         // Race identity: movement/additional rendering/deletion and a same-GUID
         // new or reloaded session must reject completions from their old work.
         TaskCompletionSource<BitmapSource>? held = null; BitmapSource? heldFrame = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)180, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };

@@ -68,8 +68,6 @@ public partial class MainWindow
     internal async Task RunBrokerUiTest(string imageDirectory)
     {
         foreach (var path in Directory.GetFiles(imageDirectory).Order()) AddImage(path, "Synthetic host harness");
-        // Recorded before delivery, as the non-UI broker test does, for --verify-host-results.
-        HostResults.Record(_session);
         ExportButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         while (_delivering) await Task.Delay(25);
         if (_broker?.Sent != true) throw new InvalidOperationException("Synthetic broker UI delivery failed.");

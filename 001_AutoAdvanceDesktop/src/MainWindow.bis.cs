@@ -272,7 +272,7 @@ namespace AutoAdvance.Desktop
                 // 3-byte-per-pixel frame, and compares it with the expected bytes.
                 frame.CopyPixels(pixel, 3, 0);
                 Check(pixel.SequenceEqual(expected), label + ": production Done exact saved full-resolution pixels");
-                Check(provenance.RootElement.GetProperty("variant").GetString() == "Current", "production provenance Current");
+                Check(provenance.RootElement.GetProperty("basis").GetString() == "Current", "production provenance Current");
             }
 
             internal bool FailedEditorIdle() => !failedEditor.Rendering;

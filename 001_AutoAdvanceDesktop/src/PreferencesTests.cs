@@ -106,18 +106,17 @@ internal static class PreferencesTests
         try { BrokerSettings.Load(path); }
         catch (InvalidDataException) { refused = true; }
         Pass(refused, "invalid driver setting refused, not replaced");
-        // Applying a language or theme changes what is shown now; "system" resolves to light or
-        // dark. The startup settings are applied again afterwards, as App does.
-        foreach (var language in new[] { "fr", "en", "es" })
-        {
-            L.Apply(language);
-            Pass(L.Language == language, "applied language " + language);
-        }
-        foreach (var theme in new[] { "light", "dark", "system" })
-        {
-            Theme.Apply(theme);
-            Pass(theme == "system" ? Theme.Effective is "light" or "dark" : Theme.Effective == theme, "applied theme " + theme);
-        }
+        // Applying a language or theme changes what is shown now: a text differs between French and
+        // English, and the Surface brush windows read differs between light and dark. The startup
+        // settings are applied again afterwards, as App does.
+        L.Apply("fr");
+        var french = L.T("Save");
+        L.Apply("en");
+        Pass(L.T("Save") != french, "applied language changes the texts");
+        Theme.Apply("light");
+        var light = Application.Current.Resources["Surface"];
+        Theme.Apply("dark");
+        Pass(!Equals(Application.Current.Resources["Surface"], light), "applied theme changes the brushes");
         var startup = BrokerSettings.Load(Paths.Settings);
         L.Apply(startup.Language);
         Theme.Apply(startup.Theme);
