@@ -208,7 +208,9 @@ namespace NTwain
         public event EventHandler<TransferReadyEventArgs> TransferReady;
         public event EventHandler<DataTransferredEventArgs> DataTransferred;
         public event EventHandler<TransferErrorEventArgs> TransferError;
-        public event EventHandler TransferCanceled;
+        // NTwain raises it only when the source itself cancels a transfer, which this scanner never does; the
+        // application's CancelAll just ends the pending transfers.
+        public event EventHandler TransferCanceled { add { } remove { } }
         public event EventHandler SourceDisabled;
 
         internal void SetState(int state)
@@ -266,7 +268,6 @@ namespace NTwain
                 if (ready.CancelAll)
                 {
                     SetState(5);
-                    TransferCanceled?.Invoke(this, EventArgs.Empty);
                     return;
                 }
                 var page = pages.Dequeue();

@@ -130,7 +130,6 @@ public class WorkerTests : IDisposable
         var (code, events) = await Run(sources, "--acquire", "--source", "Scanner", "--outdir", outdir);
 
         Assert.Equal(2, code);
-        Assert.Single(OfType(events, "cancelled"));
         Assert.Equal("cancelled", Complete(events).GetProperty("outcome").GetString());
         Assert.Equal(["stop.request"], Directory.GetFiles(outdir).Select(Path.GetFileName));
     }
