@@ -190,5 +190,5 @@ public sealed class CaptureSession:IDisposable{
  /// </summary>
  static OrganizationTarget Slot(DentalTemplate? t,int slot){if(slot<0)throw new InvalidDataException("Position négative.");var s=t is{Free:false}?t.Slots.FirstOrDefault(x=>x.Order==slot):null;
   return s==null?new(slot,"slot:"+slot.ToString(CultureInfo.InvariantCulture),"overflow"):new(slot,s.Id,string.Create(CultureInfo.InvariantCulture,$"{s.X},{s.Y},{s.Width},{s.Height}"));}
- static string Hash(string file){using var stream=File.OpenRead(file);return Convert.ToHexString(SHA256.HashData(stream));}
+ internal static string Hash(string file){using var stream=File.OpenRead(file);return Convert.ToHexString(SHA256.HashData(stream));}
 }

@@ -41,7 +41,9 @@ public sealed class RecoveryRetention(string sessionsRoot){
   // A held session.lock means a session has the batch open; a missing one means none does.
   try{new FileStream(Path.Combine(dir,"session.lock"),FileMode.Open,FileAccess.ReadWrite,FileShare.None).Dispose();}catch(FileNotFoundException){}
   var m=Read(Path.Combine(dir,"recovery.json"));var manifest=JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(Path.Combine(dir,"session.json")))!;
-  if(m.State!="closed"||m.Completed==null||m.Pinned||m.Id!=manifest.SessionId||!Delivered(dir))return null;
+  // Moves, deletes and editor saves after a recovery rewrite session.json without reopening the marker, so a manifest
+  // that no longer has the hash recorded at the close protects the batch.
+  if(m.State!="closed"||m.Completed==null||m.Pinned||m.Id!=manifest.SessionId||m.ManifestHash!=CaptureSession.Hash(Path.Combine(dir,"session.json"))||!Delivered(dir))return null;
   // SafeFile rejects a listed path that leaves the batch; a listed file must still have its size.
   var listed=m.Files.Select(f=>{var path=Path.GetFullPath(CaptureSession.SafeFile(dir,f.Path));return f.Hash.Length==64&&new FileInfo(path).Length==f.Bytes?path:throw new InvalidDataException("Fichier de récupération modifié.");}).ToHashSet();
   return files.All(f=>listed.Contains(Path.GetFullPath(f))||Metadata.Contains(Path.GetRelativePath(dir,f)))?(m,bytes,false):null;

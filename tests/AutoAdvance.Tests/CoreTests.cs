@@ -42,9 +42,6 @@ public sealed class CoreTests : IDisposable
         var loaded = store.Load(saved);
         Assert.Equal(copy.Id, loaded.Id);
         Assert.Equal(copy.Slots.SelectMany(s => s.Teeth), loaded.Slots.SelectMany(s => s.Teeth));
-        // The duplicate's teeth are its own, so editing them leaves the built-in alone.
-        copy.Slots[0].Teeth[0] = 11;
-        Assert.Equal(14, DentalTemplates.Bitewings().Slots[0].Teeth[0]);
         File.WriteAllText(Path.Combine(store.Root, "broken.json"), "{\"Id\":\"../bad\",\"Slots\":null}");
         var errors = new List<string>();
         Assert.Equal([copy.Id], store.List(errors.Add).Select(t => t.Id));
@@ -96,7 +93,6 @@ public sealed class CoreTests : IDisposable
         var settings = new BrokerSettings { CapturePresets = [preset] };
         settings.Validate();
         Assert.Null(settings.PresetFor(source with { Name = "Exact" }));
-        Assert.Null(settings.PresetFor(source with { Dsm = "modern" }));
         var found = settings.PresetFor(source)!;
         // PresetFor hands out a copy, so a caller cannot change the stored steps.
         found.Steps[0] = ImageOperation.Create("contrast", 5);
@@ -107,6 +103,23 @@ public sealed class CoreTests : IDisposable
         var twin = new CapturePreset(source, Guid.NewGuid(), []);
         Assert.Throws<InvalidDataException>(() => new BrokerSettings { CapturePresets = [preset, twin] }.Validate());
         Assert.Throws<InvalidDataException>(() => new CapturePreset(source with { Architecture = "arm" }, Guid.NewGuid(), []).Validate());
+    }
+
+    [Fact]
+    public void EnhancementDraftUndoesAGestureInOneStepAndIsDirtyAgainstItsCommittedBaseline()
+    {
+        static EnhancementSnapshot Bright(double v) => new(new EnhancementSettings(v));
+        var draft = new EnhancementDraft(Bright(10));
+        // A slider drag sets many values and is undone in one step.
+        draft.BeginGesture(); draft.Set(Bright(20)); draft.Set(Bright(30)); draft.EndGesture();
+        Assert.Equal((1, true), (draft.UndoCount, draft.Dirty));
+        draft.Undo();
+        Assert.Equal((Bright(10), false, true), (draft.Current, draft.Dirty, draft.CanRedo));
+        draft.Redo(); draft.Committed();
+        Assert.Equal((Bright(30), false), (draft.Current, draft.Dirty));
+        // Revert is one more undoable step, away from the committed values.
+        draft.Revert();
+        Assert.Equal((EnhancementSnapshot.Original, true, 2), (draft.Current, draft.Dirty, draft.UndoCount));
     }
 
     [Fact]

@@ -57,14 +57,15 @@ public sealed class RecoveryRetentionTests : IDisposable
         var store = Store("p");
         using var active = new CaptureSession(store, "SYNTHETIC active");
         active.AddFile(_input, new ImageMetadata(3, 1, 8, "Gray8", 96, 96), "SYNTHETIC");
-        string[] cases = ["untransferred", "legacy", "malformed", "pinned", "foreign", "partial", "ready", "invalid-id", "traversal", "resized"];
+        string[] cases = ["untransferred", "legacy", "changed", "pinned", "foreign", "partial", "ready", "invalid-id", "traversal", "resized"];
         var held = new List<string> { active.Root };
         foreach (var kind in cases)
         {
             // Created before the plain batches, so each would be the first to go if it were eligible.
             var batch = Batch(store); held.Add(batch); var marker = Marker(batch);
             if (kind == "legacy") File.Delete(MarkerPath(batch));
-            if (kind == "malformed") File.WriteAllText(MarkerPath(batch), "{");
+            // A delete after a recovery rewrites session.json and leaves the marker closed.
+            if (kind == "changed") using (var r = CaptureSession.Recover(batch)) r.Delete(r.Images[0].Id, false);
             if (kind == "pinned") CaptureSession.AtomicJson(MarkerPath(batch), marker with { Pinned = true });
             if (kind == "untransferred") CaptureSession.AtomicJson(MarkerPath(batch), marker with { State = "open", Completed = null });
             if (kind == "foreign") File.WriteAllText(Path.Combine(batch, "foreign-export.txt"), "SYNTHETIC foreign");
@@ -119,9 +120,8 @@ public sealed class RecoveryRetentionTests : IDisposable
             var failed = new RecoveryRetention(store).Run(false);
             Assert.Equal((0, 1), (failed.Deleted, failed.Errors));
             Assert.True(File.Exists(Path.Combine(oldest, "recovery.expiring.json")));
-            Assert.ThrowsAny<Exception>(() => CaptureSession.Recover(oldest).Dispose());
         }
-        Assert.ThrowsAny<Exception>(() => CaptureSession.Recover(oldest).Dispose());
+        Assert.Throws<InvalidOperationException>(() => CaptureSession.Recover(oldest).Dispose());
         var retry = new RecoveryRetention(store).Run(false);
         Assert.Equal((1, 0), (retry.Deleted, retry.Errors));
         Assert.False(Directory.Exists(oldest));

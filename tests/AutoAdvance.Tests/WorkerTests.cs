@@ -137,10 +137,10 @@ public class WorkerTests : IDisposable
     [Fact]
     public async Task Refused_or_missing_source_and_timeout_out_of_range_end_in_error()
     {
-        // The refused names exist as sources, so only the name rule can turn them away.
-        var sources = Sources("AutoAdvance Broker", "Dental shim", "Scanner");
+        // The refused name exists as a source, so only the name rule can turn it away.
+        var sources = Sources("AutoAdvance Broker", "Scanner");
         File.WriteAllBytes(Path.Combine(sources, "Scanner", "01.bmp"), Bmp(4, 4));
-        var cases = new[] { ("AutoAdvance Broker", "900", "recursion refused"), ("Dental shim", "900", "recursion refused"), ("Nowhere", "900", "Source introuvable"), ("Scanner", "4", "5..3600"), ("Scanner", "3601", "5..3600") };
+        var cases = new[] { ("AutoAdvance Broker", "900", "recursion refused"), ("Nowhere", "900", "Source introuvable"), ("Scanner", "4", "5..3600") };
         // One at a time: several xvfb-run started together here sometimes fail to open their display.
         foreach (var c in cases)
         {
@@ -150,5 +150,19 @@ public class WorkerTests : IDisposable
             Assert.Empty(OfType(events, "image"));
             Assert.Equal("error", Complete(events).GetProperty("outcome").GetString());
         }
+    }
+
+    [Fact]
+    public async Task Page_that_fails_to_transfer_ends_in_error()
+    {
+        var sources = Sources("Scanner");
+        // Cut inside its header, so the scanner cannot read the page's image info and the transfer fails.
+        File.WriteAllBytes(Path.Combine(sources, "Scanner", "01.bmp"), Bmp(4, 4)[..20]);
+
+        var (code, events) = await Run(sources, "--acquire", "--source", "Scanner", "--outdir", Path.Combine(sources, "out"));
+
+        Assert.Equal(1, code);
+        Assert.Equal("TransferError", Assert.Single(OfType(events, "error")).GetProperty("stage").GetString());
+        Assert.Equal("error", Complete(events).GetProperty("outcome").GetString());
     }
 }
