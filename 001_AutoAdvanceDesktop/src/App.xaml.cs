@@ -221,7 +221,7 @@ public partial class App : System.Windows.Application
             File.WriteAllText(Path.Combine(Paths.Data, "startup-error.txt"), error.ToString());
             // A message box is shown only for interactive runs. Automated modes must not block on
             // a modal dialog.
-            if (!e.Args.Contains("--image-edits-test") && !e.Args.Contains("--workflow-test") && !e.Args.Contains("--smoke-test") && !e.Args.Contains("--stress-test") && !e.Args.Contains("--broker-test") && !e.Args.Contains("--ui-test") && !e.Args.Contains("--source-window-test") && !e.Args.Contains("--verify-host-results"))
+            if (!e.Args.Contains("--image-edits-test") && !e.Args.Contains("--workflow-test") && !e.Args.Contains("--presentation-test") && !e.Args.Contains("--smoke-test") && !e.Args.Contains("--stress-test") && !e.Args.Contains("--broker-test") && !e.Args.Contains("--ui-test") && !e.Args.Contains("--source-window-test") && !e.Args.Contains("--verify-host-results"))
                 System.Windows.MessageBox.Show(error.Message, "AutoAdvance");
             Shutdown(1);
         }

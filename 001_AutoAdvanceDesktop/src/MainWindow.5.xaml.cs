@@ -143,6 +143,7 @@ namespace AutoAdvance.Desktop
                     SelectedPreview.Source = result;
                     SelectedPreview.Opacity = 1;
                     SelectedPreview.ToolTip = null;
+                    SelectedPreview.ClearValue(AutomationProperties.HelpTextProperty);
                 }
             }
             catch (OperationCanceledException) { }
@@ -355,7 +356,7 @@ namespace AutoAdvance.Desktop
                 }
                 if (e.Key == Key.F5 && !_busy)
                 {
-                    await CaptureLoop(); e.Handled = true;
+                    e.Handled = true; await CaptureLoop();
                 }
                 if (e.Key == Key.Delete && !_busy)
                 {

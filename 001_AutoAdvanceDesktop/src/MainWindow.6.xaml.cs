@@ -64,10 +64,11 @@ public partial class MainWindow : Window
         tools.IsSubmenuOpen = true;
         await Task.Delay(150);
         report.Add($"DEFAULT menu={tools.IsSubmenuOpen} focus={tools.IsKeyboardFocusWithin} captured={Mouse.Captured?.GetType().Name}");
+        // The popup child of the default template is captured only while the popup is still open.
+        popup = (Popup)((Control)tools).Template.FindName("PART_Popup", tools);
+        if (popup.IsOpen) PreferencesTests.CaptureElement((FrameworkElement)popup.Child, "image-edits-regression-popup-probe.png");
         tools.IsSubmenuOpen = false;
         File.WriteAllLines(Path.Combine(Paths.Workspace, "diagnostics", "image-edits-regression-popup-probe.txt"), report);
-        // The popup child is captured only while the popup is still open.
-        if (popup.IsOpen) PreferencesTests.CaptureElement((FrameworkElement)popup.Child, "image-edits-regression-popup-probe.png");
         window.Close();
     }
 

@@ -22,7 +22,7 @@ public partial class MainWindow:Window{
  async void WindowKeyDown(object a,KeyEventArgs e){if(e.Handled||ImageViewport.InputOwnsKeys(e.OriginalSource)||ImageViewport.InputOwnsKeys(Keyboard.FocusedElement))return;if(e.Key==Key.E&&Keyboard.Modifiers==ModifierKeys.None){AdjustClick(this,new());e.Handled=true;}else if(e.Key==Key.Escape&&_placement!=null){_placement=null;Render();Status(L.T("MoveCancelled"));e.Handled=true;}else if(e.Key==Key.Escape){StopClick(this,new());e.Handled=true;}
   // F5 and Delete are ignored while busy, so a second capture loop or delete cannot start over a
   // running one.
-  if(e.Key==Key.F5&&!_busy){await CaptureLoop();e.Handled=true;}if(e.Key==Key.Delete&&!_busy){Delete(false);e.Handled=true;}}
+  if(e.Key==Key.F5&&!_busy){e.Handled=true;await CaptureLoop();}if(e.Key==Key.Delete&&!_busy){Delete(false);e.Handled=true;}}
  internal static bool InputOwnsKeys(object source)=>source is TextBoxBase||source is DependencyObject d&&TextAncestor(d);
  public void InitializeComponent(){
   Width=1280;Height=800;SetResourceReference(BackgroundProperty,"Surface");SetResourceReference(ForegroundProperty,"Text");

@@ -177,14 +177,15 @@ sealed class TemplateEditor : Window {
     bool Save(){try{Editable();Commit(true);if(SaveOverride is not null)SaveOverride(_draft);else _store.Save(_draft);_saved=JsonSerializer.Serialize(_draft);_pending=false;_status.Text=L.T("Saved");Indicator();return true;}catch(Exception ex){_status.Text=DentalTemplates.IsBuiltIn(_draft.Id)?L.T("BuiltIn"):L.EditError(ex);Indicator();return false;}}
     void Draw(){_canvas.Children.Clear();foreach(var slot in _draft.Slots){var card=new Border{Width=slot.Width,Height=slot.Height,Background=Theme.Brush("Card"),BorderBrush=Theme.Brush(slot.Id==_selected?"Accent":"Border"),BorderThickness=new Thickness(2),Padding=new Thickness(8),Child=new TextBlock{Text=$"{slot.Order+1:00} · {L.SlotLabel(_draft,slot)}\n\n{string.Join(" · ",slot.Teeth)}",TextWrapping=TextWrapping.Wrap,FontSize=15},Cursor=Cursors.SizeAll};
         Canvas.SetLeft(card,slot.X);Canvas.SetTop(card,slot.Y);_canvas.Children.Add(card);
-        Point start=default;bool dragging=false;
-        // Commits pending text before switching to the clicked card. A failed commit or a built-in
-        // template aborts the drag before mouse capture.
-        card.MouseLeftButtonDown+=(_,e)=>{try{Commit(false);Editable();_selected=slot.Id;_loading=true;_list.SelectedItem=_draft.Slots.First(s=>s.Id==slot.Id);_loading=false;LoadFields();start=e.GetPosition(_canvas);dragging=true;card.CaptureMouse();e.Handled=true;}
+        Point start=default;bool dragging=false;var at=slot;
+        // Commits pending text before switching to the clicked card, then moves the card to the
+        // committed position so a typed X or Y is where the drag starts. A failed commit or a
+        // built-in template aborts the drag before mouse capture.
+        card.MouseLeftButtonDown+=(_,e)=>{try{Commit(false);Editable();at=_draft.Slots.First(s=>s.Id==slot.Id);Canvas.SetLeft(card,at.X);Canvas.SetTop(card,at.Y);_selected=slot.Id;_loading=true;_list.SelectedItem=_draft.Slots.First(s=>s.Id==slot.Id);_loading=false;LoadFields();start=e.GetPosition(_canvas);dragging=true;card.CaptureMouse();e.Handled=true;}
             catch(Exception ex){_status.Text=DentalTemplates.IsBuiltIn(_draft.Id)?L.T("BuiltIn"):L.EditError(ex);}};
         // The preview is clamped inside the 1000×590 canvas, so a card's top-left stays between 0
         // and canvas size minus card size.
-        card.MouseMove+=(_,e)=>{if(!dragging)return;var p=e.GetPosition(_canvas);Canvas.SetLeft(card,Math.Clamp(slot.X+p.X-start.X,0,1000-slot.Width));Canvas.SetTop(card,Math.Clamp(slot.Y+p.Y-start.Y,0,590-slot.Height));};
+        card.MouseMove+=(_,e)=>{if(!dragging)return;var p=e.GetPosition(_canvas);Canvas.SetLeft(card,Math.Clamp(at.X+p.X-start.X,0,1000-at.Width));Canvas.SetTop(card,Math.Clamp(at.Y+p.Y-start.Y,0,590-at.Height));};
         // The drop position is rounded to whole units and written straight into _draft; it
         // bypasses Commit and _pending, but Dirty still sees it through the JSON comparison.
         card.MouseLeftButtonUp+=(_,e)=>{if(!dragging)return;dragging=false;card.ReleaseMouseCapture();_draft=_draft with{Slots=_draft.Slots.Select(s=>s.Id==slot.Id?s with{X=Math.Round(Canvas.GetLeft(card)),Y=Math.Round(Canvas.GetTop(card))}:s).ToArray()};Reload();e.Handled=true;};}}
@@ -341,6 +342,10 @@ sealed class TemplateEditor : Window {
         Canvas.SetLeft(firstCard,100);Canvas.SetTop(firstCard,100);
         firstCard.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice,1,MouseButton.Left){RoutedEvent=Mouse.MouseUpEvent});
         Check(editor.Dirty && editor._draft.Slots.Single(s=>s.Id==dragId).X==100,"routed card drag/drop updates stable slot and dirty state");
+        editor._x.Text="300";firstCard=editor._canvas.Children.OfType<Border>().First();
+        firstCard.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice,2,MouseButton.Left){RoutedEvent=Mouse.MouseDownEvent});
+        firstCard.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice,3,MouseButton.Left){RoutedEvent=Mouse.MouseUpEvent});
+        Check(editor._draft.Slots.Single(s=>s.Id==dragId).X==300,"typed X kept when its card is clicked");
         editor.Decide=()=>EditDecision.Discard;editor.Close();
         foreach(var size in new (int,int)[]{(1000,650),(1280,800)}){
             editor=P1();editor.Width=size.Item1;editor.Height=size.Item2;editor.Show();await Task.Delay(100);editor.UpdateLayout();

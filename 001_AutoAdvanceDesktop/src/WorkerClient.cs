@@ -63,6 +63,6 @@ internal sealed class WorkerClient
     public void KillOwnWorker()
     {
         var process = Active;
-        if (process is { HasExited: false }) Active!.Kill();
+        if (process is { HasExited: false }) process.Kill();
     }
 }
