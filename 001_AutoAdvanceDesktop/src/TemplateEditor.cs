@@ -181,7 +181,7 @@ sealed class TemplateEditor : Window {
         // Commits pending text before switching to the clicked card, then moves the card to the
         // committed position so a typed X or Y is where the drag starts. A failed commit or a
         // built-in template aborts the drag before mouse capture.
-        card.MouseLeftButtonDown+=(_,e)=>{try{Commit(false);Editable();at=_draft.Slots.First(s=>s.Id==slot.Id);Canvas.SetLeft(card,at.X);Canvas.SetTop(card,at.Y);_selected=slot.Id;_loading=true;_list.SelectedItem=_draft.Slots.First(s=>s.Id==slot.Id);_loading=false;LoadFields();start=e.GetPosition(_canvas);dragging=true;card.CaptureMouse();e.Handled=true;}
+        card.MouseLeftButtonDown+=(_,e)=>{try{Commit(false);Editable();at=_draft.Slots.First(s=>s.Id==slot.Id);Canvas.SetLeft(card,at.X);Canvas.SetTop(card,at.Y);_selected=slot.Id;_loading=true;_list.SelectedItem=at;_loading=false;LoadFields();start=e.GetPosition(_canvas);dragging=true;card.CaptureMouse();e.Handled=true;}
             catch(Exception ex){_status.Text=DentalTemplates.IsBuiltIn(_draft.Id)?L.T("BuiltIn"):L.EditError(ex);}};
         // The preview is clamped inside the 1000×590 canvas, so a card's top-left stays between 0
         // and canvas size minus card size.
