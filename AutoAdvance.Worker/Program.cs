@@ -16,8 +16,8 @@ static class Program
     static bool _finishing;
     static int _exitCode = 1;
     static bool _enumerated;
-    static readonly Stopwatch Elapsed = new();
-    static string _output = "";
+    static readonly Stopwatch Clock = new();
+    static string _outdir = "";
     static bool _starting;
     static Mutex? _captureLock;
     static TwainSession? _session;
@@ -64,11 +64,11 @@ static class Program
             // _timeout is parsed just before the timer starts, so it is already 5..3600 here. A
             // timeout marks the batch failed and only requests a stop; Finish runs once the
             // session is at state 5 or lower.
-            if (Elapsed.Elapsed.TotalSeconds > _timeout) { _failed = 1; _stopping = 1; Emit("error", new { stage = "watchdog", message = "Timed out; received files retained." }); }
-            if (File.Exists(Path.Combine(_output, "stop.request"))) _stopping = 1;
+            if (Clock.Elapsed.TotalSeconds > _timeout) { _failed = 1; _stopping = 1; Emit("error", new { stage = "watchdog", message = "Timed out; received files retained." }); }
+            if (File.Exists(Path.Combine(_outdir, "stop.request"))) _stopping = 1;
             // Teardown is deferred while a transfer is in progress (state above 5). Stopping
             // mid-transfer is left to TransferReady setting CancelAll.
-            if (_stopping != 0 && _session?.State is { } st and <= 5) Finish();
+            if (_stopping != 0 && _session?.State is <= 5) Finish();
         };
         try { Application.Run(appContext); } catch (Exception ex) { Emit("error", new { stage = "messageLoop", message = ex.ToString() }); _exitCode = 1; }
         finally { _captureLock?.ReleaseMutex(); _captureLock?.Dispose(); }
@@ -88,7 +88,7 @@ static class Program
             Emit("started", new { platform = Environment.Is64BitProcess ? "x64" : "x86", dsm, pid = Process.GetCurrentProcess().Id });
             _session = new TwainSession(TWIdentity.CreateFromAssembly(DataGroups.Image, Assembly.GetExecutingAssembly()));
             _session.StopOnTransferError = false;
-            _session.StateChanged += (_, _) => Emit("state", new { state = (int)_session.State });
+            _session.StateChanged += (_, _) => Emit("state", new { state = _session.State });
             Check(_session.Open(new WindowsFormsMessageLoopHook(_owner!.Handle)), "OpenDSM");
             if (args.Contains("--enumerate"))
             {
@@ -111,8 +111,8 @@ static class Program
             // can never lead back into this worker.
             if (string.IsNullOrWhiteSpace(name) || name.Contains("AutoAdvance", StringComparison.OrdinalIgnoreCase) || name.Contains("Shim", StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Invalid source or broker recursion refused.");
-            _output = Path.GetFullPath(Arg(args, "--outdir"));
-            Directory.CreateDirectory(_output);
+            _outdir = Path.GetFullPath(Arg(args, "--outdir"));
+            Directory.CreateDirectory(_outdir);
             var src = _session.FirstOrDefault(s => s.Name == name) ?? throw new InvalidOperationException($"Source introuvable: {name}");
             Check(src.Open(), "OpenDS");
             if (src.Capabilities.ICapXferMech.CanSet) Check(src.Capabilities.ICapXferMech.SetValue(XferMech.Native), "SetNative");
@@ -131,7 +131,7 @@ static class Program
                 // Both the stop flag and the stop-request file are checked here, because the timer
                 // does not tick while the source is transferring. CancelAll ends the rest of the
                 // batch rather than skipping one page.
-                if (Volatile.Read(ref _stopping) != 0 || File.Exists(Path.Combine(_output, "stop.request"))) {
+                if (Volatile.Read(ref _stopping) != 0 || File.Exists(Path.Combine(_outdir, "stop.request"))) {
                     Interlocked.Exchange(ref _stopping, 1);
                     e.CancelAll = true;
                 }
@@ -148,7 +148,7 @@ static class Program
                     // Pages are written under a ".partial" name and renamed only once fully
                     // flushed, so a file with an image extension is never incomplete. The GUID
                     // name together with CreateNew means two pages can never overwrite each other.
-                    var tmp = Path.Combine(_output, id + ".partial");
+                    var tmp = Path.Combine(_outdir, id + ".partial");
                     using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         var b = new byte[65536]; long total = 0; int n;
@@ -162,7 +162,7 @@ static class Program
                     // "MM" gives .tif. Any other leading byte fails the page instead of saving it
                     // under a guessed type.
                     string ext = head[0] == 0x42 && head[1] == 0x4D ? ".bmp" : head[0] is 0x49 or 0x4D ? ".tif" : throw new IOException("Unknown native image container.");
-                    var final = Path.Combine(_output, id + ext);
+                    var final = Path.Combine(_outdir, id + ext);
                     File.Move(tmp, final);
                     var meta = e.ImageInfo;
                     var sidecar = new { width = meta?.ImageWidth, height = meta?.ImageLength, bitsPerPixel = meta?.BitsPerPixel, pixelType = meta?.PixelType.ToString(), dpiX = meta?.XResolution.ToString(), dpiY = meta?.YResolution.ToString(), semantic = "Reported TWAIN values; units/calibration unverified; source output unchanged" };
@@ -179,7 +179,7 @@ static class Program
             // The timeout is validated before the timer starts, so the watchdog never compares
             // against a zero or out-of-range value.
             if (!int.TryParse(Arg(args, "--timeout-seconds", "900"), out _timeout) || _timeout is < 5 or > 3600) throw new ArgumentException("Timeout must be 5..3600 seconds.");
-            Elapsed.Start();
+            Clock.Start();
             _timer!.Start();
             // The call returns once the source is enabled. Pages arrive later through the session
             // events on the message loop, and Finish is reached from SourceDisabled, the timer, or
@@ -214,7 +214,7 @@ static class Program
         catch (Exception ex) { _failed = 1; Emit("error", new { stage = "teardown", message = ex.ToString(), count = _count }); }
         // The stop-request file is checked one last time, so a stop requested after the last timer
         // tick still yields "cancelled" rather than "success".
-        if (!_enumerated && File.Exists(Path.Combine(_output, "stop.request")))
+        if (!_enumerated && File.Exists(Path.Combine(_outdir, "stop.request")))
             Interlocked.Exchange(ref _stopping, 1);
         // Exit code 0 means enumeration succeeded, or at least one page arrived with no stop
         // requested. Code 1 means an error occurred, and code 2 means the batch was cancelled or
