@@ -43,9 +43,8 @@ public sealed record EnhancementSettings
 
     public ImageOperation[] Operations()
     {
-        var values = Values;
         // Zero-valued settings produce no operation, so Neutral yields an empty array.
-        return [.. values
+        return [.. Values
             .Select((value, index) => ImageOperation.Create(Kinds[index], value))
             .Where(step => step.Value != 0)];
     }

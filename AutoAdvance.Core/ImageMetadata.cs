@@ -39,7 +39,7 @@ public sealed class BrokerSettings
         if (CapturePresets.Select(p => p.Source).Distinct().Count() != CapturePresets.Length) throw new InvalidDataException("Duplicate preset source.");
         // The size check serializes the whole object after presets pass, so Extra entries count
         // toward the 64 KiB limit too.
-        if (System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(this, CaptureSession.JsonOptions).Length > 65536) throw new InvalidDataException("Configuration exceeds the 64 KiB reload budget.");
+        if (JsonSerializer.SerializeToUtf8Bytes(this, CaptureSession.JsonOptions).Length > 65536) throw new InvalidDataException("Configuration exceeds the 64 KiB reload budget.");
         // Unknown language and theme values fall back to defaults, while the driver settings below
         // throw instead.
         if (Language is not ("fr" or "en" or "es")) Language = "en";
@@ -59,7 +59,7 @@ public sealed class BrokerSettings
         if (File.Exists(file) && new FileInfo(file).Length > 65536) throw new InvalidDataException("Configuration trop volumineuse.");
         // A file holding the JSON literal null deserializes to null and is rejected rather than
         // replaced by defaults.
-        var settings = File.Exists(file) ? System.Text.Json.JsonSerializer.Deserialize<BrokerSettings>(File.ReadAllText(file)) ?? throw new InvalidDataException("Configuration vide.") : new BrokerSettings();
+        var settings = File.Exists(file) ? JsonSerializer.Deserialize<BrokerSettings>(File.ReadAllText(file)) ?? throw new InvalidDataException("Configuration vide.") : new BrokerSettings();
         settings.Validate();
         return settings;
     }

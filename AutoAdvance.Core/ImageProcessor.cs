@@ -16,11 +16,11 @@ public static class ImageProcessor {
   // computed below stays in range.
   if(width<1||height<1||(long)width*channels*sourceSize>stride||(long)height*stride!=original.Length)throw new InvalidDataException("Invalid raster dimensions/stride.");
   if(history.Neutral)return (byte[])original.Clone();
-  long scalar=(long)width*height*channels;
+  long samples=(long)width*height*channels;
   // The working copy holds one double per scalar, so the cap bounds memory; a 4000x4000 Gray8
   // frame is exactly 16 million.
-  if(scalar>MaxSamples)throw new NotSupportedException("Filtered frame exceeds 16 million scalar samples. Original remains usable.");
-  int n=(int)scalar,maxSource=sourceSize==2?65535:255;double[] values=new double[n];
+  if(samples>MaxSamples)throw new NotSupportedException("Filtered frame exceeds 16 million scalar samples. Original remains usable.");
+  int n=(int)samples,maxSource=sourceSize==2?65535:255;double[] values=new double[n];
   double Intensity(int pixel){int v=pixel*channels;return channels==1?values[v]:format=="Rgb24"?.2126*values[v]+.7152*values[v+1]+.0722*values[v+2]:.0722*values[v]+.7152*values[v+1]+.2126*values[v+2];}
   // Gray16 is read little-endian and every sample is scaled to 0..1, e.g. 32768 becomes about 0.5.
   for(int row=0;row<height;row++){cancel.ThrowIfCancellationRequested();for(int item=0;item<width*channels;item++){int index=row*stride+item*sourceSize;values[row*width*channels+item]=(sourceSize==2?original[index]|original[index+1]<<8:original[index])/(double)maxSource;}}

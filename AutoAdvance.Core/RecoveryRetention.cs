@@ -16,10 +16,10 @@ public sealed class RecoveryRetention(string sessionsRoot){
  // a batch is foreign and protects it.
  static readonly string[] Metadata=["session.json","recovery.json","session.lock","events.log","delivery.json","delivery-error.json"];
  public RecoveryResult Run(bool dryRun,CancellationToken cancel=default){
-  FileStream store;
+  FileStream cleanupLock;
   // One run at a time: a run that finds the lock file held reports Locked and touches nothing.
-  try{store=new FileStream(Path.Combine(Root,"recovery-cleanup.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){return new(new(0,0,0,[]),0,0,true);}
-  using(store){
+  try{cleanupLock=new FileStream(Path.Combine(Root,"recovery-cleanup.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){return new(new(0,0,0,[]),0,0,true);}
+  using(cleanupLock){
    var batches=Directory.GetDirectories(Root);var found=batches.Select(d=>(Dir:d,Batch:Assess(d))).Where(b=>b.Batch!=null).Select(b=>(b.Dir,Batch:b.Batch!.Value)).ToArray();
    // Batches left marked by a failed run are finished first; the rest expire from the oldest
    // completion on.
@@ -40,13 +40,13 @@ public sealed class RecoveryRetention(string sessionsRoot){
   var expiring=Path.Combine(dir,"recovery.expiring.json");if(File.Exists(expiring))return(Read(expiring),bytes,true);
   // A held session.lock means a session has the batch open; a missing one means none does.
   try{new FileStream(Path.Combine(dir,"session.lock"),FileMode.Open,FileAccess.ReadWrite,FileShare.None).Dispose();}catch(FileNotFoundException){}
-  var m=Read(Path.Combine(dir,"recovery.json"));var manifest=JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(Path.Combine(dir,"session.json")))!;
+  var marker=Read(Path.Combine(dir,"recovery.json"));var manifest=JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(Path.Combine(dir,"session.json")))!;
   // Moves, deletes and editor saves after a recovery rewrite session.json without reopening the marker, so a manifest
   // that no longer has the hash recorded at the close protects the batch.
-  if(m.State!="closed"||m.Completed==null||m.Pinned||m.Id!=manifest.SessionId||m.ManifestHash!=CaptureSession.Hash(Path.Combine(dir,"session.json"))||!Delivered(dir))return null;
+  if(marker.State!="closed"||marker.Completed==null||marker.Pinned||marker.Id!=manifest.SessionId||marker.ManifestHash!=CaptureSession.Hash(Path.Combine(dir,"session.json"))||!Delivered(dir))return null;
   // SafeFile rejects a listed path that leaves the batch; a listed file must still have its size.
-  var listed=m.Files.Select(f=>{var path=Path.GetFullPath(CaptureSession.SafeFile(dir,f.Path));return f.Hash.Length==64&&new FileInfo(path).Length==f.Bytes?path:throw new InvalidDataException("Fichier de récupération modifié.");}).ToHashSet();
-  return files.All(f=>listed.Contains(Path.GetFullPath(f))||Metadata.Contains(Path.GetRelativePath(dir,f)))?(m,bytes,false):null;
+  var listed=marker.Files.Select(f=>{var path=Path.GetFullPath(CaptureSession.SafeFile(dir,f.Path));return f.Hash.Length==64&&new FileInfo(path).Length==f.Bytes?path:throw new InvalidDataException("Fichier de récupération modifié.");}).ToHashSet();
+  return files.All(f=>listed.Contains(Path.GetFullPath(f))||Metadata.Contains(Path.GetRelativePath(dir,f)))?(marker,bytes,false):null;
  }catch(Exception){return null;}}
  static RecoveryMarker Read(string path)=>JsonSerializer.Deserialize<RecoveryMarker>(File.ReadAllText(path))??throw new InvalidDataException("Marqueur vide.");
  /// <summary>
