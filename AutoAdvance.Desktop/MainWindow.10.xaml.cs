@@ -23,10 +23,10 @@ public partial class MainWindow
         // SessionScenario keeps the state that the wait predicates and helper methods read between
         // steps.
         var test=new SessionScenario();
-        var version=RuntimeInformation.ProcessArchitecture.ToString();
+        var architecture=RuntimeInformation.ProcessArchitecture.ToString();
         // Including the process architecture in the file name keeps runs on different
         // architectures from overwriting each other's reports.
-        test.reportPath=Path.Combine(Paths.Workspace,"diagnostics","polish-recovery-tests-"+version+".txt");
+        test.reportPath=Path.Combine(Paths.Workspace,"diagnostics","polish-recovery-tests-"+architecture+".txt");
         test.report=[];
         // A new GUID folder per run keeps batches from earlier runs out of the retention counts.
         test.root=Path.Combine(Paths.Data,"polish-recovery-"+Guid.NewGuid().ToString("N"));

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         var menu = PreferencesTests.Visuals<Menu>(window).Single();
         var tools = (MenuItem)menu.Items[0];
         tools.ApplyTemplate();
-        var popup = (Popup)((Control)tools).Template.FindName("PART_Popup", tools);
+        var popup = (Popup)tools.Template.FindName("PART_Popup", tools);
         var report = new List<string>();
         tools.SubmenuOpened += (_, _) => report.Add("OPENED");
         tools.SubmenuClosed += (_, _) => report.Add("CLOSED");
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         await Task.Delay(150);
         report.Add($"DEFAULT menu={tools.IsSubmenuOpen} focus={tools.IsKeyboardFocusWithin} captured={Mouse.Captured?.GetType().Name}");
         // The popup child of the default template is captured only while the popup is still open.
-        popup = (Popup)((Control)tools).Template.FindName("PART_Popup", tools);
+        popup = (Popup)tools.Template.FindName("PART_Popup", tools);
         if (popup.IsOpen) PreferencesTests.CaptureElement((FrameworkElement)popup.Child, "image-edits-regression-popup-probe.png");
         tools.IsSubmenuOpen = false;
         File.WriteAllLines(Path.Combine(Paths.Workspace, "diagnostics", "image-edits-regression-popup-probe.txt"), report);
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         // The applied language and theme are read before Save, because saving must only persist
         // them for the next launch and leave the current ones in place.
         var expectedLanguage = L.Language; var expectedTheme = Theme.Effective;
-        preferences.SaveButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        preferences.SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         // The manifest is compared as serialized JSON against the snapshot, so any change to IDs,
         // names or order in the active batch fails the check.
         PreferencesTests.Check(L.Language == expectedLanguage && Theme.Effective == expectedTheme && JsonSerializer.Serialize(window._session!.Manifest()) == snapshot, "preference save deferred without replacing batch");

@@ -6,12 +6,10 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using WpfMediaColor = System.Windows.Media.Color;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using AutoAdvance.Core;
 using Microsoft.Win32;
-using TocalImage = AutoAdvance.Core.PoolImage;
 namespace AutoAdvance.Desktop;
 public partial class MainWindow : Window
 {
@@ -55,23 +53,23 @@ public partial class MainWindow : Window
         var report = new List<string> { $"{DateTimeOffset.Now:o} {BuildLabel} {architecture} UI thread={Environment.CurrentManagedThreadId}; synthetic only" }; void Check(bool ok, string name) => MainWindow.Check(ok, name, report);
         // Unhandled dispatcher exceptions are counted and marked handled so the test keeps going.
         // The total must still be zero at the end.
-        var unhandled = 0; System.Windows.Application.Current.DispatcherUnhandledException += (_, args) => { unhandled++; args.Handled = true; };
+        var unhandled = 0; Application.Current.DispatcherUnhandledException += (_, args) => { unhandled++; args.Handled = true; };
         // Test windows come from the race scenario's factory, which writes each window's settings
         // under this run's root and offers only the synthetic source.
-        var source = new TwainSource("SYNTHETIC HELD SOURCE", "x86", "legacy"); var windows = new PreviewRaceScenario { root = root, source = source };
-        var fixtures = windows.fixtures = new string[3];
+        var source = new TwainSource("SYNTHETIC HELD SOURCE", "x86", "legacy"); var scenario = new PreviewRaceScenario { root = root, source = source };
+        var fixtures = scenario.fixtures = new string[3];
         for (var i = 0; i < fixtures.Length; i++)
         {
             fixtures[i] = Path.Combine(root, "synthetic" + i + ".bmp");
             // Each fixture is one flat byte value, 30, 80 or 130, so its average luma equals that
             // value exactly. 640 × 480 × 3 is 921,600 bytes at a stride of 1,920.
             var pixels = Enumerable.Repeat((byte)(30 + i * 50), 640 * 480 * 3).ToArray();
-            var bmp = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, pixels, 640 * 3);
+            var bmp = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, pixels, 640 * 3);
             var enc = new BmpBitmapEncoder(); enc.Frames.Add(BitmapFrame.Create(bmp)); using var f = File.Create(fixtures[i]); enc.Save(f);
         }
         foreach (var preset in new[] { false, true })
         {
-            var w = windows.CreateWindow("live-" + preset, preset); w.Show(); await Wait(() => w.SourceBox.Items.Count == 2);
+            var w = scenario.CreateWindow("live-" + preset, preset); w.Show(); await Wait(() => w.SourceBox.Items.Count == 2);
             w.SourceBox.SelectedItem = source; Check(w._sources.Verified, "synthetic source selected and verified");
             // RunContinuationsAsynchronously stops SetResult from running the waiting side inline
             // on the thread that completes the source.
@@ -79,7 +77,7 @@ public partial class MainWindow : Window
             var release = Enumerable.Range(0, 3).Select(_ => new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously)).ToArray();
             // The injected capture is the synthetic worker of CaptureCycleScenario: cycles 0 to 2 each
             // emit one fixture twice from a worker thread, the fourth start reports cancelled.
-            var cycles = new CaptureCycleScenario { w = w, scenario = windows, arrived = arrived, release = release }; w._acquireOverride = cycles.SyntheticCapture;
+            var cycles = new CaptureCycleScenario { w = w, scenario = scenario, arrived = arrived, release = release }; w._acquireOverride = cycles.SyntheticCapture;
             var capture = w.CaptureLoop();
             for (var n = 0; n < 3; n++)
             {
@@ -118,11 +116,11 @@ public partial class MainWindow : Window
             w.Close();
         }
         // Editor target branch/stale markers with synthetic files only.
-        var race = windows.CreateWindow("races", false); race.Show(); race.AddImage(fixtures[0], "Synthetic", null); race.AddImage(fixtures[1], "Synthetic", null); await race.RefreshEditedThumbnails();
+        var race = scenario.CreateWindow("races", false); race.Show(); race.AddImage(fixtures[0], "Synthetic", null); race.AddImage(fixtures[1], "Synthetic", null); await race.RefreshEditedThumbnails();
         var first = race._session.Images[0]; var other = race._session.Images[1]; var good = race._thumbnails[first.Id];
         // Each render request is parked with its own flat 160-luma frame. The test then completes
         // them in any order it chooses.
-        var pending = new List<(TaskCompletionSource<BitmapSource> Task, BitmapSource Frame)>(); race._thumbnailOverride = (_, _, _, _) => { TaskCompletionSource<BitmapSource> t = new(TaskCreationOptions.RunContinuationsAsynchronously); BitmapSource f = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)160, 640 * 480 * 3).ToArray(), 640 * 3); f.Freeze(); pending.Add((t, f)); return t.Task; };
+        var pending = new List<(TaskCompletionSource<BitmapSource> Task, BitmapSource Frame)>(); race._thumbnailOverride = (_, _, _, _) => { TaskCompletionSource<BitmapSource> t = new(TaskCreationOptions.RunContinuationsAsynchronously); BitmapSource f = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, Enumerable.Repeat((byte)160, 640 * 480 * 3).ToArray(), 640 * 3); f.Freeze(); pending.Add((t, f)); return t.Task; };
         race._session.CommitEdits(first.Id, new[] { ImageOperation.Create("brightness", 20, "manual") }, false); race.Render();
         // Two requests are expected, one per card, after the recipe change.
         await Wait(() => pending.Count == 2); Check(ReferenceEquals(race._thumbnails[first.Id], good) && race.PreviewState(first) == L.T("PreviewStalePending"), "valid old thumbnail retained and explicitly stale during recipe change");
@@ -175,22 +173,22 @@ public partial class MainWindow : Window
         File.Move(original + ".held", original); race.RefreshPreviewsClick(race, new RoutedEventArgs()); await race.RefreshEditedThumbnails();
         // Diagnostics must carry image identity, thread and stack fields but neither the root path
         // nor a .bmp file name.
-        var errors = race.LogBox.Text.Split('\n').Where(line => line.Contains("PREVIEW_ERROR")).ToArray(); Check(errors.Length > 0 && errors.All(line => line.Contains(first.Id.ToString("N")) && windows.IsRedactedDiagnostic(line)), "sanitized preview diagnostics include identity, threads and stack methods without file paths/content");
+        var errors = race.LogBox.Text.Split('\n').Where(line => line.Contains("PREVIEW_ERROR")).ToArray(); Check(errors.Length > 0 && errors.All(line => line.Contains(first.Id.ToString("N")) && scenario.IsRedactedDiagnostic(line)), "sanitized preview diagnostics include identity, threads and stack methods without file paths/content");
         // Race identity: movement/additional rendering/deletion and a same-GUID
         // new or reloaded session must reject completions from their old work.
-        TaskCompletionSource<BitmapSource>? held = null; BitmapSource? heldFrame = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)180, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
+        TaskCompletionSource<BitmapSource>? held = null; BitmapSource? heldFrame = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, Enumerable.Repeat((byte)180, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
         race.QueueThumbnail(first, true); await Wait(() => held is not null); var stale = held!; var staleFrame = heldFrame!;
         // Moving the card changes its slot identity while its render is still held.
         race._session.MoveOrSwap(race._session.Id, first.Id, race._session.OrganizationSlot(first.Slot), race._session.OrganizationSlot(1));
         race._thumbnailOverride = null; race.Render(); await race.RefreshEditedThumbnails(); stale.SetResult(staleFrame); await Task.Delay(50);
         Check(race._thumbnailRecipes[first.Id] == race.PreviewKey(race._session.Images.Single(i => i.Id == first.Id), race._session.History(first.Id)), "move pending render rejected by slot identity; current card committed");
-        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)170, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
+        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, Enumerable.Repeat((byte)170, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
         race.QueueThumbnail(race._session.Images.Single(i => i.Id == other.Id), true); await Wait(() => held is not null);
         stale = held!; staleFrame = heldFrame!; race._session.Delete(first.Id, false); race.Render(); race._thumbnailOverride = null; stale.SetResult(staleFrame); await Task.Delay(50);
         Check(!race._thumbnails.ContainsKey(first.Id), "late deleted-image completion cannot resurrect card");
         race._session.Undo(); race.Render(); await race.RefreshEditedThumbnails();
         Check(race._session.Images.Any(i => i.Id == first.Id) && race._thumbnails.ContainsKey(first.Id), "delete/undo restores occupied thumbnail by image identity");
-        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)190, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
+        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, Enumerable.Repeat((byte)190, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
         race.QueueThumbnail(race._session.Images.Single(i => i.Id == first.Id), true); await Wait(() => held is not null);
         // The prior root is kept so the same session GUID can be recovered later.
         stale = held!; staleFrame = heldFrame!; var priorRoot = race._session.Root; race.NewSession(); stale.SetResult(staleFrame); await Task.Delay(80);
@@ -199,14 +197,14 @@ public partial class MainWindow : Window
         // recovered session owns the previews.
         race._thumbnailOverride = null; race.CancelPreviews(); race._session.Dispose(); race._session = CaptureSession.Recover(priorRoot); race._selected = null; race.Render(); await race.RefreshEditedThumbnails();
         Check(race._session.Images.Count == 2 && race._thumbnails.Count == 2, "recovered session regenerates previews without losing images");
-        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)210, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
+        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, Enumerable.Repeat((byte)210, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
         race.QueueThumbnail(race._session.Images[0], true); await Wait(() => held is not null); stale = held!; staleFrame = heldFrame!;
         // The caches are cleared so the recovered thumbnail is freshly produced. The late
         // completion is released only after that.
         race.CancelPreviews(); race._session.Dispose(); race._session = CaptureSession.Recover(priorRoot); race._thumbnails.Clear(); race._thumbnailRecipes.Clear(); race._thumbnailOverride = null;
         race.Render(); await race.RefreshEditedThumbnails(); var recoveredThumb = race._thumbnails[race._session.Images[0].Id]; stale.SetResult(staleFrame);
         await Task.Delay(50); Check(ReferenceEquals(recoveredThumb, race._thumbnails[race._session.Images[0].Id]), "recover same GUID rejects late prior session-object completion");
-        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null, Enumerable.Repeat((byte)220, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
+        held = null; race._thumbnailOverride = (_, _, _, _) => { held = new(TaskCreationOptions.RunContinuationsAsynchronously); heldFrame = BitmapSource.Create(640, 480, 96, 96, PixelFormats.Bgr24, null, Enumerable.Repeat((byte)220, 640 * 480 * 3).ToArray(), 640 * 3); heldFrame.Freeze(); return held.Task; };
         race.QueueThumbnail(race._session.Images[0], true); await Wait(() => held is not null); stale = held!; staleFrame = heldFrame!;
         // The late completion is released after Close, when the session and controls must no
         // longer change.
@@ -220,7 +218,7 @@ public partial class MainWindow : Window
         {
             // The language and theme are applied before the window is built, so it starts in that
             // combination.
-            L.Apply(language); Theme.Apply(theme); var w = windows.CreateWindow("layout-" + language + theme + size.Item1, false); w.Width = size.Item1; w.Height = size.Item2; w.Show();
+            L.Apply(language); Theme.Apply(theme); var w = scenario.CreateWindow("layout-" + language + theme + size.Item1, false); w.Width = size.Item1; w.Height = size.Item2; w.Show();
             w.AddImage(layoutPattern, "Synthetic layout", null);
             await w.RefreshEditedThumbnails(); w.UpdateLayout(); Check(w.ToolsMenu.Items.Contains(w.AdjustButton) && w.ToolsMenu.Items.Contains(w.PreferencesButton) && w.CaptureFooter.ActualHeight <= 30, "Tools menu routes and thin footer " + language + theme + size);
             Click(w.AdjustButton); var editor = w.OwnedWindows.OfType<AdjustmentWindow>().Single(); editor.Width = size.Item1; editor.Height = size.Item2; await Wait(() => !editor.Rendering && editor.Preview.Source is not null); editor.UpdateLayout();

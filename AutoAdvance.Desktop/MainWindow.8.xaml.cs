@@ -33,8 +33,8 @@ public partial class MainWindow : Window
             // the file.
             foreach (var (content, lang, theme) in new[] { ("{\"Language\":\"fr\"}", "fr", "dark"), ("{\"Theme\":\"light\"}", "en", "light"), ("{\"Language\":\"bad\",\"Theme\":\"bad\"}", "en", "dark") })
             {
-                File.WriteAllText(configPath, content); var valid = BrokerSettings.Load(configPath);
-                Check(valid.Language == lang && valid.Theme == theme && File.ReadAllText(configPath) == content, "individual missing/invalid fields: intentional fallback without write");
+                File.WriteAllText(configPath, content); var loaded = BrokerSettings.Load(configPath);
+                Check(loaded.Language == lang && loaded.Theme == theme && File.ReadAllText(configPath) == content, "individual missing/invalid fields: intentional fallback without write");
             }
             foreach (var language in new[] { "fr", "en", "es" })
             foreach (var themeValue in new[] { "light", "dark", "system" })
@@ -43,8 +43,8 @@ public partial class MainWindow : Window
                 // file being rewritten.
                 var content = $"{{ \"Language\":\"{language}\", \"Theme\":\"{themeValue}\", \"future\": {{\"n\":42}} }}";
                 File.WriteAllText(configPath, content);
-                var valid = BrokerSettings.Load(configPath);
-                Check(valid.Language == language && valid.Theme == themeValue && File.ReadAllText(configPath) == content, "explicit preferences byte-preserved " + language + themeValue);
+                var loaded = BrokerSettings.Load(configPath);
+                Check(loaded.Language == language && loaded.Theme == themeValue && File.ReadAllText(configPath) == content, "explicit preferences byte-preserved " + language + themeValue);
             }
             File.WriteAllText(configPath, "{\"future\":{\"n\":42}}");
             var absent = BrokerSettings.Load(configPath);

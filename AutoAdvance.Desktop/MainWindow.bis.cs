@@ -210,8 +210,8 @@ namespace AutoAdvance.Desktop
                 // caller.
                 using var session = new CaptureSession(store, DentalTemplates.Bitewings());
                 session.UseCurrentOutput();
-                session.AddFile(input, metadata, "SYNTHETIC", null, null, null, null);
-                await EditedImages.ExportCurrent(session, Path.Combine(root, "exports"), default);
+                session.AddFile(input, metadata, "SYNTHETIC");
+                await EditedImages.ExportCurrent(session, Path.Combine(root, "exports"));
                 return session.Root;
             }
 
@@ -338,7 +338,7 @@ namespace AutoAdvance.Desktop
                 var config = Path.Combine(root, label + ".json");
                 var settings = new BrokerSettings { RelaunchSeconds = 1 };
                 if (preset)
-                    settings.CapturePresets = [new CapturePreset(source, Guid.NewGuid(), [ImageOperation.Create("brightness", 20, "manual", null)], null)];
+                    settings.CapturePresets = [new CapturePreset(source, Guid.NewGuid(), [ImageOperation.Create("brightness", 20, "manual")])];
                 CaptureSession.AtomicJson(config, settings);
                 return new MainWindow(null, () => Task.FromResult<IReadOnlyList<TwainSource>>([source]), config, Path.Combine(root, label)) { Width = 1000, Height = 650 };
             }
