@@ -171,17 +171,17 @@ public partial class App : System.Windows.Application
                     return;
                 }
                 using var hostProcess = System.Diagnostics.Process.GetProcessById(int.Parse(Arg("--host-pid")));
-                var app = new MainWindow(broker);
-                MainWindow = app;
-                HostWindow.Attach(app, Arg("--host-window"), Arg("--host-window-pid"));
-                app.Closed += (_, _) => Shutdown();
-                app.Show();
+                var mainWindow = new MainWindow(broker);
+                MainWindow = mainWindow;
+                HostWindow.Attach(mainWindow, Arg("--host-window"), Arg("--host-window-pid"));
+                mainWindow.Closed += (_, _) => Shutdown();
+                mainWindow.Show();
                 // Races the host process exit against the broker lifetime. If the host dies first,
                 // the window is told so that BrokerLifetime can finish. Awaiting BrokerLifetime
                 // keeps the using-scoped broker and process handle alive until then.
                 var hostExit = hostProcess.WaitForExitAsync();
-                if (await Task.WhenAny(app.BrokerLifetime, hostExit) == hostExit) app.HostDisconnected();
-                await app.BrokerLifetime;
+                if (await Task.WhenAny(mainWindow.BrokerLifetime, hostExit) == hostExit) mainWindow.HostDisconnected();
+                await mainWindow.BrokerLifetime;
                 return;
             }
             new MainWindow().Show();

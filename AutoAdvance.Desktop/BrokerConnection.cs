@@ -52,8 +52,8 @@ internal sealed class BrokerConnection : IDisposable
         if(_sent)throw new InvalidOperationException("Ce lot a deja ete fige.");
         if(File.Exists(Path.Combine(session.Root,"delivery.json")))throw new InvalidOperationException("Ce lot a déjà été préparé pour un hôte. Consultez delivery.json et importez uniquement les images non distribuées dans un nouveau lot; aucun retransfert automatique.");
         var total=session.Images.Count;if(total<1||total>1000)throw new IOException("Le lot doit contenir de 1 a 1000 images.");
-        using var guard=session.PrepareOutput();var payloads=new List<byte[]>();long accepted=0;var m=session.Manifest();
-        var ordered=m.Images.OrderBy(i=>i.Slot).ToArray();var ledger=new List<object>();
+        using var guard=session.PrepareOutput();var payloads=new List<byte[]>();long accepted=0;var manifest=session.Manifest();
+        var ordered=manifest.Images.OrderBy(i=>i.Slot).ToArray();var ledger=new List<object>();
         foreach(var image in ordered)
         {
             // The estimate is the row size rounded up to a multiple of 4 bytes, times the height,
@@ -67,21 +67,21 @@ internal sealed class BrokerConnection : IDisposable
             using(var f=File.OpenRead(CaptureSession.SafeFile(session.Root,image.FileName)))if(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(f))!=image.Sha256)throw new IOException("Original modifie; transfert refuse.");
             // When the output variant is "Original", the history cursor is reset to 0 before
             // rendering. Single throws unless exactly one history matches the image.
-            var h=m.ImageHistories.Single(h=>h.ImageId==image.Id);var variant=m.OutputVariant=="Original"?h with{Cursor=0}:h;
-            var frame=await EditedImages.RenderAsync(session.Root,image,variant,_deadline.Token);
+            var history=manifest.ImageHistories.Single(h=>h.ImageId==image.Id);var outputHistory=manifest.OutputVariant=="Original"?history with{Cursor=0}:history;
+            var frame=await EditedImages.RenderAsync(session.Root,image,outputHistory,_deadline.Token);
             var raster=await Task.Run(()=>_memoryTransfer?MemoryRaster(frame):NativeDib(frame),_deadline.Token);var hash=await Task.Run(()=>EditedImages.PixelHash(frame),_deadline.Token);
-            ledger.Add(new{image.Id,image.Sequence,image.EventId,image.FileName,image.Sha256,variant=m.OutputVariant,history=h,beforeCursor=variant.Cursor,ordinal=1,raster=hash,pixel=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raster))});
+            ledger.Add(new{image.Id,image.Sequence,image.EventId,image.FileName,image.Sha256,variant=manifest.OutputVariant,history,beforeCursor=outputHistory.Cursor,ordinal=1,raster=hash,pixel=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raster))});
             // This reads the bit-depth field of the raster header: offset 12 in the Memory header
             // and offset 14 in the Native header. A depth of 24 counts as RGB and every other
             // depth counts as Gray.
-            int rawHeader=_memoryTransfer?BinaryPrimitives.ReadInt32LittleEndian(raster.AsSpan(12))
+            int headerDepth=_memoryTransfer?BinaryPrimitives.ReadInt32LittleEndian(raster.AsSpan(12))
                 :BinaryPrimitives.ReadUInt16LittleEndian(raster.AsSpan(14));
-            if(_pixelType!="Any"&&_pixelType!=(rawHeader==24?"RGB":"Gray")||_bitDepth!="Any"&&_bitDepth!=rawHeader.ToString())throw new NotSupportedException("Une image ne correspond pas au type/profondeur négocié par l'hôte. Lot conservé, aucune conversion implicite.");
+            if(_pixelType!="Any"&&_pixelType!=(headerDepth==24?"RGB":"Gray")||_bitDepth!="Any"&&_bitDepth!=headerDepth.ToString())throw new NotSupportedException("Une image ne correspond pas au type/profondeur négocié par l'hôte. Lot conservé, aucune conversion implicite.");
             // The budget is charged with the real raster length, not the earlier estimate.
             accepted+=raster.Length;if(accepted>512L*1024*1024)throw new IOException("Lot de transfert limité à 512 Mio.");
             payloads.Add(raster);
         }
-        var journal=new DeliveryJournal(session,ledger,m.OutputVariant,_memoryTransfer?"Memory":"Native",ordered.Length,_connection);
+        var journal=new DeliveryJournal(session,ledger,manifest.OutputVariant,_memoryTransfer?"Memory":"Native",ordered.Length,_connection);
         // The "ready" journal entry and the sent flag are written before any byte goes to the
         // host. A failed write therefore still leaves the batch marked as prepared, and the
         // delivery.json check above blocks any resend.

@@ -36,7 +36,7 @@ public sealed class ConfigWindow : Window
         Width = 600; Height = 650; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         SetResourceReference(BackgroundProperty, "Surface"); SetResourceReference(ForegroundProperty, "Text");
         DockPanel root = new() { Margin = new Thickness(24) }; Content = root;
-        StackPanel actions = new() { }; DockPanel.SetDock(actions, Dock.Bottom); root.Children.Add(actions);
+        StackPanel actions = new(); DockPanel.SetDock(actions, Dock.Bottom); root.Children.Add(actions);
         Notice.Text = reason ?? ""; actions.Children.Add(Notice);
         SaveButton.Content = L.T("Save"); SaveButton.IsEnabled = !ReadOnly; actions.Children.Add(SaveButton);
         CloseButton.Content = L.T("ClosePreview"); CloseButton.IsCancel = true;

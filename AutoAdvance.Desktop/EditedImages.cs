@@ -22,8 +22,8 @@ internal static class EditedImages
         private readonly byte[] _interactivePixels;
         private readonly int _stride;
         private readonly int _interactiveStride;
-        private readonly int _iw;
-        private readonly int _ih;
+        private readonly int _interactiveWidth;
+        private readonly int _interactiveHeight;
         private readonly PoolImage _image;
         internal BitmapSource Original { get; }
         internal OriginalSnapshot(BitmapSource original, PoolImage image)
@@ -31,7 +31,7 @@ internal static class EditedImages
             Original = original; _image = image;
             // Stride rounds bits up to whole bytes per row, for example 1001 px at 1 bpp needs 126
             // bytes.
-            int w = original.PixelWidth; _stride = (w * original.Format.BitsPerPixel + 7) / 8;
+            _stride = (original.PixelWidth * original.Format.BitsPerPixel + 7) / 8;
             _pixels = new byte[checked(_stride * original.PixelHeight)];
             original.CopyPixels(_pixels, _stride, 0);
             // A bounded full-frame preview keeps cumulative effects spatially coherent while bounding memory.
@@ -39,16 +39,16 @@ internal static class EditedImages
             double s = Math.Min(1, 768.0 / Math.Max(original.PixelWidth, original.PixelHeight));
             // The scale factor keeps the longer edge at most 768; for example 4000x3000 gives
             // s=0.192 and a 768x576 preview, and each edge is at least 1.
-            _iw = Math.Max(1, (int)(original.PixelWidth * s)); _ih = Math.Max(1, (int)(original.PixelHeight * s));
-            var f = original.Format; int bpp = f.BitsPerPixel / 8;
+            _interactiveWidth = Math.Max(1, (int)(original.PixelWidth * s)); _interactiveHeight = Math.Max(1, (int)(original.PixelHeight * s));
+            int bpp = original.Format.BitsPerPixel / 8;
             // Formats other than 1-3 whole bytes per pixel, or frames already within 768 px, share
             // the full-size buffer instead of a reduced copy.
-            if (s == 1 || bpp is not (1 or 2 or 3)) { _iw = original.PixelWidth; _ih = original.PixelHeight; _interactiveStride = _stride; _interactivePixels = _pixels; return; }
-            _interactiveStride = _iw * bpp; _interactivePixels = new byte[_interactiveStride * _ih];
+            if (s == 1 || bpp is not (1 or 2 or 3)) { _interactiveWidth = original.PixelWidth; _interactiveHeight = original.PixelHeight; _interactiveStride = _stride; _interactivePixels = _pixels; return; }
+            _interactiveStride = _interactiveWidth * bpp; _interactivePixels = new byte[_interactiveStride * _interactiveHeight];
             // Nearest-neighbour downsample: each preview pixel copies the source pixel at the
             // scaled row and column, so 2000x1500 at s=0.384 gives 768x576, and preview row 100
             // reads source row 100*1500/576 = 260.
-            for (int y = 0; y < _ih; y++) for (int x = 0; x < _iw; x++) Buffer.BlockCopy(_pixels, y * original.PixelHeight / _ih * _stride + x * original.PixelWidth / _iw * bpp, _interactivePixels, y * _interactiveStride + x * bpp, bpp);
+            for (int y = 0; y < _interactiveHeight; y++) for (int x = 0; x < _interactiveWidth; x++) Buffer.BlockCopy(_pixels, y * original.PixelHeight / _interactiveHeight * _stride + x * original.PixelWidth / _interactiveWidth * bpp, _interactivePixels, y * _interactiveStride + x * bpp, bpp);
         }
         internal Task<BitmapSource> RenderAsync(ImageHistory history, bool exact, CancellationToken token) => Task.Run(async () =>
         {
@@ -59,8 +59,8 @@ internal static class EditedImages
             history.Validate(_image.Id, _image.Sha256); if (history.Neutral) return Original; int bytes = Original.Format.BitsPerPixel == 24 ? 3 : 1;
             // The size limit uses the recorded metadata at full resolution even for previews, so
             // an image that cannot be exported is refused interactively too.
-            if ((long)_image.Metadata.Width * _image.Metadata.Height * bytes > 16_000_000) throw new NotSupportedException(L.T("EditSizeLimit"));
-            int w = exact ? Original.PixelWidth : _iw, h = exact ? Original.PixelHeight : _ih, stride = exact ? _stride : _interactiveStride;
+            if ((long)_image.Metadata.Width * _image.Metadata.Height * bytes > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
+            int w = exact ? Original.PixelWidth : _interactiveWidth, h = exact ? Original.PixelHeight : _interactiveHeight, stride = exact ? _stride : _interactiveStride;
             var pixels = ImageProcessor.Process(exact ? _pixels : _interactivePixels, w, h, stride, Original.Format.ToString(), history, token);
             var result = BitmapSource.Create(w, h, Original.DpiX, Original.DpiY, Original.Format, Original.Palette, pixels, stride);
             result.Freeze(); return result;
@@ -134,8 +134,8 @@ internal static class EditedImages
         // with the serialised recipe, so any recipe change misses.
         file.Position = 0; var key = image.Sha256 + JsonSerializer.Serialize(recipe);
         if (key == _key && _cached is not null) return _cached;
-        int est = image.Metadata.BitsPerPixel == 24 ? 3 : 1;
-        if (!recipe.Neutral && (long)image.Metadata.Width * image.Metadata.Height * est > 16_000_000) throw new NotSupportedException(L.T("EditSizeLimit"));
+        int samplesPerPixel = image.Metadata.BitsPerPixel == 24 ? 3 : 1;
+        if (!recipe.Neutral && (long)image.Metadata.Width * image.Metadata.Height * samplesPerPixel > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
         var frame = BrokerConnection.DeliveryFrame(file);
         // Decoded dimensions and depth must match the recorded metadata, so a replaced file with
         // an equal hash cannot reach processing with mismatched geometry.
@@ -146,7 +146,7 @@ internal static class EditedImages
         if (recipe.Neutral) { token.ThrowIfCancellationRequested(); return neutralEdge > 0 ? Small(frame, neutralEdge) : Detach(frame); }
         if (frame.Format != PixelFormats.Gray8 && frame.Format != PixelFormats.Gray16 && frame.Format != PixelFormats.Rgb24 && frame.Format != PixelFormats.Bgr24) throw new NotSupportedException(L.T("EditInvalid"));
         int bytesPerPixel = frame.Format == PixelFormats.Rgb24 || frame.Format == PixelFormats.Bgr24 ? 3 : 1;
-        if ((long)frame.PixelWidth * frame.PixelHeight * bytesPerPixel > 16_000_000) throw new NotSupportedException(L.T("EditSizeLimit"));
+        if ((long)frame.PixelWidth * frame.PixelHeight * bytesPerPixel > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
         int stride = checked((frame.PixelWidth * frame.Format.BitsPerPixel + 7) / 8);
         var pixels = new byte[checked(stride * frame.PixelHeight)]; frame.CopyPixels(pixels, stride, 0);
         pixels = ImageProcessor.Process(pixels, frame.PixelWidth, frame.PixelHeight, stride, frame.Format.ToString(), recipe, token);

@@ -74,14 +74,14 @@ internal static class HostResults
         var retained = 0;
         foreach (var receipt in receipts.OrderBy(r => r.Architecture).ThenBy(r => r.CaseName).ThenBy(r => r.Round))
         {
-            var session = Path.GetFullPath(receipt.SessionRoot);
+            var sessionRoot = Path.GetFullPath(receipt.SessionRoot);
             // The trailing separator stops a sibling such as "sessions-old" from passing the
             // prefix test.
-            if (!session.StartsWith(Path.Combine(root, "sessions") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!sessionRoot.StartsWith(Path.Combine(root, "sessions") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new Exception("Receipt outside synthetic sessions.");
             }
-            var manifest = JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(CaptureSession.SafeFile(session,"session.json")))!;
+            var manifest = JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(CaptureSession.SafeFile(sessionRoot,"session.json")))!;
             // "gray16" and "memory-negotiated" run with a one-image pool; every other case uses
             // four.
             var expectedPool = receipt.CaseName is "gray16" or "memory-negotiated" ? 1 : 4;
@@ -91,19 +91,19 @@ internal static class HostResults
             }
             foreach (var image in manifest.Images)
             {
-                using var stream = File.OpenRead(CaptureSession.SafeFile(session,image.FileName));
+                using var stream = File.OpenRead(CaptureSession.SafeFile(sessionRoot,image.FileName));
                 if (Convert.ToHexString(SHA256.HashData(stream)) != image.Sha256)
                 {
                     throw new Exception("Synthetic original SHA-256 changed.");
                 }
                 retained++;
             }
-            var deliveryPath = Path.Combine(session, "delivery.json");
+            var deliveryPath = Path.Combine(sessionRoot, "delivery.json");
             // These cases must be refused before queuing: an error journal and no delivery journal
             // are required, and the remaining journal checks do not apply.
             if (receipt.CaseName is "gray16" or "memory-mismatch")
             {
-                if (File.Exists(deliveryPath) || !File.Exists(Path.Combine(session, "delivery-error.json")))
+                if (File.Exists(deliveryPath) || !File.Exists(Path.Combine(sessionRoot, "delivery-error.json")))
                 {
                     throw new Exception("Rejected queue was marked deliverable.");
                 }
@@ -119,37 +119,37 @@ internal static class HostResults
             var skip = receipt.Round > 0 ? 0 : receipt.CaseName == "skip" ? 4
                 : receipt.CaseName is "memory-partial" or "memory-one-cancel" or "memory-skip" ? 1 : 0;
             using var delivery = JsonDocument.Parse(File.ReadAllText(deliveryPath));
-            var root1 = delivery.RootElement;
-            var acknowledged = root1.GetProperty("acknowledged").EnumerateArray().Select(e => e.GetGuid()).ToArray();
-            var skipped1 = root1.GetProperty("skipped").EnumerateArray().Select(e => e.GetGuid()).ToArray();
+            var journal = delivery.RootElement;
+            var acknowledged = journal.GetProperty("acknowledged").EnumerateArray().Select(e => e.GetGuid()).ToArray();
+            var skipped = journal.GetProperty("skipped").EnumerateArray().Select(e => e.GetGuid()).ToArray();
             var canonical = manifest.Images.OrderBy(i => i.Slot).Select(i => i.Id).ToArray();
             // In "memory-skip" the first image is skipped, so the 3 ACKs are slots 2 to 4 in
             // canonical slot order.
             var expected = receipt.CaseName == "memory-skip" ? canonical.Skip(1).Take(ack) : canonical.Take(ack);
-            if (root1.GetProperty("schema").GetInt32() != 2 || root1.GetProperty("expected").GetInt32() != expectedPool || root1.GetProperty("pending").GetInt32() != expectedPool - ack
-                || !acknowledged.SequenceEqual(expected) || !skipped1.SequenceEqual(canonical.Take(skip)))
+            if (journal.GetProperty("schema").GetInt32() != 2 || journal.GetProperty("expected").GetInt32() != expectedPool || journal.GetProperty("pending").GetInt32() != expectedPool - ack
+                || !acknowledged.SequenceEqual(expected) || !skipped.SequenceEqual(canonical.Take(skip)))
             {
                 throw new Exception($"Delivery journal mismatch: {receipt.Architecture} {receipt.CaseName}/{receipt.Round}.");
             }
-            if (root1.GetProperty("mechanism").GetString() != (receipt.CaseName.StartsWith("memory-") ? "Memory" : "Native"))
+            if (journal.GetProperty("mechanism").GetString() != (receipt.CaseName.StartsWith("memory-") ? "Memory" : "Native"))
             {
                 throw new Exception("Journal mechanism disagrees with host.");
             }
-            if (root1.GetProperty("exportProtocol").GetInt32() != 1 || root1.GetProperty("images").GetArrayLength() != expectedPool)
+            if (journal.GetProperty("exportProtocol").GetInt32() != 1 || journal.GetProperty("images").GetArrayLength() != expectedPool)
             {
                 throw new Exception("Missing frozen raster audit.");
             }
             // The recovery marker is "closed" exactly when every image was acknowledged and none
             // was skipped; both directions are checked.
-            if (JsonSerializer.Deserialize<RecoveryMarker>(File.ReadAllText(Path.Combine(session, "recovery.json")))!.State == "closed" != (ack == expectedPool && skip == 0))
+            if (JsonSerializer.Deserialize<RecoveryMarker>(File.ReadAllText(Path.Combine(sessionRoot, "recovery.json")))!.State == "closed" != (ack == expectedPool && skip == 0))
             {
                 throw new Exception("Recovery completion disagrees with all-ACK/no-skip proof.");
             }
-            foreach (var audit in root1.GetProperty("images").EnumerateArray())
+            foreach (var audit in journal.GetProperty("images").EnumerateArray())
             {
                 var image = manifest.Images.Single(i => i.Id == audit.GetProperty("Id").GetGuid());
-                var hist = JsonSerializer.Deserialize<ImageHistory>(audit.GetProperty("history").GetRawText())!;
-                hist.Validate(image.Id, image.Sha256);
+                var history = JsonSerializer.Deserialize<ImageHistory>(audit.GetProperty("history").GetRawText())!;
+                history.Validate(image.Id, image.Sha256);
                 if (audit.GetProperty("Sha256").GetString() != image.Sha256 || audit.GetProperty("pixel").GetString()!.Length != 64 || audit.GetProperty("raster").GetString()!.Length != 64)
                 {
                     throw new Exception("Invalid frozen hash audit.");
@@ -157,15 +157,15 @@ internal static class HostResults
                 // The variant checks run only when the environment names "Original" or "Current";
                 // a two-step history must then end at cursor 2, and the selected cursor is 2 for
                 // Current and 0 for Original.
-                var variant = System.Environment.GetEnvironmentVariable("AUTOADVANCE_EDITS_VARIANT");
+                var variant = Environment.GetEnvironmentVariable("AUTOADVANCE_EDITS_VARIANT");
                 if (variant is "Original" or "Current")
                 {
-                    if (audit.GetProperty("variant").GetString() != variant || hist.Steps.Length != 2 || hist.Cursor != 2 || audit.GetProperty("beforeCursor").GetInt32() != (variant == "Current" ? 2 : 0))
+                    if (audit.GetProperty("variant").GetString() != variant || history.Steps.Length != 2 || history.Cursor != 2 || audit.GetProperty("beforeCursor").GetInt32() != (variant == "Current" ? 2 : 0))
                     {
                         throw new Exception("Output choice/history audit changed.");
                     }
                 }
-                using var recovered = CaptureSession.Recover(session);
+                using var recovered = CaptureSession.Recover(sessionRoot);
                 var denied = false;
                 // A recovered session must refuse history selection with
                 // InvalidOperationException; any other exception propagates and fails the run.

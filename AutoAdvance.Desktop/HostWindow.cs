@@ -20,17 +20,17 @@ internal static class HostWindow
         {
             return false;
         }
-        var source = (nint)(nuint)hwnd;
+        var owner = (nint)(nuint)hwnd;
         // The handle must name a live window owned by the stated process, which guards against a
         // handle that was reused after the host window closed.
-        if (!IsWindow(source) || GetWindowThreadProcessId(source, out var source_pid) == 0 || source_pid != pid)
+        if (!IsWindow(owner) || GetWindowThreadProcessId(owner, out var ownerPid) == 0 || ownerPid != pid)
         {
             return false;
         }
         try
         {
             // Setting Owner can throw; either failure is reported as false rather than propagated.
-            new WindowInteropHelper(window).Owner = source;
+            new WindowInteropHelper(window).Owner = owner;
             return true;
         }
         catch (InvalidOperationException)
