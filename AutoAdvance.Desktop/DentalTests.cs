@@ -16,31 +16,31 @@ static class DentalTests
         List<string> report=[];
         DentalTemplate[] templates=DentalTemplates.All();
         foreach(DentalTemplate t in templates)t.Validate();
-        DentalTemplate periapical=templates[0],bitewings=templates[1];
-        bool geometry=bitewings.Slots.Length==18&&bitewings.Slots.Count(s=>s.Id.StartsWith("upper"))==7&&bitewings.Slots.Count(s=>s.Id.StartsWith("lower"))==7;
+        DentalTemplate bitewings=templates[0],fullMouth=templates[1];
+        bool geometry=fullMouth.Slots.Length==18&&fullMouth.Slots.Count(s=>s.Id.StartsWith("upper"))==7&&fullMouth.Slots.Count(s=>s.Id.StartsWith("lower"))==7;
         Check(geometry,"18 views = 7 upper + 4 BW + 7 lower");
-        Check(periapical.Slots.All(s=>s.Teeth.Any(t=>t/10 is 1 or 2)&&s.Teeth.Any(t=>t/10 is 3 or 4)),"Every BW covers both upper and lower FDI regions");
+        Check(bitewings.Slots.All(s=>s.Teeth.Any(t=>t/10 is 1 or 2)&&s.Teeth.Any(t=>t/10 is 3 or 4)),"Every BW covers both upper and lower FDI regions");
         // In FDI, quadrants 1 and 4 are the patient's right and go on the left half of a 1000-wide
         // canvas; quadrants 2 and 3 go on the right half.
-        Check(bitewings.Slots.All(s=>s.Teeth.All(t=>t/10==1||t/10==4)?s.X<500:!s.Teeth.All(t=>t/10==2||t/10==3)||s.X>500),"FDI right quadrants screen left, left quadrants screen right");
-        Check(bitewings.Slots.Where(s=>s.Id.StartsWith("upper")).All(s=>s.Y<190)&&bitewings.Slots.Where(s=>s.Id.StartsWith("lower")).All(s=>s.Y>=400),"Upper above lower");
-        Check(periapical.Slots.Single(s=>s.Order==0).X>periapical.Slots.Single(s=>s.Order==1).X,"Acquisition order differs from anatomical display order");
+        Check(fullMouth.Slots.All(s=>s.Teeth.All(t=>t/10==1||t/10==4)?s.X<500:!s.Teeth.All(t=>t/10==2||t/10==3)||s.X>500),"FDI right quadrants screen left, left quadrants screen right");
+        Check(fullMouth.Slots.Where(s=>s.Id.StartsWith("upper")).All(s=>s.Y<190)&&fullMouth.Slots.Where(s=>s.Id.StartsWith("lower")).All(s=>s.Y>=400),"Upper above lower");
+        Check(bitewings.Slots.Single(s=>s.Order==0).X>bitewings.Slots.Single(s=>s.Order==1).X,"Acquisition order differs from anatomical display order");
         // Valid FDI numbers are quadrants 1 to 4 with teeth 1 to 8, and quadrants 5 to 8 with
         // teeth 1 to 5. So 55 is valid, while 19, 56 and 86 are not.
         Check(new[]{11,18,21,28,31,38,41,48,51,55,61,65,71,75,81,85}.All(DentalTemplate.ValidTooth)&&new[]{0,10,19,20,29,39,49,50,56,66,76,86,91}.All(t=>!DentalTemplate.ValidTooth(t)),"Permanent/deciduous FDI limits");
         TemplateStore store=new TemplateStore(Path.Combine(root,"templates"));
-        DentalTemplate copy=periapical.Duplicate("Personnalisé");
+        DentalTemplate copy=bitewings.Duplicate("Personnalisé");
         DentalTemplate sample=store.Load(Path.Combine(Paths.Workspace,"docs","templates","example-bitewings.json"));
         Check(sample.Slots.Length==4,"Shipped example JSON validates and loads");
         string saved=store.Save(copy);
-        Check(store.Load(saved).Id==copy.Id&&copy.Id!=periapical.Id,"Duplicate/new stable ID and save/reload");
+        Check(store.Load(saved).Id==copy.Id&&copy.Id!=bitewings.Id,"Duplicate/new stable ID and save/reload");
         ExpectFailure(()=>(copy with{Id="../escape"}).Validate(),"Traversal ID rejected");
         ExpectFailure(()=>(copy with{Slots=Array.Empty<DentalSlot>()}).Validate(),"Empty fixed template rejected");
         ExpectFailure(()=>(copy with{SchemaVersion=99}).Validate(),"Unknown schema rejected");
         foreach(DentalSlot bad in new[]{copy.Slots[0] with{X=double.NaN},copy.Slots[0] with{Y=-1},copy.Slots[0] with{Width=1001},copy.Slots[0] with{Teeth=[19]},copy.Slots[0] with{Order=40},copy.Slots[0] with{Id=copy.Slots[1].Id}})ExpectFailure(()=>(copy with{Slots=copy.Slots.Select((s,i)=>i==0?bad:s).ToArray()}).Validate(),"Invalid geometry/FDI/order/duplicate slot rejected");
         File.WriteAllText(Path.Combine(root,"tampered.json"),"{\"Id\":\"../bad\",\"Slots\":null}");ExpectFailure(()=>store.Load(Path.Combine(root,"tampered.json")),"Tampered JSON rejected");
         string image=Path.Combine(TestImages.Generate(Path.Combine(root,"input")),"01_gray8.png");
-        ImageMetadata meta=Images.Inspect(image).Item1;
+        ImageMetadata meta=Images.Inspect(image).Metadata;
         string sessionRoot;
         // Target(2) picks the slot whose Order is 2, not the slot at array index 2, because
         // acquisition order and screen order differ.
@@ -51,7 +51,7 @@ static class DentalTests
         // Each overflow image gets its own slot ID, so 33 images (one retake plus 32 extras) must
         // give 33 distinct slot IDs, and none may reuse a fixed slot's ID.
         for(int i=0;i<32;i++)s.AddFile(image,meta,"Synthetic");Check(s.Images.Count==33&&s.Images.Select(i=>i.SlotId).Distinct().Count()==33,"30+ overflow slots never overwrite/relabel fixed slots");
-        bool blocked=false;try{s.SetTemplate(bitewings);}catch(InvalidOperationException){blocked=true;}Check(blocked,"Template change with images blocked");
+        bool blocked=false;try{s.SetTemplate(fullMouth);}catch(InvalidOperationException){blocked=true;}Check(blocked,"Template change with images blocked");
         // Changing the caller's template array after the session starts must not reach the session
         // copy, so the snapshot still shows 14 for this tooth.
         copy.Slots[0].Teeth[0]=11;Check(s.TemplateSnapshot.Slots[0].Teeth[0]==14,"Snapshot decoupled from editor array mutation");

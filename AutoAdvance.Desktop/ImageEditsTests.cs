@@ -14,7 +14,7 @@ internal static class ImageEditsTests
         var report = new List<string>();
         // Any failed check throws at once, so the report file is only written when every check
         // passed. The report holds PASS lines only.
-        void Pass(bool yes, string name) { if (!yes) throw new Exception("Edits: " + name); report.Add("PASS " + name); }
+        void Pass(bool ok, string name) { if (!ok) throw new Exception("Edits: " + name); report.Add("PASS " + name); }
         // Any exception counts as the expected failure. A check passes even if the call fails for
         // a reason other than the one its name gives.
         void Throws(Action action, string name)
@@ -31,38 +31,38 @@ internal static class ImageEditsTests
         // byte unchanged.
         var data = new byte[] { 0, 1, 63, 127, 128, 254, 255 };
         // An empty history has cursor zero, so the output must equal the input byte for byte.
-        Expect(Allocation(data, Array.Empty<(string Kind, double Value)>()), data, "cursor zero identity");
-        Expect(Allocation(data, new[] { ("brightness", 0d), ("contrast", 0d), ("histogram", 0d), ("sharpness", 0d) }), data, "all neutral exact identity");
+        Expect(ProcessRow(data, Array.Empty<(string Kind, double Value)>()), data, "cursor zero identity");
+        Expect(ProcessRow(data, new[] { ("brightness", 0d), ("contrast", 0d), ("histogram", 0d), ("sharpness", 0d) }), data, "all neutral exact identity");
         // Brightness 20 is expected to add 51 to each sample, so 0 becomes 51 and 200 becomes 251.
         // 255 stays at 255 because the result is clamped.
-        Expect(Allocation(new byte[] { 0, 50, 200, 255 }, new[] { ("brightness", 20d) }), new byte[] { 51, 101, 251, 255 }, "signed brightness positive clamp");
+        Expect(ProcessRow(new byte[] { 0, 50, 200, 255 }, new[] { ("brightness", 20d) }), new byte[] { 51, 101, 251, 255 }, "signed brightness positive clamp");
         // Brightness -20 subtracts 51, so 50 clamps to 0 and 255 becomes 204.
-        Expect(Allocation(new byte[] { 0, 50, 200, 255 }, new[] { ("brightness", -20d) }), new byte[] { 0, 0, 149, 204 }, "signed brightness negative clamp");
+        Expect(ProcessRow(new byte[] { 0, 50, 200, 255 }, new[] { ("brightness", -20d) }), new byte[] { 0, 0, 149, 204 }, "signed brightness negative clamp");
         // Contrast 50 doubles the distance from 128. For example, 10 gives (10-128)*2+128 = -108,
         // which clamps to 0.
-        Expect(Allocation(new byte[] { 10, 20, 30 }, new[] { ("contrast", 50d) }), new byte[] { 0, 0, 0 }, "fixed midpoint gain two");
+        Expect(ProcessRow(new byte[] { 10, 20, 30 }, new[] { ("contrast", 50d) }), new byte[] { 0, 0, 0 }, "fixed midpoint gain two");
         // The histogram step uses the median 20 as its pivot with gain two, so 10 becomes 0 and 30
         // becomes 40.
-        Expect(Allocation(new byte[] { 10, 20, 30 }, new[] { ("histogram", 50d) }), new byte[] { 0, 20, 40 }, "lower median gain two");
+        Expect(ProcessRow(new byte[] { 10, 20, 30 }, new[] { ("histogram", 50d) }), new byte[] { 0, 20, 40 }, "lower median gain two");
         // With an even count the lower median, 20, is the pivot. 200 then gives 380, which clamps
         // to 255.
-        Expect(Allocation(new byte[] { 10, 20, 30, 200 }, new[] { ("histogram", 50d) }), new byte[] { 0, 20, 40, 255 }, "even count lower median rule");
-        Expect(Allocation(new byte[] { 33, 33, 33 }, new[] { ("histogram", 100d) }), new byte[] { 33, 33, 33 }, "constant median unchanged");
-        Expect(Allocation(new byte[] { 80, 80, 80, 80, 80 }, new[] { ("sharpness", 100d) }), new byte[] { 80, 80, 80, 80, 80 }, "unsharp flat identity");
+        Expect(ProcessRow(new byte[] { 10, 20, 30, 200 }, new[] { ("histogram", 50d) }), new byte[] { 0, 20, 40, 255 }, "even count lower median rule");
+        Expect(ProcessRow(new byte[] { 33, 33, 33 }, new[] { ("histogram", 100d) }), new byte[] { 33, 33, 33 }, "constant median unchanged");
+        Expect(ProcessRow(new byte[] { 80, 80, 80, 80, 80 }, new[] { ("sharpness", 100d) }), new byte[] { 80, 80, 80, 80, 80 }, "unsharp flat identity");
         // These exact values pin the sharpening kernel's weights and its edge handling. A change
         // to either breaks this check.
-        Expect(Allocation(new byte[] { 64, 64, 128, 64, 64 }, new[] { ("sharpness", 100d) }), new byte[] { 60, 48, 168, 48, 60 }, "independent binomial impulse");
-        Expect(Allocation(new byte[] { 0, 0, 255, 255, 255 }, new[] { ("sharpness", 100d) }), new byte[] { 0, 0, 255, 255, 255 }, "unsharp clamped edge");
+        Expect(ProcessRow(new byte[] { 64, 64, 128, 64, 64 }, new[] { ("sharpness", 100d) }), new byte[] { 60, 48, 168, 48, 60 }, "independent binomial impulse");
+        Expect(ProcessRow(new byte[] { 0, 0, 255, 255, 255 }, new[] { ("sharpness", 100d) }), new byte[] { 0, 0, 255, 255, 255 }, "unsharp clamped edge");
         // With a single pixel the neighbours come from edge clamping, so the pixel is its own blur
         // and stays at 73. The value 300 also shows that sharpness goes above the ±100 range of
         // brightness.
-        Expect(Allocation(new byte[] { 73 }, new[] { ("sharpness", 300d) }), new byte[] { 73 }, "one pixel edge clamp");
+        Expect(ProcessRow(new byte[] { 73 }, new[] { ("sharpness", 300d) }), new byte[] { 73 }, "one pixel edge clamp");
         // Steps run in history order. Brightness first gives 20+51 = 71, then contrast -50 halves
         // the distance to 128, so 71 becomes 99.
-        Expect(Allocation(new byte[] { 20, 100, 250 }, new[] { ("brightness", 20d), ("contrast", -50d) }), new byte[] { 99, 139, 191 }, "noncommuting ordered stack");
+        Expect(ProcessRow(new byte[] { 20, 100, 250 }, new[] { ("brightness", 20d), ("contrast", -50d) }), new byte[] { 99, 139, 191 }, "noncommuting ordered stack");
         // Contrast runs first here: 20 becomes 74, then brightness adds 51 to give 125. This
         // differs from the line above, so the stack must not be reordered.
-        Expect(Allocation(new byte[] { 20, 100, 250 }, new[] { ("contrast", -50d), ("brightness", 20d) }), new byte[] { 125, 165, 240 }, "reverse order independently expected");
+        Expect(ProcessRow(new byte[] { 20, 100, 250 }, new[] { ("contrast", -50d), ("brightness", 20d) }), new byte[] { 125, 165, 240 }, "reverse order independently expected");
         // The samples are 16-bit little-endian pairs, including 0, 1, 255, 256 and 65535.
         var gray16 = new byte[] { 0, 0, 1, 0, 255, 0, 0, 1, 255, 15, 0, 128, 255, 255 };
         Expect(ImageProcessor.Process(gray16, 7, 1, 14, "Gray16", History()), gray16, "Gray16 endian/extrema neutral identity");
@@ -76,8 +76,8 @@ internal static class ImageEditsTests
         // All channels share one pivot of 29, since 2*20-29 = 11. Per-channel pivots would leave
         // the pixel unchanged.
         Expect(ImageProcessor.Process(new byte[] { 20, 30, 40 }, 1, 1, 3, "Rgb24", History(("histogram", 50d))), new byte[] { 11, 31, 51 }, "RGB common luminance median pivot, not per-channel pivots");
-        Expect(Allocation(new byte[3], new[] { ("histogram", 100d) }), new byte[3], "all black histogram");
-        Expect(Allocation(new byte[] { 255, 255, 255 }, new[] { ("histogram", 100d) }), new byte[] { 255, 255, 255 }, "all white histogram");
+        Expect(ProcessRow(new byte[3], new[] { ("histogram", 100d) }), new byte[3], "all black histogram");
+        Expect(ProcessRow(new byte[] { 255, 255, 255 }, new[] { ("histogram", 100d) }), new byte[] { 255, 255, 255 }, "all white histogram");
         // The 3x5 image is a constant field, so any finite smoothing, even at sharpness 300, must
         // return 40 everywhere.
         var odd = ImageProcessor.Process(Enumerable.Repeat((byte)40, 15).ToArray(), 3, 5, 3, "Gray8", History(("sharpness", 300d)));
@@ -86,10 +86,10 @@ internal static class ImageEditsTests
         // Width 2 with stride 1 cannot hold a row, so the dimensions must be rejected.
         Throws(() => ImageProcessor.Process(new byte[] { 1 }, 2, 1, 1, "Gray8", History()), "invalid dimensions");
         // An unknown kind is refused even with the neutral value 0. It is not skipped.
-        Throws(() => Allocation(new byte[] { 1 }, new[] { ("unknown", 0d) }), "unknown even neutral fails closed");
-        Throws(() => Allocation(new byte[] { 1 }, new[] { ("brightness", double.NaN) }), "NaN rejected");
-        Throws(() => Allocation(new byte[] { 1 }, new[] { ("contrast", double.PositiveInfinity) }), "Infinity rejected");
-        Throws(() => Allocation(new byte[] { 1 }, new[] { ("brightness", 101d) }), "bound rejected");
+        Throws(() => ProcessRow(new byte[] { 1 }, new[] { ("unknown", 0d) }), "unknown even neutral fails closed");
+        Throws(() => ProcessRow(new byte[] { 1 }, new[] { ("brightness", double.NaN) }), "NaN rejected");
+        Throws(() => ProcessRow(new byte[] { 1 }, new[] { ("contrast", double.PositiveInfinity) }), "Infinity rejected");
+        Throws(() => ProcessRow(new byte[] { 1 }, new[] { ("brightness", 101d) }), "bound rejected");
         // This is a single row of 16,000,001 samples. It must be refused as over the sample
         // budget, not processed.
         Throws(() => ImageProcessor.Process(new byte[16000001], 16000001, 1, 16000001, "Gray8", History(("brightness", 1d))), "sample budget explicit refusal");
@@ -105,8 +105,8 @@ internal static class ImageEditsTests
         var root = Path.Combine(Paths.Data, "edits-core-" + Guid.NewGuid().ToString("N"));
         var files = Directory.GetFiles(TestImages.Generate(Path.Combine(root, "input"))).Order().ToArray();
         using var s = new CaptureSession(root, DentalTemplates.Bitewings());
-        var image = s.AddFile(files[0], Images.Inspect(files[0]).Item1, "Import", "one", null, null, null);
-        s.AddFile(files[1], Images.Inspect(files[1]).Item1, "Import", "two", null, null, null);
+        var image = s.AddFile(files[0], Images.Inspect(files[0]).Metadata, "Import", "one", null, null, null);
+        s.AddFile(files[1], Images.Inspect(files[1]).Metadata, "Import", "two", null, null, null);
         var edits = new[] { ImageOperation.Create("brightness", 20d, "manual", null), ImageOperation.Create("contrast", -50d, "manual", null) };
         s.CommitEdits(image.Id, edits, false);
         edits[0] = ImageOperation.Create("brightness", 99d, "manual", null);
@@ -250,6 +250,6 @@ internal static class ImageEditsTests
     /// </summary>
     internal static ImageHistory History(params (string Kind, double Value)[] steps)
         => new(Guid.NewGuid(), new('A', 64), steps.Select(s => ImageOperation.Create(s.Kind, s.Value, "manual", null)).ToArray(), steps.Length, 1, null, null);
-    internal static byte[] Allocation(byte[] data, (string Kind, double Value)[] steps)
+    internal static byte[] ProcessRow(byte[] data, (string Kind, double Value)[] steps)
         => ImageProcessor.Process(data, data.Length, 1, data.Length, "Gray8", History(steps));
 }

@@ -16,7 +16,6 @@ internal sealed class ImageViewport : UserControl
 {
     internal readonly ScrollViewer Scroll;
     internal readonly Button Plus, Minus, FitButton;
-    private Canvas _surface => Surface;
     internal readonly Canvas Surface;
     internal readonly WrapPanel Toolbar;
     internal double Zoom { get; private set; } = 1;
@@ -201,10 +200,10 @@ internal sealed class ImageViewport : UserControl
         Image.Height = s.Height;
         // The surface is at least the viewport size so a small image can be centred; the minimum
         // of 1 covers a viewport not yet measured.
-        _surface.Width = Math.Max(Image.Width, Math.Max(1, Scroll.ViewportWidth));
-        _surface.Height = Math.Max(Image.Height, Math.Max(1, Scroll.ViewportHeight));
-        Canvas.SetLeft(Image, (_surface.Width - Image.Width) / 2);
-        Canvas.SetTop(Image, (_surface.Height - Image.Height) / 2);
+        Surface.Width = Math.Max(Image.Width, Math.Max(1, Scroll.ViewportWidth));
+        Surface.Height = Math.Max(Image.Height, Math.Max(1, Scroll.ViewportHeight));
+        Canvas.SetLeft(Image, (Surface.Width - Image.Width) / 2);
+        Canvas.SetTop(Image, (Surface.Height - Image.Height) / 2);
         _percent.Text = $" {Zoom * 100:0.#}% ";
         // Forces ScrollableWidth and Height to update before Pan clamps against them.
         Scroll.UpdateLayout();
@@ -217,27 +216,27 @@ internal sealed class ImageViewport : UserControl
         Scroll.ScrollToVerticalOffset(Math.Clamp(y, 0, Scroll.ScrollableHeight));
         Scroll.UpdateLayout();
     }
-    private void ZoomIn(object a, RoutedEventArgs b) => ChangeZoom(Zoom * 1.25, Center());
-    private void ZoomOut(object a, RoutedEventArgs b) => ChangeZoom(Zoom / 1.25, Center());
-    private void FitClick(object a, RoutedEventArgs b) => Fit();
-    private void ResetClick(object a, RoutedEventArgs b) => Fit();
-    private void Sized(object a, SizeChangedEventArgs b)
+    private void ZoomIn(object sender, RoutedEventArgs e) => ChangeZoom(Zoom * 1.25, Center());
+    private void ZoomOut(object sender, RoutedEventArgs e) => ChangeZoom(Zoom / 1.25, Center());
+    private void FitClick(object sender, RoutedEventArgs e) => Fit();
+    private void ResetClick(object sender, RoutedEventArgs e) => Fit();
+    private void Sized(object sender, SizeChangedEventArgs e)
     {
         if (IsFit) Fit();
         else LayoutImage();
     }
-    private void Wheel(object a, MouseWheelEventArgs e)
+    private void Wheel(object sender, MouseWheelEventArgs e)
     {
         // 1.25 and 0.8 are reciprocals, so one wheel step in and one out return to the same zoom.
         ChangeZoom(Zoom * (e.Delta > 0 ? 1.25 : .8), e.GetPosition(Scroll));
         e.Handled = true;
     }
-    private void Down(object a, MouseButtonEventArgs e)
+    private void Down(object sender, MouseButtonEventArgs e)
     {
         // Does not start a drag while another element holds the mouse capture.
         if (Mouse.Captured is not null) return;
         Focus();
-        if (_surface.CaptureMouse())
+        if (Surface.CaptureMouse())
         {
             // The start point and offsets are recorded so each move pans relative to the drag
             // start rather than accumulating steps.
@@ -247,7 +246,7 @@ internal sealed class ImageViewport : UserControl
             e.Handled = true;
         }
     }
-    private void Move(object a, MouseEventArgs e)
+    private void Move(object sender, MouseEventArgs e)
     {
         if (_pan is { } p)
         {
@@ -255,16 +254,16 @@ internal sealed class ImageViewport : UserControl
             Pan(_panX + p.X - now.X, _panY + p.Y - now.Y);
         }
     }
-    private void Up(object a, MouseButtonEventArgs b)
+    private void Up(object sender, MouseButtonEventArgs e)
     {
         _pan = null;
-        _surface.ReleaseMouseCapture();
+        Surface.ReleaseMouseCapture();
     }
     /// <summary>
     /// Capture can be lost without a button-up, so the drag state is cleared here too.
     /// </summary>
-    private void LostCapture(object a, MouseEventArgs b) => _pan = null;
-    private void KeyDown(object a, KeyEventArgs e)
+    private void LostCapture(object sender, MouseEventArgs e) => _pan = null;
+    private void KeyDown(object sender, KeyEventArgs e)
     {
         HandleKey(e);
     }

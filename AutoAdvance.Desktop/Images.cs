@@ -19,7 +19,7 @@ internal static class Images
         // The long product prevents int overflow when checking the 120-megapixel limit.
         if ((long)frame.PixelWidth * frame.PixelHeight > 120_000_000) throw new IOException("Image de plus de 120 megapixels.");
         var metadata = new ImageMetadata(frame.PixelWidth, frame.PixelHeight, frame.Format.BitsPerPixel, frame.Format.ToString(), frame.DpiX, frame.DpiY);
-        var ratio = EditedImages.Small(frame, 220);
-        return (metadata, ratio);
+        var thumbnail = EditedImages.Small(frame, 220);
+        return (metadata, thumbnail);
     }
 }

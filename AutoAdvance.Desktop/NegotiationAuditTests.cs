@@ -42,7 +42,7 @@ internal static class NegotiationAuditTests
         foreach (var file in Directory.GetFiles(input).Order())
         {
             string name = Path.GetFileName(file);
-            int bits = Images.Inspect(file).Item1.BitsPerPixel;
+            int bits = Images.Inspect(file).Metadata.BitsPerPixel;
             int memory = BinaryPrimitives.ReadInt32LittleEndian(BrokerConnection.MemoryRaster(file).AsSpan(12));
             Pass(memory == bits, $"Memory {name}: {bits}-bit input announced as {(memory == 24 ? "RGB" : "Gray")}/{memory}");
             int? native = null;

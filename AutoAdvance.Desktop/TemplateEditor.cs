@@ -43,7 +43,7 @@ sealed class TemplateEditor : Window {
     /// counts as dirty.
     /// </summary>
     internal bool Dirty=>_pending || JsonSerializer.Serialize(_draft)!=_saved;
-    readonly Canvas _canvas=new(){Width=1000,Height=590}; readonly ListBox _list=new(){MinHeight=100,MaxHeight=140};
+    readonly Canvas _canvas=new(){Width=DentalTemplate.CanvasWidth,Height=DentalTemplate.CanvasHeight}; readonly ListBox _list=new(){MinHeight=100,MaxHeight=140};
     readonly TextBox _name=new(),_label=new(),_teeth=new(),_order=new(),_x=new(),_y=new();
     readonly ComboBox _orientation=new(); readonly TextBlock _status=new(){TextWrapping=TextWrapping.Wrap};
     internal readonly Button SaveButton=new(),SaveCloseButton=new(),CancelButton=new(),DuplicateButton=new(),NewButton=new(),LoadButton=new();
@@ -185,7 +185,7 @@ sealed class TemplateEditor : Window {
             catch(Exception ex){_status.Text=DentalTemplates.IsBuiltIn(_draft.Id)?L.T("BuiltIn"):L.EditError(ex);}};
         // The preview is clamped inside the 1000×590 canvas, so a card's top-left stays between 0
         // and canvas size minus card size.
-        card.MouseMove+=(_,e)=>{if(!dragging)return;var p=e.GetPosition(_canvas);Canvas.SetLeft(card,Math.Clamp(at.X+p.X-start.X,0,1000-at.Width));Canvas.SetTop(card,Math.Clamp(at.Y+p.Y-start.Y,0,590-at.Height));};
+        card.MouseMove+=(_,e)=>{if(!dragging)return;var p=e.GetPosition(_canvas);Canvas.SetLeft(card,Math.Clamp(at.X+p.X-start.X,0,DentalTemplate.CanvasWidth-at.Width));Canvas.SetTop(card,Math.Clamp(at.Y+p.Y-start.Y,0,DentalTemplate.CanvasHeight-at.Height));};
         // The drop position is rounded to whole units and written straight into _draft; it
         // bypasses Commit and _pending, but Dirty still sees it through the JSON comparison.
         card.MouseLeftButtonUp+=(_,e)=>{if(!dragging)return;dragging=false;card.ReleaseMouseCapture();_draft=_draft with{Slots=_draft.Slots.Select(s=>s.Id==slot.Id?s with{X=Math.Round(Canvas.GetLeft(card)),Y=Math.Round(Canvas.GetTop(card))}:s).ToArray()};Reload();e.Handled=true;};}}
@@ -233,10 +233,10 @@ sealed class TemplateEditor : Window {
                 // A click toggles one tooth in the full parsed set, so teeth from the hidden
                 // dentition are kept when switching charts. Unparseable text or a built-in
                 // template only resyncs the buttons.
-                button.Click+=(_,_)=>{var selected=ParsedTeeth();if(selected==null || DentalTemplates.IsBuiltIn(_draft.Id)){SyncTeeth();return;}var permanent=selected.ToHashSet();if(!permanent.Remove(tooth))permanent.Add(tooth);if(permanent.Count>32){SyncTeeth();return;}
+                button.Click+=(_,_)=>{var selected=ParsedTeeth();if(selected==null || DentalTemplates.IsBuiltIn(_draft.Id)){SyncTeeth();return;}var teeth=selected.ToHashSet();if(!teeth.Remove(tooth))teeth.Add(tooth);if(teeth.Count>32){SyncTeeth();return;}
                     // The text is written back sorted ascending, whatever order the teeth were
                     // clicked.
-                    var sorted=permanent.Order().ToArray();
+                    var sorted=teeth.Order().ToArray();
                     _teeth.Text=string.Join(" ",sorted);};row.Children.Add(button);
             }
             _toothChart.Children.Add(row);
@@ -252,9 +252,9 @@ sealed class TemplateEditor : Window {
     {
         // Each test editor starts from a user copy of a built-in template and answers Cancel to
         // unsaved prompts unless changed.
-        var store=new TemplateStore(Path.Combine(root,"templates"));TemplateEditor P1()=>new(store,DentalTemplates.FullMouth().Duplicate("User label unchanged")){Owner=owner,Decide=()=>EditDecision.Cancel};
+        var store=new TemplateStore(Path.Combine(root,"templates"));TemplateEditor NewEditor()=>new(store,DentalTemplates.FullMouth().Duplicate("User label unchanged")){Owner=owner,Decide=()=>EditDecision.Cancel};
         void Check(bool ok,string name){PreferencesTests.Check(ok,name);report.Add("PASS "+name);}
-        var editor=P1();
+        var editor=NewEditor();
         void Click(string key)=>PreferencesTests.Visuals<Button>((DependencyObject)editor.Content).Single(b=>Equals(b.Content,L.T(key))).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         editor.Show();await Task.Delay(80);
         var id=editor._selected;editor._label.Text="Pending label";editor._name.Text="Pending name";
@@ -273,7 +273,7 @@ sealed class TemplateEditor : Window {
         Check(editor._draft.Slots.Single(s=>s.Id==id).X==100.25,"valid selection switch commits previous fields invariantly");
         editor._label.Text="Shortcut pending";
         Check(SaveCommand.InputGestures.OfType<KeyGesture>().Any(g=>g.Key==Key.S&&g.Modifiers==ModifierKeys.Control),"Ctrl+S registered on routed Save command");
-        ((RoutedCommand)SaveCommand).Execute(null,editor);
+        SaveCommand.Execute(null,editor);
         Check(!editor.Dirty && editor.IsVisible,"routed shortcut Save commits without closing");
         editor._label.Text="Failure retained";
         editor.SaveOverride=_=>throw new IOException("Injected save failure");
@@ -298,13 +298,13 @@ sealed class TemplateEditor : Window {
         Check(editor.Dirty,"Load Cancel protects draft");
         editor.Decide=()=>EditDecision.Save;editor.Close();
         Check(!editor.IsVisible && store.Load(path).Slots.Any(s=>s.Label=="Failure retained"),"X Save decision persists pending changes");
-        editor=P1();editor.Show();editor._name.Text="Discard me";editor.Decide=()=>EditDecision.Discard;
+        editor=NewEditor();editor.Show();editor._name.Text="Discard me";editor.Decide=()=>EditDecision.Discard;
         var unsaved=Path.Combine(store.Root,editor._draft.Id+".json");editor.CancelButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         Check(!editor.IsVisible && !File.Exists(unsaved),"Cancel Discard never writes template");
-        editor=P1();editor.Show();editor._label.Text="Final pending";editor.SaveCloseButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        editor=NewEditor();editor.Show();editor._label.Text="Final pending";editor.SaveCloseButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         Check(!editor.IsVisible && store.Load(Path.Combine(store.Root,editor._draft.Id+".json")).Slots.Any(s=>s.Label=="Final pending"),"primary Save and close commits fields without Apply");
         foreach(var decision in new[]{EditDecision.Save,EditDecision.Discard,EditDecision.Cancel}){
-            editor=P1();editor.Decide=null;editor.Show();editor._name.Text="Real dialog pending";
+            editor=NewEditor();editor.Decide=null;editor.Show();editor._name.Text="Real dialog pending";
             // Queued before Close so it runs while the modal unsaved dialog is open and presses
             // the chosen button.
             editor.Dispatcher.BeginInvoke(new Action(()=>{
@@ -322,7 +322,7 @@ sealed class TemplateEditor : Window {
         editor.DuplicateButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         Check(!DentalTemplates.IsBuiltIn(editor._draft.Id) && editor.Dirty,"discoverable Duplicate creates editable dirty template");
         editor.Decide=()=>EditDecision.Discard;editor.Close();
-        editor=P1();editor.Show();
+        editor=NewEditor();editor.Show();
         // Actual Add Button, not just direct slot creation.
         editor.UpdateLayout();
         var beforeSlots=editor._draft.Slots.Length;
@@ -336,7 +336,7 @@ sealed class TemplateEditor : Window {
         Check(editor.Dirty,"pending order and orientation selection dirty");
         editor.SaveButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         // Actual routed drag/drop of a card, including stable slot identity.
-        var firstCard=(UIElement)editor._canvas.Children.OfType<Border>().First();
+        var firstCard=editor._canvas.Children.OfType<Border>().First();
         var dragId=editor._draft.Slots[0].Id;
         firstCard.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice,0,MouseButton.Left){RoutedEvent=Mouse.MouseDownEvent});
         Canvas.SetLeft(firstCard,100);Canvas.SetTop(firstCard,100);
@@ -348,7 +348,7 @@ sealed class TemplateEditor : Window {
         Check(editor._draft.Slots.Single(s=>s.Id==dragId).X==300,"typed X kept when its card is clicked");
         editor.Decide=()=>EditDecision.Discard;editor.Close();
         foreach(var size in new (int,int)[]{(1000,650),(1280,800)}){
-            editor=P1();editor.Width=size.Item1;editor.Height=size.Item2;editor.Show();await Task.Delay(100);editor.UpdateLayout();
+            editor=NewEditor();editor.Width=size.Item1;editor.Height=size.Item2;editor.Show();await Task.Delay(100);editor.UpdateLayout();
             var p=editor.SaveCloseButton.TransformToAncestor((Visual)editor.Content).TransformBounds(new Rect(editor.SaveCloseButton.RenderSize));
             var content=(FrameworkElement)editor.Content;MainWindow.Screenshot(editor,$"image-edits-regression-editor-{Theme.Effective}-{size.Item1}x{size.Item2}.png");
             Check(p.Bottom<=content.ActualHeight+1 && p.Right<=content.ActualWidth+1 && p.Top>0 && editor.SaveCloseButton.ActualWidth>=editor.SaveCloseButton.DesiredSize.Width-9,
@@ -368,7 +368,7 @@ sealed class TemplateEditor : Window {
         editor._dentition.SelectedIndex=0;
         Check(editor._toothButtons[11].IsChecked==true && editor._toothButtons[21].IsChecked==true,"chart and advanced field synchronize selected state");
         var peer=new ToggleButtonAutomationPeer(editor._toothButtons[11]);
-        Check(peer.GetName()==L.F("ToothNumber",11) && ((AutomationPeer)peer).GetPattern(PatternInterface.Toggle) is System.Windows.Automation.Provider.IToggleProvider toggle && toggle.ToggleState==System.Windows.Automation.ToggleState.On,
+        Check(peer.GetName()==L.F("ToothNumber",11) && peer.GetPattern(PatternInterface.Toggle) is System.Windows.Automation.Provider.IToggleProvider toggle && toggle.ToggleState==System.Windows.Automation.ToggleState.On,
             "accessible tooth names and selected Toggle state");
         editor._teeth.Text="11 nope";
         editor._dentition.SelectedIndex=1;

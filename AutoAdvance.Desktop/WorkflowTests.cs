@@ -26,7 +26,7 @@ internal static class WorkflowTests
         DentalTemplate template = DentalTemplates.TwoBitewings();
         using (var session = new CaptureSession(Path.Combine(root, "sessions"), template))
         {
-            PoolImage Add(int n) => session.AddFile(files[n], Images.Inspect(files[n]).Item1, "Synthetic");
+            PoolImage Add(int n) => session.AddFile(files[n], Images.Inspect(files[n]).Metadata, "Synthetic");
             int Slot(PoolImage image) => session.Images.Single(i => i.Id == image.Id).Slot;
             var first = Add(0);
             Pass(!session.IsTemplateFull && session.NextSlot == 1, "capture advances to the next position");
