@@ -48,17 +48,17 @@ public partial class MainWindow : Window
         Expect(!window.AcquireButton.IsEnabled && !window.ImportButton.IsEnabled && window.StopButton.IsEnabled, "modeless writable draft guards main mutations, Stop stays available");
         // A non-default zoom and pan are set and saved so later steps can show that re-rendering
         // and the Original toggle keep them.
-        ImageViewport viewport = editor.Viewport; viewport.ChangeZoom(4,new Point(100,100)); viewport.Pan(100,100); double z=viewport.Zoom;double hx=viewport.Scroll.HorizontalOffset,hy=viewport.Scroll.VerticalOffset;
+        ImageViewport viewport = editor.Viewport; viewport.ChangeZoom(4,new Point(100,100)); viewport.Pan(100,100); double zoom=viewport.Zoom;double horizontalOffset=viewport.Scroll.HorizontalOffset,verticalOffset=viewport.Scroll.VerticalOffset;
         // The neutral hash is the unedited preview; changing the first field must change displayed
         // pixels before any Save.
         string neutral=EditedImages.PixelHash((BitmapSource)editor.Preview.Source); editor.Values[0].Text="20"; await Wait(()=>neutral!=EditedImages.PixelHash((BitmapSource)editor.Preview.Source));
         Expect(neutral!=EditedImages.PixelHash((BitmapSource)editor.Preview.Source),"same-window displayed pixels change with pending field");
-        Expect(viewport.Zoom==z&&viewport.Scroll.HorizontalOffset==hx&&viewport.Scroll.VerticalOffset==hy,"slider rendering preserves manual zoom and pan");
-        editor.OriginalPreview.IsChecked=true; await Wait(()=>EditedImages.PixelHash((BitmapSource)editor.Preview.Source)==neutral&&viewport.Zoom==z); Expect(EditedImages.PixelHash((BitmapSource)editor.Preview.Source)==neutral&&viewport.Zoom==z,"Original uses same detached viewport, restores original pixels, keeps zoom"); editor.OriginalPreview.IsChecked=false; await Wait(()=>EditedImages.PixelHash((BitmapSource)editor.Preview.Source)!=neutral);
+        Expect(viewport.Zoom==zoom&&viewport.Scroll.HorizontalOffset==horizontalOffset&&viewport.Scroll.VerticalOffset==verticalOffset,"slider rendering preserves manual zoom and pan");
+        editor.OriginalPreview.IsChecked=true; await Wait(()=>EditedImages.PixelHash((BitmapSource)editor.Preview.Source)==neutral&&viewport.Zoom==zoom); Expect(EditedImages.PixelHash((BitmapSource)editor.Preview.Source)==neutral&&viewport.Zoom==zoom,"Original uses same detached viewport, restores original pixels, keeps zoom"); editor.OriginalPreview.IsChecked=false; await Wait(()=>EditedImages.PixelHash((BitmapSource)editor.Preview.Source)!=neutral);
         foreach(var expander in PreferencesTests.Visuals<Expander>(editor)) expander.IsExpanded=true; editor.UpdateLayout();
         // F is the viewport fit shortcut, but in a field or slider it must stay unhandled and
         // leave zoom unchanged.
-        foreach(UIElement owner in new UIElement[]{editor.Values[0],editor.Sliders[0]}) { var eventArgs=SendKey(owner,Key.F,Keyboard.KeyDownEvent); Expect(!eventArgs.Handled && viewport.Zoom==z,"viewport F shortcut does not steal field/slider/history input"); }
+        foreach(UIElement owner in new UIElement[]{editor.Values[0],editor.Sliders[0]}) { var eventArgs=SendKey(owner,Key.F,Keyboard.KeyDownEvent); Expect(!eventArgs.Handled && viewport.Zoom==zoom,"viewport F shortcut does not steal field/slider/history input"); }
         // Fit is applied through the routed key event; the short delay lets the scroll viewer
         // re-measure, and the 1-pixel slack absorbs layout rounding.
         viewport.Focus(); Expect(SendKey(viewport,Key.F,Keyboard.KeyDownEvent).Handled && viewport.IsFit,"viewport F route fits"); await Task.Delay(50); Expect(viewport.Scroll.ExtentWidth <= viewport.Scroll.ViewportWidth + 1 && viewport.Scroll.ExtentHeight <= viewport.Scroll.ViewportHeight + 1 && viewport.Scroll.ComputedHorizontalScrollBarVisibility!=Visibility.Visible && viewport.Scroll.ComputedVerticalScrollBarVisibility!=Visibility.Visible,"Fit has no real overflow or visible scrollbars");
@@ -116,8 +116,8 @@ public partial class MainWindow : Window
         tries=0; window._thumbnailOverride=(root,image,history,token)=>{tries++;return Task.FromException<BitmapSource>(new InvalidOperationException("broken"));};
         // _stop is cleared first so the check below shows that this failure path set it; the
         // delays leave room for the delayed retries and a Render that must not rearm them.
-        var failedValid=Thumb(); window._stop=false; window.QueueThumbnail(item,true); await window.RefreshEditedThumbnails(); await Task.Delay(800); window.Render(); await Task.Delay(100);
-        Expect(tries==3 && window._thumbnailWork[item.Id].Failed && window._stop && ReferenceEquals(failedValid,Thumb()),"persistent failure stops at three attempts, prevents rearm, retains prior pixels");
+        var priorThumbnail=Thumb(); window._stop=false; window.QueueThumbnail(item,true); await window.RefreshEditedThumbnails(); await Task.Delay(800); window.Render(); await Task.Delay(100);
+        Expect(tries==3 && window._thumbnailWork[item.Id].Failed && window._stop && ReferenceEquals(priorThumbnail,Thumb()),"persistent failure stops at three attempts, prevents rearm, retains prior pixels");
         window._thumbnailOverride=null; window.QueueThumbnail(item,true); await window.RefreshEditedThumbnails();
         // Unified-window geometry: all languages, themes and final window sizes.
         foreach(string culture in new[]{"fr","en","es"}) foreach(string theme in new[]{"light","dark"}) foreach(var size in new[]{(900,600),(1000,650),(1280,800)}) {
@@ -185,14 +185,14 @@ public partial class MainWindow : Window
         window.Close();
         // Bounded workspace must coalesce duplicates, evict inexpensively and
         // regenerate only intersecting visible selected image on return.
-        string p=Path.Combine(root,"tiny.png");
+        string tinyPath=Path.Combine(root,"tiny.png");
         var tiny=BitmapSource.Create(8,8,96,96,PixelFormats.Gray8,null,Enumerable.Repeat((byte)73,64).ToArray(),8);
         var encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(tiny));
-        using(var stream=File.Create(p)) encoder.Save(stream);
+        using(var stream=File.Create(tinyPath)) encoder.Save(stream);
         var cache=new MainWindow(null!, () => Task.FromResult<IReadOnlyList<TwainSource>>(Array.Empty<TwainSource>()), cfg, Path.Combine(root,"cache"));
         // 270 copies of one file, 14 more than the 256-entry cache holds, so the earliest
         // thumbnails must be evicted while all 270 images stay in the session.
-        cache.Show();for(int i=0;i<270;i++)cache._session.AddFile(p,Images.Inspect(p).Item1,"Synthetic cache bound");cache._selected=cache._session.Images.Last().Id;cache.Render();await cache.RefreshEditedThumbnails();
+        cache.Show();for(int i=0;i<270;i++)cache._session.AddFile(tinyPath,Images.Inspect(tinyPath).Metadata,"Synthetic cache bound");cache._selected=cache._session.Images.Last().Id;cache.Render();await cache.RefreshEditedThumbnails();
         // Each render is awaited in turn, so eviction happens in a known order and slot 1 is among
         // the entries pushed out.
         foreach(var generated in cache._session.Images){cache.QueueThumbnail(generated,false);await cache._thumbnailWork[generated.Id].Task;}
@@ -204,8 +204,8 @@ public partial class MainWindow : Window
         var regenerated=Preview(cache,evicted)!;
         // Gray8 uses one byte per pixel, so a stride of 8 covers an 8-pixel row and 64 bytes hold
         // the whole 8x8 image; every byte must equal the fill value 73.
-        byte[] edgePixels=new byte[64];regenerated.CopyPixels(edgePixels,8,0);
-        Expect(edgePixels.All(b=>b==73)&&cache._thumbnails.Count<=256,"real evicted image returns on selection/visibility with actual card pixel samples");
+        byte[] regeneratedPixels=new byte[64];regenerated.CopyPixels(regeneratedPixels,8,0);
+        Expect(regeneratedPixels.All(b=>b==73)&&cache._thumbnails.Count<=256,"real evicted image returns on selection/visibility with actual card pixel samples");
         // Exact same selected key, requested before and after hiding, has one
         // computation.
         int calls=0;var gate=new TaskCompletionSource<BitmapSource>(TaskCreationOptions.RunContinuationsAsynchronously);cache._thumbnailOverride=(root,image,history,token)=>{calls++;return gate.Task;};

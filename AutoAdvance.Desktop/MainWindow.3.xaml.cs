@@ -308,8 +308,8 @@ public partial class MainWindow
                 // little-endian at 16 bits. This gives a deterministic fixture with no decoder
                 // involved.
                 for (int index = 0; index < width * height; index++) { int value = index * 37 % (sixteen ? 65536 : 256); pixels[index * bytes] = (byte)value; if (sixteen) pixels[index * bytes + 1] = (byte)(value >> 8); }
-                var source16 = BitmapSource.Create(width, height, 96, 96, sixteen ? PixelFormats.Gray16 : PixelFormats.Gray8, null, pixels, stride);
-                var encoder = new TiffBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(source16));
+                var bitmap = BitmapSource.Create(width, height, 96, 96, sixteen ? PixelFormats.Gray16 : PixelFormats.Gray8, null, pixels, stride);
+                var encoder = new TiffBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
                 string tiff = Path.Combine(root, "live-" + width + ".tif"); using (var output = File.Create(tiff)) encoder.Save(output);
                 var depthItem = session.AddFile(tiff, Images.Inspect(tiff).Metadata, "Synthetic responsiveness", null, null, null, null);
                 editor = new(session, depthItem.Id, settings, cfg, null, false, null);
@@ -332,7 +332,7 @@ public partial class MainWindow
                 var pending = new byte[pixels.Length]; int limit = sixteen ? 65535 : 255;
                 for (int index = 0; index < width * height; index++)
                 {
-                    int value = (int)(sixteen ? pixels[index * 2] | (uint)pixels[index * 2 + 1] << 8 : pixels[index]);
+                    int value = sixteen ? pixels[index * 2] | pixels[index * 2 + 1] << 8 : pixels[index];
                     // The final slider value is -30 + 59 = 29. At that value the expected pixel is
                     // value / limit + 0.29, capped at 1, rounded away from zero. The
                     // full-resolution preview hash must match this buffer computed independently.

@@ -9,7 +9,7 @@ using AutoAdvance.Core;
 
 namespace AutoAdvance.Desktop;
 
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Self-test for the edit workflow. It uses an isolated data folder and settings file per run
@@ -74,7 +74,7 @@ public partial class MainWindow : System.Windows.Window
         Expect(BitConverter.ToUInt16(wire, 24) == expectedCenter && BitConverter.ToInt32(wire, 12) == 16, "Gray16 ordered stack changes actual Memory raster independently expected");
         var exported = await EditedImages.ExportCurrent(w._session, Path.Combine(root, "export"));
         var tiff = Directory.GetFiles(exported, "*.tiff").Single();
-        Expect(Images.Inspect(tiff).Item1.BitsPerPixel == 16 && BrokerConnection.MemoryRaster(tiff).SequenceEqual(wire), "Current TIFF same depth and exact broker pixels");
+        Expect(Images.Inspect(tiff).Metadata.BitsPerPixel == 16 && BrokerConnection.MemoryRaster(tiff).SequenceEqual(wire), "Current TIFF same depth and exact broker pixels");
         Expect(File.Exists(Path.Combine(exported, "originals", "manifest.json")) && File.Exists(Path.Combine(exported, "provenance.json")), "export originals history and provenance separate from derivative");
 
         // Localized/theme contract, and WPF layout bounds at both supported sizes.
@@ -89,12 +89,12 @@ public partial class MainWindow : System.Windows.Window
                 localized.Show(); await Idle(localized); await Task.Delay(50);
                 w.UpdateLayout(); localized.UpdateLayout();
                 Expect(w.CaptureFooter.ActualHeight <= 65 && w.AcquireButton.ActualHeight >= 28 && w.ExportButton.ActualWidth > 40, $"compact footer {language}/{theme}/{size.w}: {w.CaptureFooter.ActualHeight:F1} DIP");
-                var footer = localized.SaveButton.TranslatePoint(new System.Windows.Point(), localized);
+                var footer = localized.SaveButton.TranslatePoint(new Point(), localized);
                 Expect(footer.Y + localized.SaveButton.ActualHeight <= localized.ActualHeight && footer.Y > localized.ActualHeight - 100, "fixed editor save visible");
-                var cancel = localized.CancelButton.TranslatePoint(new System.Windows.Point(), localized);
-                var save = localized.SaveButton.TranslatePoint(new System.Windows.Point(), localized);
+                var cancel = localized.CancelButton.TranslatePoint(new Point(), localized);
+                var save = localized.SaveButton.TranslatePoint(new Point(), localized);
                 Expect(cancel.X + localized.CancelButton.ActualWidth <= save.X + 1, "Cancel then Save-and-close rightmost " + language + "/" + theme + "/" + size.w);
-                Expect(localized.SaveButton.FontWeight == System.Windows.FontWeights.SemiBold && save.X + localized.SaveButton.ActualWidth <= localized.ActualWidth, "primary Save-and-close fully visible at right edge");
+                Expect(localized.SaveButton.FontWeight == FontWeights.SemiBold && save.X + localized.SaveButton.ActualWidth <= localized.ActualWidth, "primary Save-and-close fully visible at right edge");
                 Screenshot(w, $"image-edits-main-{language}-{theme}-{size.w}.png");
                 Screenshot(localized, $"image-edits-editor-{language}-{theme}-{size.w}.png");
                 localized.Close();
@@ -118,7 +118,7 @@ public partial class MainWindow : System.Windows.Window
         cancelEditor.Values[0].Text = "15"; await Idle(cancelEditor);
         Click(cancelEditor.CancelButton);
         Expect(w._session.History(image.Id).Steps.Length == 2, "Cancel discards draft without confirmation");
-        Expect(System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(CaptureSession.SafeFile(w._session.Root, image.FileName)))) == image.Sha256, "all previews/export/UI preserve original bytes");
+        Expect(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(CaptureSession.SafeFile(w._session.Root, image.FileName)))) == image.Sha256, "all previews/export/UI preserve original bytes");
 
         var branchEditor = new AdjustmentWindow(w._session, image.Id, w._settings, cfg, source, false, null) { Owner = w };
         branchEditor.Show(); await Idle(branchEditor);
@@ -126,7 +126,7 @@ public partial class MainWindow : System.Windows.Window
         var savedHistory = System.Text.Json.JsonSerializer.Serialize(w._session.History(image.Id));
         // Holding session.json open without write sharing makes the final save fail, which checks
         // that a failed commit keeps both the draft and the history unchanged.
-        using (System.IO.File.Open(Path.Combine(w._session.Root, "session.json"), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+        using (File.Open(Path.Combine(w._session.Root, "session.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
         {
             committed = await branchEditor.Commit();
             Expect(!committed, "locked manifest rejects final save");
@@ -137,7 +137,7 @@ public partial class MainWindow : System.Windows.Window
         w.SourceBox.SelectedItem = source; w.AutoBox.IsChecked = false;
         // The injected acquire raises its image callback once. The added image must still get the
         // source preset exactly once as two capture-preset steps.
-        w._acquireOverride = images => { images(new System.Text.Json.JsonElement()); return Task.FromResult(1); };
+        w._acquireOverride = receive => { receive(new System.Text.Json.JsonElement()); return Task.FromResult(1); };
         var before = w._session.Images.Count;
         await w.CaptureLoop();
         var added = w._session.Images.OrderBy(i => i.Sequence).Last();
@@ -166,7 +166,7 @@ public partial class MainWindow : System.Windows.Window
             Screenshot(w, $"image-edits-overflow-es-dark-{size.w}.png");
         }
 
-        var oldFooterXaml = System.IO.File.ReadAllText(System.IO.Path.Combine(Paths.Workspace,
+        var oldFooterXaml = File.ReadAllText(Path.Combine(Paths.Workspace,
             "artifacts", "AutoAdvance-source-0.6.0-workflow-beta", "src", "AutoAdvance.Desktop", "MainWindow.xaml"));
         // The older footer markup is loaded and parsed on its own, without click handlers, to
         // measure that its height exceeds the current footer at the same content and window size.
@@ -176,9 +176,9 @@ public partial class MainWindow : System.Windows.Window
         oldFooterXml = oldFooterXml.Replace("Grid.Row=\"5\"", "xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"");
         oldFooterXml = System.Text.RegularExpressions.Regex.Replace(oldFooterXml, " Click=\"[^\"]+\"", "");
         var oldFooter = (Grid)System.Windows.Markup.XamlReader.Parse(oldFooterXml)!;
-        ((System.Windows.Controls.TextBlock)oldFooter.FindName("CountText")).Text = L.F("ImageCount", 9, 10);
-        ((System.Windows.Controls.TextBlock)oldFooter.FindName("DeliveryOrderText")).Text = L.F("DeliveryOrder", "01 → 02 → 03 → 04 → 05 → 06 → 07 → 08 → 09");
-        var measureContainer = new DockPanel { Margin = new System.Windows.Thickness(16), LastChildFill = false };
+        ((TextBlock)oldFooter.FindName("CountText")).Text = L.F("ImageCount", 9, 10);
+        ((TextBlock)oldFooter.FindName("DeliveryOrderText")).Text = L.F("DeliveryOrder", "01 → 02 → 03 → 04 → 05 → 06 → 07 → 08 → 09");
+        var measureContainer = new DockPanel { Margin = new Thickness(16), LastChildFill = false };
         DockPanel.SetDock(oldFooter, Dock.Bottom); measureContainer.Children.Add(oldFooter);
         var measurement = new Window { Width = 1000, Height = 650, Content = measureContainer, Owner = w };
         measurement.Show(); await Task.Delay(80); measurement.UpdateLayout();
@@ -189,7 +189,7 @@ public partial class MainWindow : System.Windows.Window
         File.WriteAllLines(Path.Combine(Paths.Workspace, "diagnostics", "image-edits-wpf-tests.txt"), report);
     }
 
-    private void AdjustClick(object sender, System.Windows.RoutedEventArgs e) => OpenEditor();
+    private void AdjustClick(object sender, RoutedEventArgs e) => OpenEditor();
 
     /// <summary>
     /// Cache key for a thumbnail. It changes when the session, image, original bytes (Sha256), slot
@@ -316,12 +316,12 @@ public partial class MainWindow : System.Windows.Window
     /// Completes when all work queued after reconciliation finishes. Cancelled work ends normally
     /// because ProduceThumbnail swallows OperationCanceledException.
     /// </summary>
-    private System.Threading.Tasks.Task RefreshEditedThumbnails()
+    private Task RefreshEditedThumbnails()
     {
         Dispatcher.VerifyAccess(); ReconcilePreviews();
-        return System.Threading.Tasks.Task.WhenAll(_thumbnailWork.Values.Select(w => w.Task));
+        return Task.WhenAll(_thumbnailWork.Values.Select(w => w.Task));
     }
-    private void RefreshPreviewsClick(object sender, System.Windows.RoutedEventArgs e)
+    private void RefreshPreviewsClick(object sender, RoutedEventArgs e)
     {
         if (_closed) return;
         // Forces a retry for every image, including failed and already-cached ones.
