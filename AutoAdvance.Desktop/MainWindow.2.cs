@@ -139,7 +139,7 @@ public partial class MainWindow:Window{
  /// Climbs the visual tree where it can and the logical tree otherwise, so text inside content that
  /// is not a Visual still counts as a text box.
  /// </summary>
- static bool TextAncestor(DependencyObject d){for(;d!=null;d=d is Visual?VisualTreeHelper.GetParent(d):LogicalTreeHelper.GetParent(d))if(d is System.Windows.Controls.Primitives.TextBoxBase)return true;return false;}
+ static bool TextAncestor(DependencyObject d){for(;d!=null;d=d is Visual?VisualTreeHelper.GetParent(d):LogicalTreeHelper.GetParent(d))if(d is TextBoxBase)return true;return false;}
  Button DragCard(Point point){for(var d=InputHitTest(point) as DependencyObject;d!=null;d=VisualTreeHelper.GetParent(d)){if(d is Button b&&b.Tag is int&&(MouthCanvas.Children.Contains(b)||SlotsPanel.Children.Contains(b)))return b;}return null;}
  void CancelDrag(){_dragPayload=null;_dragData=null;_dragHighlight=null;if(IsMouseCaptured)ReleaseMouseCapture();}
  /// <summary>
@@ -161,7 +161,7 @@ public partial class MainWindow:Window{
  /// Only the data object created by this window's own drag yields a payload; any other dropped data
  /// yields null and is refused.
  /// </summary>
- Placement DragPayload(System.Windows.IDataObject data)=>ReferenceEquals(data,_dragData)?_dragPayload:null;
+ Placement DragPayload(IDataObject data)=>ReferenceEquals(data,_dragData)?_dragPayload:null;
  void WireOrganization(Button button,PoolImage item,OrganizationTarget target){button.AllowDrop=true;
   Point start=default;bool pressed=false;
   button.PreviewMouseLeftButtonDown+=(_,e)=>{start=e.GetPosition(this);pressed=e.ClickCount==1;};
@@ -177,10 +177,10 @@ public partial class MainWindow:Window{
    _dragPayload=new Placement(_session.Id,item.Id,target);
    _dragData=new DataObject();_dragData.SetData(PlacementFormat,_dragPayload,false);
    e.Handled=true;};
-  button.DragOver+=(_,e)=>{var payload=DragPayload(e.Data);bool ok=payload!=null&&ValidPlacement(payload,target);e.Effects=ok?System.Windows.DragDropEffects.Move:System.Windows.DragDropEffects.None;
+  button.DragOver+=(_,e)=>{var payload=DragPayload(e.Data);bool ok=payload!=null&&ValidPlacement(payload,target);e.Effects=ok?DragDropEffects.Move:DragDropEffects.None;
    if(ok){button.BorderBrush=Theme.Brush("Accent");button.Background=Theme.Brush("Selected");Status(L.T(item==null?"MoveHint":"SwapHint"));}e.Handled=true;};
   button.DragLeave+=(_,_)=>{button.Background=Theme.Brush("Card");button.BorderBrush=Theme.Brush("Border");};
-  button.Drop+=(_,e)=>{var payload=DragPayload(e.Data);if(payload!=null&&ValidPlacement(payload,target)){Place(payload,target);e.Effects=System.Windows.DragDropEffects.Move;}else e.Effects=System.Windows.DragDropEffects.None;e.Handled=true;};
+  button.Drop+=(_,e)=>{var payload=DragPayload(e.Data);if(payload!=null&&ValidPlacement(payload,target)){Place(payload,target);e.Effects=DragDropEffects.Move;}else e.Effects=DragDropEffects.None;e.Handled=true;};
   button.MouseEnter+=(_,_)=>{if(_placement!=null){button.Background=Theme.Brush("Selected");Status(L.T(item==null?"MoveHint":"SwapHint"));}};button.MouseLeave+=(_,_)=>button.Background=Theme.Brush("Card");}
  void OpenPreview()=>OpenEditor();
  /// <summary>
@@ -199,7 +199,7 @@ public partial class MainWindow:Window{
  }
  internal static double PolishLuminance(Color c)
  {
-     static double F(byte v)
+     static double ToLinear(byte v)
      {
          double x = v / 255d;
          // sRGB channel to linear light: values up to 0.04045 are divided by 12.92, higher values
@@ -208,6 +208,6 @@ public partial class MainWindow:Window{
      }
      // Relative luminance with Rec. 709 weights; for example, white gives 1.0 and pure green about
      // 0.7152.
-     return 0.2126 * F(c.R) + 0.7152 * F(c.G) + 0.0722 * F(c.B);
+     return 0.2126 * ToLinear(c.R) + 0.7152 * ToLinear(c.G) + 0.0722 * ToLinear(c.B);
  }
 }

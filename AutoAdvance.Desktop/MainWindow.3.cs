@@ -13,7 +13,6 @@ namespace AutoAdvance.Desktop;
 
 public partial class MainWindow
 {
-#region hunk 2
     internal async Task RunWorkflowTests(List<string> report)
     {
         // A passed check is recorded in the caller's report; a failed one throws and ends the run.
@@ -36,16 +35,16 @@ public partial class MainWindow
         w.AddImage(Path.Combine(dir, "02_gray16.tif"), "Synthetic");
         var original = w._session.Images.ToArray();
         // Reaches the slot button on the mouth canvas by its slot tag.
-        Button last(int slot) => w.MouthCanvas.Children.OfType<Button>().Single(b => (int)b.Tag == slot);
-        Click(last(0));
+        Button CanvasButton(int slot) => w.MouthCanvas.Children.OfType<Button>().Single(b => (int)b.Tag == slot);
+        Click(CanvasButton(0));
         Assert(w._selected == original[0].Id, "routed direct selection does not move");
         w.MoveClick(w, new RoutedEventArgs());
-        Click(last(2));
+        Click(CanvasButton(2));
         Assert(w._session.Images.Single(i => i.Id == original[0].Id).Slot == 2, "internal placement API uses core command (visible Move removed)");
         // One Undo restores placement; Redo replays exactly that command.
         Click(w.UndoButton); Click(w.RedoButton);
         w.MoveClick(w, new RoutedEventArgs());
-        Click(last(1));
+        Click(CanvasButton(1));
         Assert(w._session.Images.Single(i => i.Id == original[1].Id).Slot == 2, "internal occupied-target API swaps");
         w.MoveClick(w, new RoutedEventArgs());
         var key = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(w), 0, Key.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
@@ -54,25 +53,25 @@ public partial class MainWindow
         var before = JsonSerializer.Serialize(w._session.Manifest());
         // An external FileDrop must be refused. The manifest is serialized before and after to
         // prove nothing changed.
-        var bad = DragArgs(new DataObject(DataFormats.FileDrop, new[] { @"C:\external.png" }), last(3), DragDrop.DropEvent);
-        last(3).RaiseEvent(bad);
+        var bad = DragArgs(new DataObject(DataFormats.FileDrop, new[] { @"C:\external.png" }), CanvasButton(3), DragDrop.DropEvent);
+        CanvasButton(3).RaiseEvent(bad);
         Assert(bad.Effects == DragDropEffects.None && JsonSerializer.Serialize(w._session.Manifest()) == before, "routed external FileDrop rejected without reading data");
         var img = w._session.Images[0];
         w._dragPayload = new(w._session.Id, img.Id, w._session.OrganizationSlot(img.Slot));
         w._dragData = new DataObject();
         w._dragData.SetData(PlacementFormat, w._dragPayload, false);
-        var hint = DragArgs(w._dragData, last(3), DragDrop.DragOverEvent); last(3).RaiseEvent(hint);
+        var hint = DragArgs(w._dragData, CanvasButton(3), DragDrop.DragOverEvent); CanvasButton(3).RaiseEvent(hint);
         Assert(hint.Effects == DragDropEffects.Move, "routed private drag target highlight/hint");
-        var dropEvent = DragArgs(w._dragData, last(3), DragDrop.DropEvent); last(3).RaiseEvent(dropEvent);
+        var dropEvent = DragArgs(w._dragData, CanvasButton(3), DragDrop.DropEvent); CanvasButton(3).RaiseEvent(dropEvent);
         Assert(w._session.Images.Single(i => i.Id == img.Id).Slot == 3, "routed private in-process drop commits");
         Assert(w.StatusText.Text == L.T("MoveCompleted"), "routed drag reports concise actual move outcome");
         var beforeBad = JsonSerializer.Serialize(w._session.Manifest());
         // The payload still names the slot from before the drop, so the stale drop must be
         // rejected.
-        var stale = DragArgs(w._dragData, last(0), DragDrop.DropEvent); last(0).RaiseEvent(stale);
+        var stale = DragArgs(w._dragData, CanvasButton(0), DragDrop.DropEvent); CanvasButton(0).RaiseEvent(stale);
         Assert(stale.Effects == DragDropEffects.None && beforeBad == JsonSerializer.Serialize(w._session.Manifest()), "routed stale drop rejected");
         w._dragPayload = w._dragPayload with { Session = Guid.NewGuid() };
-        var cross = DragArgs(w._dragData, last(0), DragDrop.DropEvent); last(0).RaiseEvent(cross);
+        var cross = DragArgs(w._dragData, CanvasButton(0), DragDrop.DropEvent); CanvasButton(0).RaiseEvent(cross);
         Assert(cross.Effects == DragDropEffects.None, "routed cross-session drop rejected");
         w._dragData = null!; w._dragPayload = null;
         // Disabled while busy; text-box Ctrl+Z remains native.
@@ -88,7 +87,7 @@ public partial class MainWindow
         w.UndoButton.Focus(); ApplicationCommands.Undo.Execute(null, w);
         Assert(w._session.Images.Single(i => i.Id == img.Id).Slot != 3, "routed organization Undo command");
         Assert(w.StatusText.Text == L.T("ActionUndone"), "routed Undo reports concise outcome");
-        Click(last(w._session.Images.Single(i => i.Id == img.Id).Slot));
+        Click(CanvasButton(w._session.Images.Single(i => i.Id == img.Id).Slot));
         w.MoveClick(w, new RoutedEventArgs());
         var movedManifest = JsonSerializer.Serialize(w._session.Manifest());
         var undoBefore = w._session.UndoCount;
@@ -97,7 +96,7 @@ public partial class MainWindow
         // move must then leave selection, manifest and undo count as they were.
         using (var reader = new FileStream(Path.Combine(w._session.Root, "session.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-            Click(last(3));
+            Click(CanvasButton(3));
             Assert(movedManifest == JsonSerializer.Serialize(w._session.Manifest()) && w._selected == beforeSelection && w._session.UndoCount == undoBefore, "routed failed move preserves selection, manifest, NextSlot, history");
         }
         // Clears placement mode left by the failed move, then refreshes after pending dispatcher
@@ -109,14 +108,14 @@ public partial class MainWindow
         Assert(w._session.Images.All(i => i.Id != img.Id) && w._selected is null, "selected-image routed Delete removes only reference");
         Click(w.UndoButton); Assert(w._session.Images.Any(i => i.Id == img.Id) && w._selected == img.Id, "routed Undo deletion restores selection and original");
         // Unified editor: routed double-click opens a single editor.
-        last(w._session.Images.Single(i => i.Id == original[1].Id).Slot).RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = Control.MouseDoubleClickEvent });
+        CanvasButton(w._session.Images.Single(i => i.Id == original[1].Id).Slot).RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = Control.MouseDoubleClickEvent });
         Assert(w.OwnedWindows.OfType<AdjustmentWindow>().Count() == 1, "routed double-click opens unified editor");
         w.OwnedWindows.OfType<AdjustmentWindow>().Single().Close();
         await TemplateEditor.WorkflowRoutes(w, root, report);
 
-        var sourcePath = Core.CaptureSession.SafeFile(w._session.Root, original[1].FileName);
+        var sourcePath = CaptureSession.SafeFile(w._session.Root, original[1].FileName);
         var sourceHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(sourcePath)));
-        Click(last(w._session.Images.Single(i => i.Id == original[1].Id).Slot));
+        Click(CanvasButton(w._session.Images.Single(i => i.Id == original[1].Id).Slot));
         Click(w.AdjustButton);
         var editorWindow = w.OwnedWindows.OfType<AdjustmentWindow>().Single();
         while (editorWindow.Rendering || editorWindow.Preview.Source is null) await Task.Delay(30);
@@ -125,8 +124,8 @@ public partial class MainWindow
         Assert(viewer.Bitmap.PixelWidth == original[1].Metadata.Width, "viewer uses separately decoded pixels, not 900px thumbnail");
         viewer.ChangeZoom(4, new Point(100, 100)); viewer.Pan(120, 150);
         // Zooming around the cursor must keep the same image pixel under the anchor point.
-        var anchor = new Point(150, 120); var before2 = viewer.PixelAt(anchor); viewer.ChangeZoom(5, anchor); var after2 = viewer.PixelAt(anchor);
-        Assert(Math.Abs(before2.X - after2.X) < .01 && Math.Abs(before2.Y - after2.Y) < .01, "cursor anchored zoom invariant away from clamped edges");
+        var anchor = new Point(150, 120); var pixelBefore = viewer.PixelAt(anchor); viewer.ChangeZoom(5, anchor); var pixelAfter = viewer.PixelAt(anchor);
+        Assert(Math.Abs(pixelBefore.X - pixelAfter.X) < .01 && Math.Abs(pixelBefore.Y - pixelAfter.Y) < .01, "cursor anchored zoom invariant away from clamped edges");
         // Extreme pan values must clamp to the scrollable extent and not overflow it.
         viewer.Pan(double.MaxValue,double.MaxValue); Assert(viewer.Scroll.HorizontalOffset == viewer.Scroll.ScrollableWidth && viewer.Scroll.VerticalOffset == viewer.Scroll.ScrollableHeight, "pan clamps to bounds");
         viewer.Pan(-100,-100); Assert(viewer.Scroll.HorizontalOffset == 0 && viewer.Scroll.VerticalOffset == 0, "negative pan clamps");
@@ -164,8 +163,8 @@ public partial class MainWindow
             using (var stream = File.Create(path)) encoder.Save(stream);
             var beforeHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
             var high = new ImageViewport();
-            var id = w._session.AddFile(path, Images.Inspect(path).Item1, "Synthetic");
-            var frame = await EditedImages.PreviewAsync(w._session.Root, id, w._session.History(id.Id));
+            var added = w._session.AddFile(path, Images.Inspect(path).Item1, "Synthetic");
+            var frame = await EditedImages.PreviewAsync(w._session.Root, added, w._session.History(added.Id));
             high.SetFrame(frame, size.Item1, size.Item2);
             var highWindow = new Window { Owner = w, Width = 1000, Height = 700, Content = high };
             highWindow.Show(); await Task.Delay(50);
@@ -199,7 +198,6 @@ public partial class MainWindow
         w.Close();
         File.WriteAllLines(Path.Combine(Paths.Workspace, "diagnostics", "image-edits-regression-wpf-tests.txt"), report);
     }
-#endregion
 
     private bool Editing => _editors.Values.Any(w => !w.ReadOnly);
     private void InitializeWorkspace()

@@ -14,12 +14,12 @@ public partial class MainWindow:Window{
  /// Discovery is skipped in test mode unless an enumeration override is supplied. On close,
  /// previews are cancelled before the session is disposed, and the broker lifetime completes last.
  /// </summary>
- async void WindowShown(object a,RoutedEventArgs b){if(!_testing||_enumerateOverride!=null)await DiscoverSources();}void WindowClosed(object a,EventArgs b){_closed=true;CancelPreviews();_sources?.Close();_discoveryWorker.KillOwnWorker();_session?.Dispose();ScheduleRecovery();_brokerLifetime.TrySetResult();}
+ async void WindowShown(object sender,RoutedEventArgs e){if(!_testing||_enumerateOverride!=null)await DiscoverSources();}void WindowClosed(object sender,EventArgs e){_closed=true;CancelPreviews();_sources?.Close();_discoveryWorker.KillOwnWorker();_session?.Dispose();ScheduleRecovery();_brokerLifetime.TrySetResult();}
  /// <summary>
  /// Keys are ignored while a text input owns them, whether by source or by focus. Escape first
  /// cancels a pending move and only stops capture when no move is pending.
  /// </summary>
- async void WindowKeyDown(object a,KeyEventArgs e){if(e.Handled||ImageViewport.InputOwnsKeys(e.OriginalSource)||ImageViewport.InputOwnsKeys(Keyboard.FocusedElement))return;if(e.Key==Key.E&&Keyboard.Modifiers==ModifierKeys.None){AdjustClick(this,new());e.Handled=true;}else if(e.Key==Key.Escape&&_placement!=null){_placement=null;Render();Status(L.T("MoveCancelled"));e.Handled=true;}else if(e.Key==Key.Escape){StopClick(this,new());e.Handled=true;}
+ async void WindowKeyDown(object sender,KeyEventArgs e){if(e.Handled||ImageViewport.InputOwnsKeys(e.OriginalSource)||ImageViewport.InputOwnsKeys(Keyboard.FocusedElement))return;if(e.Key==Key.E&&Keyboard.Modifiers==ModifierKeys.None){AdjustClick(this,new());e.Handled=true;}else if(e.Key==Key.Escape&&_placement!=null){_placement=null;Render();Status(L.T("MoveCancelled"));e.Handled=true;}else if(e.Key==Key.Escape){StopClick(this,new());e.Handled=true;}
   // F5 and Delete are ignored while busy, so a second capture loop or delete cannot start over a
   // running one.
   if(e.Key==Key.F5&&!_busy){e.Handled=true;await CaptureLoop();}if(e.Key==Key.Delete&&!_busy){Delete(false);e.Handled=true;}}

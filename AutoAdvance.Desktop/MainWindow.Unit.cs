@@ -11,7 +11,7 @@ namespace AutoAdvance.Desktop;public partial class MainWindow{
  internal static void Press(Control b)=>b.RaiseEvent(new(b is MenuItem?MenuItem.ClickEvent:ButtonBase.ClickEvent));
  private static void Check(bool result,string message,List<string> report){if(!result)throw new Exception(message);report.Add("PASS "+message);}
  private void SaveSettings(BrokerSettings cfg)=>CaptureSession.AtomicJson(_settingsPath,cfg);
- private void WindowResized(object a,SizeChangedEventArgs b)=>FitText();
+ private void WindowResized(object sender,SizeChangedEventArgs e)=>FitText();
  internal static string Hash(string path)=>Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)));
  /// <summary>
  /// The session lock file is left out, so hashing a live session folder ignores the lock changing.
@@ -37,6 +37,6 @@ namespace AutoAdvance.Desktop;public partial class MainWindow{
  /// DragEventArgs has no public constructor, so the internal one is invoked by reflection with Move
  /// effects and no key states.
  /// </summary>
- internal static DragEventArgs DragArgs(IDataObject data,DependencyObject target,RoutedEvent route){var e=(DragEventArgs)Activator.CreateInstance(typeof(DragEventArgs),BindingFlags.Instance|BindingFlags.NonPublic,null,new object[]{data,DragDropKeyStates.None,DragDropEffects.Move,target,default(System.Windows.Point)},null)!;e.RoutedEvent=route;return e;}
+ internal static DragEventArgs DragArgs(IDataObject data,DependencyObject target,RoutedEvent route){var e=(DragEventArgs)Activator.CreateInstance(typeof(DragEventArgs),BindingFlags.Instance|BindingFlags.NonPublic,null,new object[]{data,DragDropKeyStates.None,DragDropEffects.Move,target,default(Point)},null)!;e.RoutedEvent=route;return e;}
  internal static void Tap(Control b)=>b.RaiseEvent(new(b is MenuItem?MenuItem.ClickEvent:ButtonBase.ClickEvent));
 }

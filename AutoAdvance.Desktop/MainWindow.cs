@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         Grid.SetRow(tooth, 2); grid.Children.Add(tooth);
         // An accent border marks the selected image; otherwise it marks the slot that will receive
         // the next capture.
-        var button = new Button { Tag = slot, Content = grid, Width = width, Height = height, Margin = new(0), Padding = new(8), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch, VerticalContentAlignment = System.Windows.VerticalAlignment.Stretch, BorderThickness = new(2), BorderBrush = _selected == item?.Id && item != null ? Theme.Brush("Accent") : slot == _session.NextSlot ? Theme.Brush("Accent") : Theme.Brush("Border"), Background = Theme.Brush("Card"), Foreground = Theme.Brush("Text") };
+        var button = new Button { Tag = slot, Content = grid, Width = width, Height = height, Margin = new(0), Padding = new(8), HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch, BorderThickness = new(2), BorderBrush = _selected == item?.Id && item != null ? Theme.Brush("Accent") : slot == _session.NextSlot ? Theme.Brush("Accent") : Theme.Brush("Border"), Background = Theme.Brush("Card"), Foreground = Theme.Brush("Text") };
         AutomationProperties.SetName(button, $"{L.F("SlotTip", slot + 1, label, teeth)} · {L.T(item == null ? "Empty" : "Received")}");
         WireOrganization(button, item, _session.OrganizationSlot(slot));
         if (item != null)
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         // The scale is measured against a 1000 × 590 layout. Fonts grow so their on-screen size
         // never falls below 11 or 10. For example, at 500 × 295 the factor is 0.5, so a heading
         // becomes max(14, 11 / 0.5) = 22.
-        var factor = Math.Min(MouthFit.ActualWidth / 1000, MouthFit.ActualHeight / 590);
+        var factor = Math.Min(MouthFit.ActualWidth / DentalTemplate.CanvasWidth, MouthFit.ActualHeight / DentalTemplate.CanvasHeight);
         // Before layout the sizes are 0, which would give a zero factor and a division by zero
         // below.
         if (factor <= 0) return;
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
         // to worker images only, and the finally block clears them.
         _captureSource = _sources.Simulation ? null : _sources.Selected;
         _capturePreset = _captureSource is null ? null : _settings.PresetFor(_captureSource);
-        // Invariant 52: only a deliberate TWAIN source updates the remembered capability set.
+        // Only a deliberate TWAIN source updates the remembered capability set.
         if (!_sources.Simulation)
         {
             _settings.WorkerArchitecture = _sources.Selected!.Architecture;
@@ -280,10 +280,10 @@ public partial class MainWindow : Window
             // The worker lease is taken only for simulation; a TWAIN capture does not take it
             // here.
             simulationLease = new Mutex(false, "Local\\AutoAdvance.Capture.Worker.v1");
-            bool managed;
-            try { managed = simulationLease.WaitOne(0); }
-            catch (AbandonedMutexException) { managed = true; }
-            if (!managed)
+            bool simulationLeaseHeld;
+            try { simulationLeaseHeld = simulationLease.WaitOne(0); }
+            catch (AbandonedMutexException) { simulationLeaseHeld = true; }
+            if (!simulationLeaseHeld)
             { simulationLease.Dispose(); simulationLease = null; throw new IOException(L.T("AlreadyCapture")); }
         }
         do
@@ -300,15 +300,11 @@ public partial class MainWindow : Window
             }
             else
             {
-                // One cycle directory per acquisition, never reused (invariants 26, 29): the worker's
+                // One cycle directory per acquisition, never reused: the worker's
                 // output is announced by absolute path and bounded against this exact directory, so
                 // two captures can neither collide on file names nor accept each other's production.
                 _cycle = Path.Combine(_session.Root, "cycles", Guid.NewGuid().ToString("N"));
                 Status(L.T("Capturing"));
-                // The session instance that owns this visit: a delayed or late worker event must
-                // never leak into a different booth (invariant 15).
-                var receivingSession = _session;
-                var receivingCycle = _cycle;
                 var code = _acquireOverride is null
                     ? await _worker.Run(_settings, false, source, _cycle, evt => WorkerEvent(evt))
                     : await _acquireOverride(evt => WorkerEvent(evt));
@@ -365,12 +361,12 @@ public partial class MainWindow : Window
     /// <summary>Handles one event from the capture worker on the UI thread.</summary>
     private void WorkerEvent(JsonElement evt)
     {
-        // Marshal to the UI thread from whatever thread the worker's event arrived on (invariant 9).
+        // Marshal to the UI thread from whatever thread the worker's event arrived on.
         if (!Dispatcher.CheckAccess()) { var copy = evt.Clone(); Dispatcher.Invoke(() => WorkerEvent(copy)); return; }
         // Events that arrive after the window has closed are dropped without touching the UI or
         // the session.
         if (_closed) return;
-        Dispatcher.VerifyAccess();   // WPF attribution: every UI mutation below runs on the UI context (invariant 9)
+        Dispatcher.VerifyAccess();   // WPF attribution: every UI mutation below runs on the UI context
         switch (evt.GetProperty("type").GetString())
         {
             case "image":
@@ -380,7 +376,7 @@ public partial class MainWindow : Window
                     // The announced absolute path is turned into a path relative to this cycle's
                     // directory and passed through SafeFile, which ties it to `_cycle` instead of
                     // accepting any location the worker names.
-                    fullPath = AutoAdvance.Core.CaptureSession.SafeFile(_cycle, Path.GetRelativePath(_cycle, fullPath));
+                    fullPath = CaptureSession.SafeFile(_cycle, Path.GetRelativePath(_cycle, fullPath));
                     // The same original may be announced more than once.
                     if (_receivedPaths.Contains(fullPath)) break;
                     // An image announced after the terminal event is still imported, but it marks
