@@ -99,7 +99,7 @@ public partial class App : System.Windows.Application
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
                 // Reads positional arguments, so this flag is expected first, followed by exactly
                 // two values. Fewer arguments throw IndexOutOfRangeException.
-                await Desktop.MainWindow.RunProcessSelectionTest(e.Args[1], e.Args[2]); Shutdown(0); return;
+                await Desktop.MainWindow.RunSourceWindowTest(e.Args[1], e.Args[2]); Shutdown(0); return;
             }
             if (e.Args.Contains("--smoke-test")) { SmokeTest.Run(); Shutdown(0); return; }
             if (e.Args.Contains("--stress-test")) { SmokeTest.Stress(); Shutdown(0); return; }
@@ -140,7 +140,7 @@ public partial class App : System.Windows.Application
                     foreach (var path in reorderSetup ? files.Reverse() : files)
                     {
                         var (metadata, _) = Images.Inspect(path);
-                        imported[path] = session.AddFile(path, metadata, "Synthetic host harness", null, p => Images.Inspect(p).Item1).Id;
+                        imported[path] = session.AddFile(path, metadata, "Synthetic host harness", null, p => Images.Inspect(p).Metadata).Id;
                     }
                     if (reorderSetup)
                     {

@@ -35,7 +35,7 @@ public partial class MainWindow
         // 3x1 Gray8 image: one byte per pixel, so the stride is 3 bytes.
         BitmapSource image=BitmapSource.Create(3,1,96,96,PixelFormats.Gray8,null,new byte[]{0,100,255},3);
         PngBitmapEncoder encoder=new();encoder.Frames.Add(BitmapFrame.Create(image));using(FileStream stream=File.Create(test.input))encoder.Save(stream);
-        test.metadata=Images.Inspect(test.input).Item1;
+        test.metadata=Images.Inspect(test.input).Metadata;
         var settings=Path.Combine(test.root,"settings.json");CaptureSession.AtomicJson(settings,new BrokerSettings());
         // These counts sit around the 50-batch limit: none, one under, exactly at, one over and
         // several over. Only 51 and 55 should expire anything (1 and 5).
@@ -253,9 +253,9 @@ public partial class MainWindow
             // The short delay lets the dispatcher open and lay out the popup before its visuals
             // are inspected.
             popup!.IsOpen=true;await Task.Delay(8);popup.UpdateLayout();
-            var visible=PolishVisuals(popup).OfType<TextBlock>().Single(t=>!String.IsNullOrWhiteSpace(t.Text));
+            var visible=VisualDescendants(popup).OfType<TextBlock>().Single(t=>!String.IsNullOrWhiteSpace(t.Text));
             var background=((SolidColorBrush)popup.Background!).Color;var foreground=((SolidColorBrush)visible.Foreground).Color;
-            double backgroundLuminance=PolishLuminance(background);double foregroundLuminance=PolishLuminance(foreground);
+            double backgroundLuminance=RelativeLuminance(background);double foregroundLuminance=RelativeLuminance(foreground);
             // This is the WCAG contrast ratio (L1+0.05)/(L2+0.05) with the lighter colour on top.
             // White on black gives 1.05/0.05 = 21, and the test requires at least 4.5.
             test.Check(visible.ActualWidth>0&&visible.ActualHeight>0&&(Math.Max(backgroundLuminance,foregroundLuminance)+.05)/(Math.Min(backgroundLuminance,foregroundLuminance)+.05)>=4.5,"actual rendered popup text/background contrast >=4.5 in "+language+"/"+theme+"/"+enabled);
@@ -266,12 +266,12 @@ public partial class MainWindow
             }}
         // Only buttons may carry tooltips, and each one must be a ToolTip object rather than a
         // bare string.
-        test.Check(PolishVisuals(visual).Concat(PolishVisuals(scope.ed)).OfType<FrameworkElement>().Where(e=>e.ToolTip!=null).All(e=>e is Button b && b.ToolTip is ToolTip),"no image/card/text/menu/combo/numeric/status tooltips");
+        test.Check(VisualDescendants(visual).Concat(VisualDescendants(scope.ed)).OfType<FrameworkElement>().Where(e=>e.ToolTip!=null).All(e=>e is Button b && b.ToolTip is ToolTip),"no image/card/text/menu/combo/numeric/status tooltips");
         test.Check(visual.MouthCanvas.Children.OfType<Button>().All(b=>b.ToolTip==null)&&scope.ed.PresetButton.ToolTip==null&&scope.ed.OriginalPreview.ToolTip==null&&visual.ExportButton.ToolTip==null,"ordinary textual and image controls have null tooltip");
         Screenshot(visual,$"polish-main-{language}-{theme}-{size.Item1}.png");Screenshot(scope.ed,$"polish-editor-{language}-{theme}-{size.Item1}.png");
         scope.ed.CancelButton.IsEnabled=true;scope.ed.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var about=new AboutWindow{Owner=visual};about.Show();
-        test.Check(PolishVisuals(about).OfType<TextBlock>().Any(t=>t.Text==L.T("AboutSummary"))&&!PolishVisuals(about).OfType<TextBlock>().Any(t=>t.Text.Contains("http")),"actual minimal local About text without website");
+        test.Check(VisualDescendants(about).OfType<TextBlock>().Any(t=>t.Text==L.T("AboutSummary"))&&!VisualDescendants(about).OfType<TextBlock>().Any(t=>t.Text.Contains("http")),"actual minimal local About text without website");
         about.Close();visual.Close();}}}
         // This is a case-insensitive scan over every value in every language's resource table.
         test.Check(!L.Resources.Values.SelectMany(v=>v.Values).Any(v=>System.Text.RegularExpressions.Regex.IsMatch(v,"Romexis|Schick|Dentsply",System.Text.RegularExpressions.RegexOptions.IgnoreCase)),"effective static localized UI contains no target brands");

@@ -186,18 +186,18 @@ public partial class MainWindow:Window{
  /// <summary>
  /// Walks the visual tree under <paramref name="root"/>.
  /// </summary>
- internal static IEnumerable<DependencyObject> PolishVisuals(DependencyObject root)
+ internal static IEnumerable<DependencyObject> VisualDescendants(DependencyObject root)
  {
      // Depth-first, pre-order walk: each child is yielded before its descendants.
      for (int i = 0, n = VisualTreeHelper.GetChildrenCount(root); i < n; i++)
      {
          DependencyObject child = VisualTreeHelper.GetChild(root, i);
          yield return child;
-         foreach (DependencyObject v in PolishVisuals(child))
+         foreach (DependencyObject v in VisualDescendants(child))
              yield return v;
      }
  }
- internal static double PolishLuminance(Color c)
+ internal static double RelativeLuminance(Color c)
  {
      static double ToLinear(byte v)
      {

@@ -163,7 +163,7 @@ public partial class MainWindow
             using (var stream = File.Create(path)) encoder.Save(stream);
             var beforeHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
             var high = new ImageViewport();
-            var added = w._session.AddFile(path, Images.Inspect(path).Item1, "Synthetic");
+            var added = w._session.AddFile(path, Images.Inspect(path).Metadata, "Synthetic");
             var frame = await EditedImages.PreviewAsync(w._session.Root, added, w._session.History(added.Id));
             high.SetFrame(frame, size.Item1, size.Item2);
             var highWindow = new Window { Owner = w, Width = 1000, Height = 700, Content = high };

@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         await w.CaptureLoop();
         var added = w._session.Images.OrderBy(i => i.Sequence).Last();
         Expect(w._session.Images.Count == before + 1 && w._session.History(added.Id).Steps.Length == 2 && w._session.History(added.Id).Steps.All(o => o.Provenance == "capture-preset"), "actual injected worker route snapshots exact source preset once despite duplicate events");
-        w.Dispatcher.BeginInvoke(CloseThenSetOwner); Click(w.AdjustButton); await Task.Delay(200);
+        w.Dispatcher.BeginInvoke(CloseEditorsAndActivateOwners); Click(w.AdjustButton); await Task.Delay(200);
         var large = Path.Combine(root, "large.png");
         // A 4001 x 4000 image, just past a size limit, checks that an oversize draft keeps the
         // previous preview and disables Save.

@@ -42,7 +42,7 @@ public partial class MainWindow
     /// process's id. The capture window must take exactly that window as its owner, and refuse the
     /// same handle claimed for another process.
     /// </summary>
-    internal static async Task RunProcessSelectionTest(string handle, string processId)
+    internal static async Task RunSourceWindowTest(string handle, string processId)
     {
         List<string> report = [];
         void Check(bool result, string message)
@@ -92,7 +92,7 @@ public partial class MainWindow
     /// Queued behind a click that opens an editor: closes the editors that are open, then hands
     /// the focus back to the window that owned each.
     /// </summary>
-    private void CloseThenSetOwner()
+    private void CloseEditorsAndActivateOwners()
     {
         foreach (var editor in Application.Current.Windows.OfType<AdjustmentWindow>().Where(e => e.IsVisible).ToArray())
         {

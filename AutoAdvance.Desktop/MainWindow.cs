@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var (metadata, _) = Images.Inspect(path);
         // Only worker-delivered images, which carry an eventId, record the source and preset;
         // imports and simulation leave them null.
-        var added = _session.AddFile(path, metadata, origin, eventId, p => Images.Inspect(p).Item1,
+        var added = _session.AddFile(path, metadata, origin, eventId, p => Images.Inspect(p).Metadata,
             eventId is not null ? _capturePreset : null, eventId is not null ? _captureSource : null);
         _selected = added.Id;
         Log($"IMAGE_STORED seq={added.Sequence} slot={added.Slot + 1} size={added.Metadata.Width}x{added.Metadata.Height} bpp={added.Metadata.BitsPerPixel} sha256={added.Sha256[..12]}");
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
                     // An image announced after the terminal event is still imported, but it marks
                     // the cycle as failed, so the loop stops after this acquisition.
                     if (_terminalEvents != 0) _importFailed = true;
-                    var metadata = Images.Inspect(fullPath).Item1;
+                    var metadata = Images.Inspect(fullPath).Metadata;
                     // A source that reports a bit depth different from the file's own depth
                     // rejects the image. The catch below then stops the loop, and the original
                     // stays in the cycle directory.

@@ -25,7 +25,7 @@ internal static class PreferencesTests
         if (!ok) throw new Exception(name);
     }
 
-    internal static IEnumerable<T> Visuals<T>(DependencyObject root) => MainWindow.PolishVisuals(root).OfType<T>();
+    internal static IEnumerable<T> Visuals<T>(DependencyObject root) => MainWindow.VisualDescendants(root).OfType<T>();
 
     /// <summary>
     /// Renders the element as laid out to a PNG under the workspace diagnostics folder, at the
@@ -47,7 +47,7 @@ internal static class PreferencesTests
     /// </summary>
     internal static double Contrast(Brush a, Brush b)
     {
-        double first = MainWindow.PolishLuminance(((SolidColorBrush)a).Color), second = MainWindow.PolishLuminance(((SolidColorBrush)b).Color);
+        double first = MainWindow.RelativeLuminance(((SolidColorBrush)a).Color), second = MainWindow.RelativeLuminance(((SolidColorBrush)b).Color);
         return (Math.Max(first, second) + .05) / (Math.Min(first, second) + .05);
     }
 
