@@ -5,7 +5,7 @@ namespace AutoAdvance.Desktop;
 
 /// <summary>
 /// The window has no .xaml, so no generated code declares its named controls: InitializeComponent
-/// (MainWindow.9.xaml.cs) builds them by hand and these are the fields it fills.
+/// (MainWindow.InitializeComponent.cs) builds them by hand and these are the fields it fills.
 /// </summary>
 public partial class MainWindow : Window
 {

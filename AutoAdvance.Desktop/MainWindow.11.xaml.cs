@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace AutoAdvance.Desktop;
-
-public partial class MainWindow : Window
-{
-}
