@@ -59,10 +59,10 @@ static class DentalTests
         // unchanged.
         s.TemplateSnapshot.Slots[0].Teeth[0]=12;Check(s.TemplateSnapshot.Slots[0].Teeth[0]==14,"Snapshot getters cannot mutate live lot");}
         using(CaptureSession r=CaptureSession.Recover(sessionRoot)){Check(r.TemplateSnapshot.Slots[0].Teeth[0]==14&&r.Images.Count==33,"Snapshot and stable IDs survive recovery");r.Export(Path.Combine(root,"export"));}
-        SessionManifest mf=System.Text.Json.JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(Path.Combine(sessionRoot,"session.json")))!;
+        SessionManifest manifest=System.Text.Json.JsonSerializer.Deserialize<SessionManifest>(File.ReadAllText(Path.Combine(sessionRoot,"session.json")))!;
         // Rewrites the manifest so the first image points at a slot ID the template doesn't have,
         // so that Recover below must reject the manifest.
-        CaptureSession.AtomicJson(Path.Combine(sessionRoot,"session.json"),mf with{Images=mf.Images.Select((i,n)=>n==0?i with{SlotId="tampered"}:i).ToArray()});
+        CaptureSession.AtomicJson(Path.Combine(sessionRoot,"session.json"),manifest with{Images=manifest.Images.Select((i,n)=>n==0?i with{SlotId="tampered"}:i).ToArray()});
         ExpectFailure(()=>{using(CaptureSession.Recover(sessionRoot)){}},"Tampered session slot ID rejected");
         SelectionTests(root,Check);
         File.WriteAllLines(Path.Combine(Paths.Workspace,"diagnostics","workflow-unit-tests.txt"),report);

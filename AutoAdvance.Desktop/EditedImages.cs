@@ -56,10 +56,10 @@ internal static class EditedImages
             {
             // The history must belong to this image and hash; a neutral history returns the
             // unprocessed original without taking a copy.
-            history.Validate(_image.Id, _image.Sha256); if (history.Neutral) return Original; int bytes = Original.Format.BitsPerPixel == 24 ? 3 : 1;
+            history.Validate(_image.Id, _image.Sha256); if (history.Neutral) return Original; int samplesPerPixel = Original.Format.BitsPerPixel == 24 ? 3 : 1;
             // The size limit uses the recorded metadata at full resolution even for previews, so
             // an image that cannot be exported is refused interactively too.
-            if ((long)_image.Metadata.Width * _image.Metadata.Height * bytes > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
+            if ((long)_image.Metadata.Width * _image.Metadata.Height * samplesPerPixel > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
             int w = exact ? Original.PixelWidth : _interactiveWidth, h = exact ? Original.PixelHeight : _interactiveHeight, stride = exact ? _stride : _interactiveStride;
             var pixels = ImageProcessor.Process(exact ? _pixels : _interactivePixels, w, h, stride, Original.Format.ToString(), history, token);
             var result = BitmapSource.Create(w, h, Original.DpiX, Original.DpiY, Original.Format, Original.Palette, pixels, stride);
@@ -145,8 +145,8 @@ internal static class EditedImages
         // full-size frame.
         if (recipe.Neutral) { token.ThrowIfCancellationRequested(); return neutralEdge > 0 ? Small(frame, neutralEdge) : Detach(frame); }
         if (frame.Format != PixelFormats.Gray8 && frame.Format != PixelFormats.Gray16 && frame.Format != PixelFormats.Rgb24 && frame.Format != PixelFormats.Bgr24) throw new NotSupportedException(L.T("EditInvalid"));
-        int bytesPerPixel = frame.Format == PixelFormats.Rgb24 || frame.Format == PixelFormats.Bgr24 ? 3 : 1;
-        if ((long)frame.PixelWidth * frame.PixelHeight * bytesPerPixel > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
+        int frameSamplesPerPixel = frame.Format == PixelFormats.Rgb24 || frame.Format == PixelFormats.Bgr24 ? 3 : 1;
+        if ((long)frame.PixelWidth * frame.PixelHeight * frameSamplesPerPixel > ImageProcessor.MaxSamples) throw new NotSupportedException(L.T("EditSizeLimit"));
         int stride = checked((frame.PixelWidth * frame.Format.BitsPerPixel + 7) / 8);
         var pixels = new byte[checked(stride * frame.PixelHeight)]; frame.CopyPixels(pixels, stride, 0);
         pixels = ImageProcessor.Process(pixels, frame.PixelWidth, frame.PixelHeight, stride, frame.Format.ToString(), recipe, token);

@@ -147,7 +147,7 @@ internal sealed class ImageViewport : UserControl
         SetEnabled(false);
     }
 
-    internal static System.Windows.Size DisplaySize(int width, int height, double zoom, double dpiX, double dpiY)
+    internal static Size DisplaySize(int width, int height, double zoom, double dpiX, double dpiY)
         => new(width * zoom / dpiX, height * zoom / dpiY);
     /// <summary>
     /// The 2-unit margin avoids scrollbars at exact fit; Math.Max(1, ...) keeps a collapsed

@@ -86,8 +86,8 @@ public partial class MainWindow
         var other = source with { Name = "Other synthetic" };
         // The 64-character hash is only a placeholder for the original hash field of the preset
         // history.
-        var legacy = canonical.ToHistory(Guid.NewGuid(), new string('A', 64));
-        preset = new CapturePreset(source, Guid.NewGuid(), legacy.Steps, 0);
+        var presetHistory = canonical.ToHistory(Guid.NewGuid(), new string('A', 64));
+        preset = new CapturePreset(source, Guid.NewGuid(), presetHistory.Steps, 0);
         // A second source with its own preset and an unknown top-level field are seeded here.
         // Later checks prove that saving a default rewrites only the entry for the exact source
         // and keeps fields it does not understand.
@@ -289,11 +289,11 @@ public partial class MainWindow
             Require(editor.Sliders[0].Value == 12 && editor.Sliders[1].Value == 5 && editor.Draft.Current.HasLegacy && !editor.Dirty, "legacy parameterized reopen exact values");
             Click(editor.CancelButton);
 
-            var presetSource = settings.PresetFor(source);
+            var sourcePreset = settings.PresetFor(source);
             // The legacy preset is applied once at capture and must produce exactly the pixels of
             // the legacy image that was edited by hand.
-            var presetItem = session.AddFile(fixture, item.Metadata, "TWAIN", "legacy-once", null, presetSource, source);
-            var unchanged = session.AddFile(fixture, item.Metadata, "TWAIN", "legacy-once", null, presetSource, source);
+            var presetItem = session.AddFile(fixture, item.Metadata, "TWAIN", "legacy-once", null, sourcePreset, source);
+            var unchanged = session.AddFile(fixture, item.Metadata, "TWAIN", "legacy-once", null, sourcePreset, source);
             Require(unchanged.Id == presetItem.Id && session.History(presetItem.Id).ParameterLayerStart == 3 && session.History(presetItem.Id).Steps.Length == 5, "legacy preset layer applies once without doubled filtering");
             var rendered = await EditedImages.RenderAsync(session.Root, presetItem, session.History(presetItem.Id));
             string presetHash = EditedImages.PixelHash(rendered);
@@ -329,7 +329,7 @@ public partial class MainWindow
                 Require(during >= 3 && hashes.Count >= 3, "MULTIPLE distinct presented frames DURING continuous stream " + width);
                 editor.Sliders[0].RaiseEvent(new DragCompletedEventArgs(0, 0, false) { RoutedEvent = Thumb.DragCompletedEvent });
                 await Idle(editor); long settledMs = stopwatch.ElapsedMilliseconds;
-                var pending = new byte[pixels.Length]; int limit = sixteen ? 65535 : 255;
+                var expectedPixels = new byte[pixels.Length]; int limit = sixteen ? 65535 : 255;
                 for (int index = 0; index < width * height; index++)
                 {
                     int value = sixteen ? pixels[index * 2] | pixels[index * 2 + 1] << 8 : pixels[index];
@@ -337,11 +337,11 @@ public partial class MainWindow
                     // value / limit + 0.29, capped at 1, rounded away from zero. The
                     // full-resolution preview hash must match this buffer computed independently.
                     int brightened = (int)Math.Round(Math.Min(1, value / (double)limit + 0.29) * limit, MidpointRounding.AwayFromZero);
-                    pending[index * bytes] = (byte)brightened;
-                    if (sixteen) pending[index * 2 + 1] = (byte)(brightened >> 8);
+                    expectedPixels[index * bytes] = (byte)brightened;
+                    if (sixteen) expectedPixels[index * 2 + 1] = (byte)(brightened >> 8);
                 }
                 string finalHash = EditedImages.PixelHash((BitmapSource)editor.Preview.Source);
-                Require(finalHash == Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pending)) && ((BitmapSource)editor.Preview.Source).PixelWidth == width, "settled full-resolution final independent pixel hash " + width);
+                Require(finalHash == Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(expectedPixels)) && ((BitmapSource)editor.Preview.Source).PixelWidth == width, "settled full-resolution final independent pixel hash " + width);
                 Require(editor.Draft.UndoCount == 1, "continuous slider stream one gesture Undo");
                 // A sharpness render is started while Original is checked. The preview must keep
                 // showing the raw pixels until Original is turned off.

@@ -144,17 +144,17 @@ public partial class MainWindow : Window
         var original = CaptureSession.SafeFile(race._session.Root, first.FileName);
         // Reading the file first confirms the original is present before the failure cases start.
         File.ReadAllBytes(original);
-        foreach (var preset in new[] { true, false })
+        foreach (var missing in new[] { true, false })
         {
-            // With the preset on, the original is hidden by renaming it. Otherwise a 3-byte file
+            // In the missing pass the original is hidden by renaming it; otherwise a 3-byte file
             // is substituted with its own matching hash, so the hash check passes and decoding
             // fails.
-            if (preset) File.Move(original, original + ".held");
+            if (missing) File.Move(original, original + ".held");
             else { File.WriteAllBytes(Path.Combine(race._session.Root, "synthetic-corrupt.bmp"), new byte[] { 1, 2, 3 }); var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(race._session.Root, "synthetic-corrupt.bmp")))); race._thumbnailOverride = (root, image, history, token) => EditedImages.ThumbnailAsync(root, image with { FileName = "synthetic-corrupt.bmp", Sha256 = hash }, history with { OriginalHash = hash }, token); }
             // Clearing the selected key forces the selected preview to render again as well.
             race.QueueThumbnail(first, true); await race.RefreshEditedThumbnails(); race._selected = first.Id; race._selectedPreviewKey = null; race.Render(); await Task.Delay(100);
             Check(race._thumbnailWork[first.Id].Failed && race.PreviewState(first) == L.T("PreviewStaleFailed") && race._thumbnails.ContainsKey(other.Id), "missing/corrupt preview preserves all cards, old variant explicitly failed");
-            if (preset) File.Move(original + ".held", original); else race._thumbnailOverride = null;
+            if (missing) File.Move(original + ".held", original); else race._thumbnailOverride = null;
             // The manual refresh is the only retry. It must succeed once the input is back.
             race.RefreshPreviewsClick(race, new RoutedEventArgs()); await race.RefreshEditedThumbnails();
             await Wait(() => race.PreviewState(first).Length == 0);
